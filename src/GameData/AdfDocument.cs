@@ -171,7 +171,7 @@ public sealed class AdfDocument
                 Name: Name(U64(p + 16)),
                 TypeHash: U32(p + 4),
                 Offset: U32(p + 8),
-                ByteSize: U32(p + 12)));
+                Size: U32(p + 12)));
             p += 24;
         }
     }

@@ -234,10 +234,10 @@ public static class GameSnapshotReader
                         // position in the pool.
                         if (pool[p] is not Dictionary<string, object?> poolRecord) continue;
                         spawns.Add(new SpawnRecord(
-                            PopulationIndex: index, PoolIndex: p, Species: species,
+                            Population: index, Index: p, Species: species,
                             Sex: Convert.ToInt32(poolRecord["Gender"], CultureInfo.InvariantCulture) == 2 ? Sex.Female : Sex.Male,
-                            WeightKg: Convert.ToSingle(poolRecord["Weight"], CultureInfo.InvariantCulture),
-                            ScoreCover: Convert.ToSingle(poolRecord["Score"], CultureInfo.InvariantCulture)));
+                            Weight: Convert.ToSingle(poolRecord["Weight"], CultureInfo.InvariantCulture),
+                            Score: Convert.ToSingle(poolRecord["Score"], CultureInfo.InvariantCulture)));
                     }
                 }
                 // The pool is read before this check, so a species with no herds in the reserve

@@ -74,7 +74,7 @@ public sealed class AnimalRecord : ObservableObject
 	private FurRarity? _coatRarity;
 	public string? Coat => _coat;
 	public FurRarity? CoatRarity => _coatRarity;
-	public bool IsRareCoat => _coatRarity is FurRarity.Rare or FurRarity.Legendary;
+	public bool IsRareCoat => _coatRarity is FurRarity.Rare or FurRarity.VeryRare;
 
 	private string? _nickname;
 	public string? Nickname
@@ -183,7 +183,7 @@ public sealed class AnimalRecord : ObservableObject
 			}
 		}
 	}
-	public bool IsChanged => _change != AnimalChange.Untouched;
+	public bool IsChanged => _change != AnimalChange.None;
 	public string ChangeLabel => _change switch
 	{
 		AnimalChange.Queued => "Change queued: " + _changeNote + ". Written when you close the game.",

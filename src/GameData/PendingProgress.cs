@@ -12,6 +12,9 @@ public sealed partial class PendingProgress
     public int? PerkPoints { get; set; }      // unspent perk points
     public string ProfileId { get; set; } = ""; // save folder these were taken from; applies only to that one
 
+    /// <summary>How many of the three values are pending.</summary>
+    public int Count => (Cash is null ? 0 : 1) + (SkillPoints is null ? 0 : 1) + (PerkPoints is null ? 0 : 1);
+
     public void Clear()
     {
         Cash = null;

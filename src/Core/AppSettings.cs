@@ -1,0 +1,24 @@
+namespace Deadeye.Core;
+
+/// <summary>The user's settings, kept in settings.json under <see cref="AppPaths.Root"/>.</summary>
+public sealed class AppSettings
+{
+    /// <summary>The save folder the user picked; null finds it on its own.</summary>
+    public string? SaveFolder { get; set; }
+
+    /// <summary>Close the game, write the queued changes and start it again by itself.</summary>
+    public bool AutoApplyEdits { get; set; }
+
+    /// <summary>Seconds the apply bar counts down (used clamped to 5-300).</summary>
+    public int AutoApplyDelaySeconds { get; set; } = 30;
+
+    /// <summary>Names the user gave unknown species, keyed by the hash as "XXXXXXXX".</summary>
+    public Dictionary<string, string> SpeciesNames { get; set; } = new();
+
+    /// <summary>Names the user gave unknown reserves, keyed by the decimal index.</summary>
+    public Dictionary<string, string> ReserveNames { get; set; } = new();
+
+    public static AppSettings Load() => JsonFile.Load(AppPaths.Settings, () => new AppSettings()).Value;
+
+    public void Save() => JsonFile.Save(AppPaths.Settings, this);
+}
