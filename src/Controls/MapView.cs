@@ -368,7 +368,7 @@ public sealed class MapView : FrameworkElement
     {
         InvalidateVisual();
         // Resets the automation children so clients see the new marker list.
-        AutomationPeer.FromElement(this)?.ResetChildrenCache();
+        UIElementAutomationPeer.FromElement(this)?.ResetChildrenCache();
     }
 
     /// <summary>
@@ -452,7 +452,7 @@ public sealed class MapView : FrameworkElement
             // Worked example: an 800×400 control (aspect 2) with data spanning 3000 m in X and
             // 1000 m in Z gives across = 1000 and along = 1500. The extent is then max(1500, 1875)
             // = 1875 m, so the 400 px side shows 1875 m and the 800 px side shows 3750 m.
-            double across = aspect >= 1 ? spanZ : spanZ / aspect;
+            double across = aspect >= 1 ? spanZ : spanZ * aspect;
             double along = aspect >= 1 ? spanX / aspect : spanX;
             // The 1500 m floor stops a single point or a tight cluster from zooming in to a few
             // metres.
@@ -798,7 +798,7 @@ public sealed class MapView : FrameworkElement
     protected override AutomationPeer OnCreateAutomationPeer() => new MapViewAutomationPeer(this);
 
     /// <summary>Every drawn marker with its on-screen rect, for the peer to expose.</summary>
-    internal IEnumerable<(string id, string name, object target, Rect rect)> EnumerateMarkers()
+    internal IEnumerable<(string Id, string Name, object Target, Rect Bounds)> EnumerateMarkers()
     {
         if (Session is not { } s) yield break;
         foreach (var h in _herdMarkers)

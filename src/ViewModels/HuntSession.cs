@@ -528,6 +528,9 @@ public sealed partial class HuntSession : ObservableObject
         }
     }
 
+    /// <summary>Whether the player position comes from the running game rather than the save.</summary>
+    public bool IsMeLive => _live is not null;
+
     /// <summary>The effective player position the scene should draw and distances should use: live, else the save's.</summary>
     public Vec2? Me => _live ?? _snap.PlayerPosition;
 
