@@ -1,4 +1,5 @@
 using System.Windows;
+using Chromefern.Update;
 using Deadeye.Core;
 using Deadeye.ViewModels;
 using Deadeye.Views;
@@ -8,11 +9,45 @@ namespace Deadeye;
 /// <summary>The start: loads the settings and opens the main window on them.</summary>
 public partial class App : Application
 {
+    private MainViewModel? _main;
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var main = new MainViewModel(AppSettings.Load());
+        var settings = AppSettings.Load();
+        var main = _main = new MainViewModel(settings);
         MainWindow = new MainWindow { DataContext = main };
         MainWindow.Show();
+        StartUpdates(main.Updates, settings);
+    }
+
+    /// <summary>Hands the Updates section its client, settings, their save and the install; with
+    /// InstallOnStart, an update downloaded on an earlier run installs now.</summary>
+    private void StartUpdates(UpdateViewModel updates, AppSettings settings)
+    {
+        if (!Uri.TryCreate(settings.UpdateFeed, UriKind.Absolute, out var feed))
+        {
+            Log.Warn("Updates: no feed address in settings.json");
+            return;
+        }
+        updates.Attach(new UpdateClient(feed, AppUpdates.Current, AppPaths.Updates), settings.Updates, () => Save(settings), async update =>
+        {
+            var result = await AppUpdates.Install(update);
+            if (result.Started) Shutdown();
+            return result;
+        });
+        if (settings.Updates.InstallOnStart && updates.RestartCommand.CanExecute(null)) updates.RestartCommand.Execute(null);
+    }
+
+    private static void Save(AppSettings settings)
+    {
+        try { settings.Save(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Warn("settings.json not saved: " + ex.Message); }
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _main?.Updates.Dispose();
+        base.OnExit(e);
     }
 }

@@ -9,4 +9,7 @@ public static class AppPaths
     public static string Settings => Path.Combine(Root, "settings.json");
 
     public static string CoopPresets => Path.Combine(Root, "coop-presets.json");
+
+    /// <summary>Downloaded updates, kept until installed.</summary>
+    public static string Updates => Path.Combine(Root, "updates");
 }

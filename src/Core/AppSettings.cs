@@ -1,3 +1,5 @@
+using Chromefern.Update;
+
 namespace Deadeye.Core;
 
 /// <summary>The user's settings, kept in settings.json under <see cref="AppPaths.Root"/>.</summary>
@@ -17,6 +19,13 @@ public sealed class AppSettings
 
     /// <summary>Names the user gave unknown reserves, keyed by the decimal index.</summary>
     public Dictionary<string, string> ReserveNames { get; set; } = new();
+
+    /// <summary>The update feed's address; empty leaves updates unset. By default the stand-in update
+    /// server on this machine (stubs/update-server).</summary>
+    public string UpdateFeed { get; set; } = "http://127.0.0.1:8642/feed.json";
+
+    /// <summary>The Updates section's own settings: checks on or off, install on start, last check.</summary>
+    public UpdateSettings Updates { get; set; } = new();
 
     public static AppSettings Load() => JsonFile.Load(AppPaths.Settings, () => new AppSettings()).Value;
 
