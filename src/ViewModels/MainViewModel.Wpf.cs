@@ -1,3 +1,6 @@
+using System.Windows;
+using Deadeye.Core;
+using Deadeye.Domain;
 using Deadeye.Interop;
 
 namespace Deadeye.ViewModels;
@@ -5,6 +8,15 @@ namespace Deadeye.ViewModels;
 /// <summary>The pages whose view models use WPF types; the tests leave this file out.</summary>
 public sealed partial class MainViewModel
 {
+    public CoopViewModel Coop { get; } = new(LoadCoopPresets(), Clipboard.SetText, currentReserve: null);
+
     // Until the live link is there, the range starts from its own default setup and sends it nowhere.
     public PracticeRangeViewModel PracticeRange { get; } = new(() => new BallisticSetup(820, 100, true, true), _ => { });
+
+    private static CoopPresetStore LoadCoopPresets()
+    {
+        var store = new CoopPresetStore(AppPaths.CoopPresets);
+        store.Load();
+        return store;
+    }
 }
