@@ -10,7 +10,7 @@ public sealed class PartStyle : IEquatable<PartStyle>
     public double PatternScale { get; set; } = 1;
 
     /// <summary>Whether this entry says nothing beyond the unstyled part.</summary>
-    public bool IsOriginal => Color is null && Finish == SkinFinish.Matte && Pattern is null;
+    public bool IsOriginal => Color is null && Finish == SkinFinish.Original && Pattern is null;
 
     /// <summary>
     /// Every property is a string, enum or double, so the copy shares nothing that can change.

@@ -11,7 +11,7 @@ public static class SkinImages
     public const int MaxSide = 8192;
 
     /// <summary>Whether a file can be used as a mask: decodable and within reason.</summary>
-    public static (int W, int H)? Check(string path, out string? problem)
+    public static (int Width, int Height)? Check(string path, out string? problem)
     {
         problem = null;
         try

@@ -181,7 +181,7 @@ public sealed class CustomizeViewModel : ObservableObject
         CancelSavePresetCommand = new RelayCommand(() => SavingPreset = false);
         MatchPairCommand = new RelayCommand(() => _ = MatchPairAsync(), () => _catalog is not null);
         ApplyCommand = new RelayCommand(() => _ = ApplyAsync(),
-            () => !Busy && PendingItems().Count > 0);
+            () => !Busy && (PendingItems().Count > 0 || _installer?.IsStale(_manifest) == true));
         // Undo is offered per item: only the selected row's stack counts.
         UndoCommand = new RelayCommand(Undo, () => Selected is { } row
             && _undo.TryGetValue(row.Item.Key, out var s) && s.Count > 0);
