@@ -24,4 +24,6 @@ public sealed partial class MainViewModel
         store.Load();
         return store;
     }
+
+    public CustomizeViewModel Customize { get; } = new(copyToClipboard: Clipboard.SetText);
 }
