@@ -18,6 +18,21 @@ public sealed partial class MainViewModel
     // Until the live link is there, the range starts from its own default setup and sends it nowhere.
     public PracticeRangeViewModel PracticeRange { get; } = new(() => new BallisticSetup(820, 100, true, true), _ => { });
 
+    /// <summary>The Grind page; null without a session.</summary>
+    public GrindViewModel? Grind { get; private set; }
+
+    // Records the history once at the start (the page does it again on each rescan). A nickname the
+    // page saves is stamped on the session's snapshot, so the map shows it.
+    partial void StartPages(HuntSession session)
+    {
+        Grind = new GrindViewModel(session, () => Names, names =>
+        {
+            Names = names;
+            names.Annotate(session.Snapshot);
+        });
+        _ = Grind.RefreshAsync();
+    }
+
     private static CoopPresetStore LoadCoopPresets()
     {
         var store = new CoopPresetStore(AppPaths.CoopPresets);

@@ -34,8 +34,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
         Session.Notify += m => Status = m;
+        Hunter = new HunterViewModel(Session, settings, Rescan);
+        Trophies = new TrophiesViewModel(Session);
+        StartPages(Session);
         Watch(folder.Path);
     }
+
+    /// <summary>Makes the pages over the session whose view models use WPF types (MainViewModel.Wpf.cs).</summary>
+    partial void StartPages(HuntSession session);
 
     public AppSettings Settings { get; }
 
@@ -49,6 +55,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>Why there is no session, for the window to say; null when there is one.</summary>
     public string? Problem { get; }
+
+    /// <summary>The Hunter page; null without a session.</summary>
+    public HunterViewModel? Hunter { get; }
+
+    /// <summary>The Trophies page; null without a session.</summary>
+    public TrophiesViewModel? Trophies { get; }
 
     public AnimalNames Names { get; private set; }
 
