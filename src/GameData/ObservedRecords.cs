@@ -52,6 +52,7 @@ public sealed class HerdRecord
 	public List<ZoneRecord> Zones { get; } = [];
 	// The herd's location in this snapshot, when it could be determined.
 	public Vec2? Location { get; set; }
+	public bool HasLocation => Location is not null;
 }
 
 // --------------------------------------------------------------------------
@@ -64,6 +65,8 @@ public sealed class AnimalRecord : ObservableObject
 	public required double WeightKg { get; init; }
 	public required double Score { get; init; }
 	public required HerdRecord Herd { get; init; }
+	// Animals are placed on the map at their herd's location.
+	public bool HasLocation => Herd.HasLocation;
 	public int PopulationIndex { get; init; }
 	public int GroupIndex { get; init; }
 	// Order within the population's array.

@@ -130,7 +130,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         // The dispatcher is taken before the await. ConfigureAwait(false) lets the rest continue
         // off the UI thread, and InvokeAsync brings UseBook back onto it.
         var ui = Dispatcher.CurrentDispatcher;
-        var book = await GameBooks.CoatsAsync(OddsViewModel.GameDir()).ConfigureAwait(false);
+        var book = await GameBooks.CoatsAsync(GameArchives.FindGameDir()).ConfigureAwait(false);
         await ui.InvokeAsync(() => UseBook(book));
     }
 
@@ -215,6 +215,21 @@ public sealed partial class ChangerViewModel : ObservableObject
     internal static string FormatWeight(double v, ScoreRange? r) => r is not null
         ? $"{v:0.#} kg · {AnimalChanger.Pct(v, r.MinWeight, r.MaxWeight) * 100:0}%"
         : $"{v:0.#} kg";
+
+    /// <summary>The selected animal as it is against the draft, one row a field; empty without a draft.</summary>
+    private void RefreshCompare()
+    {
+        CompareRows.Clear();
+        if (Animal is not { } a || _draft is not { } d) return;
+        var before = a.IsGreatOne ? RangesOf(a).GreatOne : RangesOf(a).For(a.Sex);
+        var after = DraftRange(a);
+        void Row(string field, string was, string now) => CompareRows.Add(new(field, was, now, was != now));
+        Row("Sex", a.SexLabel, DraftSex(a) == a.Sex ? a.SexLabel : DraftSex(a).ToString());
+        Row("Great One", a.IsGreatOne ? "Yes" : "No", DraftGreatOne(a) ? "Yes" : "No");
+        Row("Weight", FormatWeight(a.WeightKg, before), FormatWeight(d.Weight ?? a.WeightKg, after));
+        Row("Score", FormatScore(a.Score, before), FormatScore(d.Score ?? a.Score, after));
+        Row("Coat", a.Coat ?? "—", d.Seed is null ? a.Coat ?? "—" : d.CoatName ?? "New coat");
+    }
 
     // — Single animal: presets, sliders, coat and swap —
 
@@ -795,6 +810,7 @@ public sealed partial class ChangerViewModel : ObservableObject
     public IReadOnlyList<string> HerdAddKinds { get; } = ["Normal animals", "Trophy males", "Diamond males"];
     public RelayCommand AddToHerdCommand { get; private set; } = null!;
     public RelayCommand RemoveFromHerdCommand { get; private set; } = null!;
+    public RelayCommand NewHerdCommand { get; private set; } = null!;
 
     private void InitHerdCommands()
     {
@@ -803,12 +819,14 @@ public sealed partial class ChangerViewModel : ObservableObject
         // is refused for an animal already staged for removal.
         AddToHerdCommand = new(() => StageHerd(newHerd: false), () => Animal is { IsScripted: false } a && ProjectedSize(a) + HerdAddCount <= 12);
         RemoveFromHerdCommand = new(RemoveFromHerd, () => Animal is { IsScripted: false } a && ProjectedSize(a) > 1 && !StagedRemoval(a));
+        NewHerdCommand = new(() => StageHerd(newHerd: true), () => Animal is { IsScripted: false });
     }
 
     private void RefreshHerdCommands()
     {
         AddToHerdCommand?.Refresh();
         RemoveFromHerdCommand?.Refresh();
+        NewHerdCommand?.Refresh();
         OnPropertyChanged(nameof(HerdSizeLabel));
     }
 

@@ -96,9 +96,9 @@ public sealed class ChangeRow(ChangeEntry entry, Action<ChangeEntry> undo)
     public string When => Clock.Ago(Entry.WhenUtc);
     public bool CanUndo => Entry.CanUndo;
     /// <summary>
-    /// Pending entries label the same command "Remove" instead of "Undo".
+    /// Staged entries label the same command "Remove" instead of "Undo".
     /// </summary>
-    public string UndoLabel => Entry.State == ChangeState.Pending ? "Remove" : "Undo";
+    public string UndoLabel => Entry.State == ChangeState.Staged ? "Remove" : "Undo";
     /// <summary>
     /// The command runs undo with the entry this row was built from. Its can-execute check rereads
     /// entry.CanUndo on every query, so it can change without the row being rebuilt.
