@@ -31,7 +31,30 @@ public sealed partial class MainViewModel
             names.Annotate(session.Snapshot);
         });
         _ = Grind.RefreshAsync();
+        Changer = new(session, Settings);
+        Changer.Notify += m => Status = m;
     }
+
+    /// <summary>The Changer page; null without a session. Its messages go to the status line.</summary>
+    public ChangerViewModel? Changer { get; private set; }
+
+    private bool _changerShown;
+
+    /// <summary>Whether the Changer's tab is the one showing.</summary>
+    public bool ChangerShown
+    {
+        get => _changerShown;
+        set => Set(ref _changerShown, value);
+    }
+
+    /// <summary>The map's "Change herds near here": the Changer's herds around that point, on its tab.</summary>
+    public RelayCommand ChangeHerdsHereCommand => _changeHerdsHere ??= new(p =>
+    {
+        if (p is not Vec2 at || Changer is not { } changer) return;
+        changer.SetArea(at);
+        ChangerShown = true;
+    }, _ => Session is not null);
+    private RelayCommand? _changeHerdsHere;
 
     private static CoopPresetStore LoadCoopPresets()
     {
