@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The stores share one app-data folder, so the test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Deadeye.Tests;
 
 internal static class TestSetup
