@@ -378,7 +378,7 @@ public sealed class OddsViewModel : ObservableObject
       row.Update(OddsBuilder.Weights(row.Type, _profile));
     // The change count needs a full build, so it is skipped for the game's own odds, where it is
     // zero.
-    _changeCount = _profile.IsDefault ? 0 : OddsBuilder.Build(_types, _profile).changes.Count;
+    _changeCount = _profile.IsDefault ? 0 : OddsBuilder.Build(_types, _profile).Changes.Count;
     OnPropertiesChanged(nameof(ChangeSummary), nameof(ProfileName));
   }
 
