@@ -130,7 +130,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         // The dispatcher is taken before the await. ConfigureAwait(false) lets the rest continue
         // off the UI thread, and InvokeAsync brings UseBook back onto it.
         var ui = Dispatcher.CurrentDispatcher;
-        var book = await GameBooks.CoatsAsync(GameArchives.FindGameDir()).ConfigureAwait(false);
+        var book = await GameBooks.CoatsAsync(OddsViewModel.GameDir()).ConfigureAwait(false);
         await ui.InvokeAsync(() => UseBook(book));
     }
 

@@ -3,60 +3,64 @@ using Deadeye.GameData;
 
 namespace Deadeye.Tests;
 
-/// <summary>A small game folder for tests: archives_win64 with one .tab/.arc pair holding loose
-/// files and AAF bundles, plus a versions file; and the ADF, SARC and AVTX files that go in it.</summary>
+/// <summary>A small game folder for tests: archives_win64 with a .tab/.arc pair holding loose files
+/// and AAF bundles; and the ADF, SARC and AVTX files that go in it.</summary>
 internal static class GameFolder
 {
-    /// <summary>Writes the folder: each entry is stored in game0.arc under the hash of its path.</summary>
-    public static string Create(string version, params (string Path, byte[] Bytes)[] entries)
+    /// <summary>A new game folder whose one archive holds the files; returns its path.</summary>
+    public static string Create(params (string Path, byte[] Data)[] files)
     {
-        var dir = Directory.CreateTempSubdirectory("deadeye-game").FullName;
-        Directory.CreateDirectory(Path.Combine(dir, "archives_win64"));
-        File.WriteAllText(Path.Combine(dir, "versions.test.txt"), version);
-        var tab = new MemoryStream();
-        tab.Write("TAB\0"u8);
-        tab.Write(BitConverter.GetBytes((ushort)2));
-        tab.Write(new byte[18]);
-        var arc = new MemoryStream();
-        foreach (var (path, bytes) in entries)
-        {
-            tab.Write(BitConverter.GetBytes(GameArchives.PathHash(path)));
-            tab.Write(BitConverter.GetBytes((uint)arc.Length));
-            tab.Write(BitConverter.GetBytes((uint)bytes.Length));
-            arc.Write(bytes);
-        }
-        File.WriteAllBytes(Path.Combine(dir, "archives_win64", "game0.tab"), tab.ToArray());
-        File.WriteAllBytes(Path.Combine(dir, "archives_win64", "game0.arc"), arc.ToArray());
+        var dir = Directory.CreateTempSubdirectory("game").FullName;
+        Archive(dir, "game0", files);
         return dir;
     }
 
-    /// <summary>An AAF bundle holding a version-2 SARC of the files.</summary>
-    public static byte[] Bundle(params (string Name, byte[] Bytes)[] files)
+    /// <summary>archives_win64/{name}.tab ("TAB\0", version 2, 12-byte records from byte 24: lookup3 hash of the
+    /// lower-case path, offset, size) and the .arc holding the files one after another.</summary>
+    public static void Archive(string gameDir, string name, params (string Path, byte[] Data)[] files)
     {
-        var table = new MemoryStream();
-        foreach (var (name, _) in files) table.Position += 4 + Pad(name.Length + 1) + 8;
-        int at = 16 + (int)table.Position;
-        table.Position = 0;
-        foreach (var (name, bytes) in files)
+        var dir = Directory.CreateDirectory(Path.Combine(gameDir, "archives_win64")).FullName;
+        using var tab = new BinaryWriter(File.Create(Path.Combine(dir, name + ".tab")));
+        using var arc = File.Create(Path.Combine(dir, name + ".arc"));
+        tab.Write("TAB\0"u8);
+        tab.Write((ushort)2);
+        tab.Write(new byte[18]);
+        foreach (var (path, data) in files)
         {
-            table.Write(BitConverter.GetBytes(Pad(name.Length + 1)));
-            table.Write(Encoding.ASCII.GetBytes(name));
-            table.Write(new byte[Pad(name.Length + 1) - name.Length]);
-            table.Write(BitConverter.GetBytes(at));
-            table.Write(BitConverter.GetBytes(bytes.Length));
-            at += bytes.Length;
+            tab.Write(GameArchives.PathHash(path));
+            tab.Write((uint)arc.Position);
+            tab.Write((uint)data.Length);
+            arc.Write(data);
         }
-        var sarc = new MemoryStream();
-        sarc.Write(BitConverter.GetBytes(4));
-        sarc.Write("SARC"u8);
-        sarc.Write(BitConverter.GetBytes(2));
-        sarc.Write(BitConverter.GetBytes((int)table.Length));
-        sarc.Write(table.ToArray());
-        foreach (var (_, bytes) in files) sarc.Write(bytes);
-        return AvalancheBundle.PackAaf(sarc.ToArray());
     }
 
-    private static int Pad(int n) => (n + 3) & ~3;
+    /// <summary>An AAF bundle of a SARC holding the files.</summary>
+    public static byte[] Bundle(params (string Name, byte[] Data)[] files) => AvalancheBundle.PackAaf(Sarc(files));
+
+    /// <summary>SARC version 2: 16-byte header, then entries {name length, NUL-padded name, data offset, size}
+    /// ended by a zero name length, then the data.</summary>
+    public static byte[] Sarc(params (string Name, byte[] Data)[] files)
+    {
+        var names = files.Select(f => Encoding.ASCII.GetBytes(f.Name.PadRight((f.Name.Length + 4) & ~3, '\0'))).ToList();
+        int table = names.Sum(n => n.Length + 12) + 4, at = 16 + table;
+        var m = new MemoryStream();
+        var w = new BinaryWriter(m);
+        w.Write(4);
+        w.Write("SARC"u8);
+        w.Write(2);
+        w.Write(table);
+        for (int i = 0; i < files.Length; i++)
+        {
+            w.Write(names[i].Length);
+            w.Write(names[i]);
+            w.Write(at);
+            w.Write(files[i].Data.Length);
+            at += files[i].Data.Length;
+        }
+        w.Write(0);
+        foreach (var f in files) w.Write(f.Data);
+        return m.ToArray();
+    }
 
     /// <summary>A one-level AVTX texture (format 71 is BC1) with its pixels in line.</summary>
     public static byte[] Avtx(int width, int height, byte[] pixels, int format = 71)
@@ -250,10 +254,12 @@ internal static class GameFolder
 
         // Sixteen grey BC1 blocks (both ends 0x8410, every pick 0).
         var grey = Enumerable.Repeat(new byte[] { 0x10, 0x84, 0x10, 0x84, 0, 0, 0, 0 }, 16).SelectMany(b => b).ToArray();
-        return Create(version,
+        var game = Create(
             (WeaponBundle, Bundle(
                 (WeaponBundle.Replace(".ee", ".epe"), [1, 2, 3, 4]),
                 (model, modelc), (mesh, meshc), (WeaponDif, Avtx(16, 16, grey)))),
             (SkinCatalog.TextTable, TextTable((WeaponKey + "_name", "Test Rifle"))));
+        File.WriteAllText(Path.Combine(game, "versions.test.txt"), version);
+        return game;
     }
 }
