@@ -47,6 +47,8 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // The trophy backup rules are kept with the settings.
+        if (_main is not null) Save(_main.Settings);
         _main?.Updates.Dispose();
         _main?.Dispose();
         base.OnExit(e);

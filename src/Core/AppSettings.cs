@@ -27,6 +27,9 @@ public sealed class AppSettings
     /// <summary>The Updates section's own settings: checks on or off, install on start, last check.</summary>
     public UpdateSettings Updates { get; set; } = new();
 
+    /// <summary>The player's own choices: the trophy auto-backup.</summary>
+    public PlayerSettings Player { get; set; } = new();
+
     public static AppSettings Load() => JsonFile.Load(AppPaths.Settings, () => new AppSettings()).Value;
 
     public void Save() => JsonFile.Save(AppPaths.Settings, this);

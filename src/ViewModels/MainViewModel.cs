@@ -17,6 +17,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public MainViewModel(AppSettings settings)
     {
         Settings = settings;
+        TrophyBackup = new(settings.Player);
         _pins.Load();
         Names = AnimalNames.Load();
         if (SaveLocator.Find(settings.SaveFolder) is not { } folder)
@@ -51,6 +52,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public string? Problem { get; }
 
     public AnimalNames Names { get; private set; }
+
+    /// <summary>The settings page's trophy auto-backup.</summary>
+    public TrophyAutoSaveViewModel TrophyBackup { get; }
 
     /// <summary>The window's status line: the last message a page sent.</summary>
     public string Status

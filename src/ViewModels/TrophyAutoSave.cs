@@ -109,7 +109,7 @@ public sealed class TrophyAutoSaveViewModel : ObservableObject
             if (!On) return "Off: harvests aren't backed up by themselves.";
             var crit = new[]
             {
-                Rules.MinMedal is { } m ? (m == Medal.None ? "a Great One" : m.ToString()) + " or better" : null,
+                Rules.MinMedal is { } m ? (m == Medal.GreatOne ? "a Great One" : m.ToString()) + " or better" : null,
                 RareCoat ? "a rare or very rare coat" : null,
                 _ps.TrophyCoats.Count > 0 ? "one of: " + Coats : null,
             };
