@@ -47,7 +47,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // The trophy backup rules are kept with the settings.
+        // The apply bar's auto-apply and the trophy backup rules are kept with the settings.
         if (_main is not null) Save(_main.Settings);
         _main?.Updates.Dispose();
         _main?.Dispose();

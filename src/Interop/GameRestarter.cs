@@ -2,6 +2,7 @@ namespace Deadeye.Interop;
 
 using System;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 /// <summary>
@@ -35,6 +36,32 @@ internal static class GameRestarter
             catch (OperationCanceledException) { return false; }
             catch (InvalidOperationException) { return true; }
         }
+    }
+
+    /// <summary>The running game: a process named after an executable in the game's folder, with
+    /// a window. Null when none runs or the folder isn't known.</summary>
+    public static (int Pid, IntPtr Window)? Find(string? gameDir)
+    {
+        if (gameDir is null || !Directory.Exists(gameDir)) return null;
+        foreach (var exe in Directory.GetFiles(gameDir, "*.exe"))
+            foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe)))
+                using (p)
+                    if (p.MainWindowHandle != IntPtr.Zero) return (p.Id, p.MainWindowHandle);
+        return null;
+    }
+
+    /// <summary>The game's Steam app id, from the library manifest (steamapps\appmanifest_*.acf)
+    /// whose install folder is the game's. Null when no manifest names it.</summary>
+    public static string? SteamAppId(string gameDir)
+    {
+        var dir = new DirectoryInfo(gameDir);
+        // The game sits in steamapps\common\<folder>; the manifests in steamapps.
+        if (dir.Parent?.Parent is not { Exists: true } library) return null;
+        foreach (var manifest in library.GetFiles("appmanifest_*.acf"))
+            if (Regex.Match(File.ReadAllText(manifest.FullName), "\"installdir\"\\s+\"([^\"]*)\"") is { Success: true } m
+                && m.Groups[1].Value.Equals(dir.Name, StringComparison.OrdinalIgnoreCase))
+                return manifest.Name["appmanifest_".Length..^".acf".Length];
+        return null;
     }
 
     /// <summary>

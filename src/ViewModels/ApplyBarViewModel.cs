@@ -100,6 +100,14 @@ public sealed class ApplyBarViewModel : ObservableObject
         Text = message;
     }
 
+    /// <summary>The game is back (or was never running) and the edits are written: the restart is
+    /// over, and the card shows what is still waiting, if anything.</summary>
+    public void Restarted()
+    {
+        IsRestarting = false;
+        Update(_pending, false);
+    }
+
     private void Tick()
     {
         _left--;

@@ -72,7 +72,7 @@ public sealed class BackupsViewModel : ObservableObject
     public bool HasSelection => _selected != null;
 
     /// <summary>The folder the backups live in, for the "Show folder" affordance.</summary>
-    public string FolderLabel => _s.Snapshot.Folder.Path ?? "";
+    public string FolderLabel => Path.Combine(_store.Root, _s.Snapshot.Folder.ProfileId);
 
     public bool HasPending => _getPending() != null;
     public string PendingLabel

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Threading;
 using Deadeye.Core;
 using Deadeye.Domain;
 using Deadeye.Interop;
@@ -17,6 +18,98 @@ public sealed partial class MainViewModel
 
     // Until the live link is there, the range starts from its own default setup and sends it nowhere.
     public PracticeRangeViewModel PracticeRange { get; } = new(() => new BallisticSetup(820, 100, true, true), _ => { });
+
+    private ApplyBarViewModel? _applyBar;
+    private DispatcherTimer? _gameWatch;
+    private bool _applying, _gameWasRunning = true;
+
+    /// <summary>The apply bar, counting what is already queued; made on first use together with the
+    /// watch that writes the queue when the game closes.</summary>
+    public ApplyBarViewModel ApplyBar => _applyBar ??= StartApplyBar();
+
+    private ApplyBarViewModel StartApplyBar()
+    {
+        var bar = new ApplyBarViewModel(Settings, PendingCount);
+        bar.RestartRequested += ApplyAndRestart;
+        _gameWatch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        _gameWatch.Tick += (_, _) => WatchGame();
+        _gameWatch.Start();
+        return bar;
+    }
+
+    /// <summary>For the Changer's QueueChanged and the Hunter page's ProgressQueued: the bar counts
+    /// everything queued, and with the game closed it is written at once.</summary>
+    public void QueueChanged(int _, bool changed)
+    {
+        ApplyBar.Update(PendingCount, changed);
+        WriteIfClosed();
+    }
+
+    partial void OnRestoreQueued() => WriteIfClosed();
+
+    private void WriteIfClosed()
+    {
+        if (!_applying && GameRestarter.Find(GameDir) is null) ApplyAndRestart();
+    }
+
+    /// <summary>The game closed by hand (or isn't running at the start) with work queued: written at once.</summary>
+    private void WatchGame()
+    {
+        bool running = GameRestarter.Find(GameDir) is not null;
+        if (!running && _gameWasRunning && (PendingCount > 0 || PendingRestore is not null)) WriteIfClosed();
+        _gameWasRunning = running;
+    }
+
+    /// <summary>Apply now, the countdown and the skins' restart: closes the game if it runs, writes the
+    /// queues, and starts the game again when it had been running.</summary>
+    public async void ApplyAndRestart()
+    {
+        if (_applying) return;
+        _applying = true;
+        try
+        {
+            var game = GameRestarter.Find(GameDir);
+            if (game is { } g)
+            {
+                Status = "Closing the game to write your changes…";
+                if (!GameRestarter.RequestClose(g.Window) || !await GameRestarter.WaitForExitAsync(g.Pid, TimeSpan.FromMinutes(2)))
+                {
+                    ApplyBar.Abandoned("The game didn't close, so nothing was written yet. It is written when you close the game.");
+                    return;
+                }
+            }
+            await WriteQueued();
+            ApplyBar.Update(PendingCount, false);
+            if (game is null) { ApplyBar.Restarted(); return; }
+            if (GameDir is null || GameRestarter.SteamAppId(GameDir) is not { } app)
+            {
+                ApplyBar.Abandoned("Steam's record of the game wasn't found: start the game yourself.");
+                return;
+            }
+            GameRestarter.Launch(app);
+            if (await GameBack()) ApplyBar.Restarted();
+            else ApplyBar.Abandoned("The game didn't start again by itself: start it from Steam.");
+        }
+        catch (InvalidOperationException e)
+        {
+            ApplyBar.Abandoned(e.Message);
+        }
+        finally
+        {
+            _applying = false;
+        }
+    }
+
+    /// <summary>Waits up to three minutes for the relaunched game's window.</summary>
+    private async Task<bool> GameBack()
+    {
+        for (int waited = 0; waited < 180; waited += 5)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(5));
+            if (GameRestarter.Find(GameDir) is not null) return true;
+        }
+        return false;
+    }
 
     private static CoopPresetStore LoadCoopPresets()
     {

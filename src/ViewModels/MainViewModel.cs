@@ -10,6 +10,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
     private readonly SynchronizationContext? _ui = SynchronizationContext.Current;
     private readonly PinStore _pins = new();
+    private readonly BackupStore _backups = new();
+    private readonly HashSet<string> _seenHarvests = [];
     private FileSystemWatcher? _watcher;
     private Timer? _rescanSoon;
     private string _status = "";
@@ -35,6 +37,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
         Session.Notify += m => Status = m;
+        Backups = new(Session, _backups, () => PendingRestore, b => { PendingRestore = b; if (b is not null) OnRestoreQueued(); });
+        // The harvests already in the log count as seen: only new ones are backed up.
+        foreach (var h in Session.Snapshot.Harvests) _seenHarvests.Add(TrophyAutoSave.Key(h));
+        Session.SnapshotReplaced += BackUpTrophies;
         Watch(folder.Path);
     }
 
@@ -53,8 +59,75 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public AnimalNames Names { get; private set; }
 
+    /// <summary>The Backups page; null when no save could be read.</summary>
+    public BackupsViewModel? Backups { get; }
+
+    /// <summary>The backup the Backups page queued to restore once the game has closed.</summary>
+    public BackupInfo? PendingRestore { get; private set; }
+
     /// <summary>The settings page's trophy auto-backup.</summary>
     public TrophyAutoSaveViewModel TrophyBackup { get; }
+
+    /// <summary>How many changes wait to be written into this save: the staged ones, and money and points.</summary>
+    public int PendingCount
+    {
+        get
+        {
+            var profile = SaveLocator.Find(Settings.SaveFolder)?.ProfileId;
+            var edits = PendingAnimalEdits.Load();
+            var progress = PendingProgress.Load();
+            return (edits.ProfileId == profile ? edits.Count : 0) + (progress.ProfileId == profile ? progress.Count : 0);
+        }
+    }
+
+    /// <summary>A restore was queued: with the game closed it runs at once.</summary>
+    partial void OnRestoreQueued();
+
+    /// <summary>Writes the queues into the save, the game being closed (<see cref="QueueWriter"/>), then
+    /// a queued restore; says on the status line what happened, and reads the save again.</summary>
+    public async Task WriteQueued()
+    {
+        if (SaveLocator.Find(Settings.SaveFolder) is not { } folder) { Status = "No save found; nothing was written."; return; }
+        var restore = PendingRestore;
+        try
+        {
+            var done = await Task.Run(() => QueueWriter.Write(folder, Session?.ReserveName ?? "", _backups, restore));
+            // Tried once: a restore that failed is reported, not tried on every close.
+            if (PendingRestore == restore) PendingRestore = null;
+            Status = done.Summary;
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            Log.Error("Writing the queued changes failed", e);
+            Status = "Writing the queued changes failed: " + e.Message;
+        }
+        Backups?.Reload();
+        Rescan();
+    }
+
+    /// <summary>On a new snapshot, backs up once each new harvest the trophy rules keep, named for it.</summary>
+    private async void BackUpTrophies()
+    {
+        var snap = Session!.Snapshot;
+        var fresh = snap.Harvests.Where(h => _seenHarvests.Add(TrophyAutoSave.Key(h))).ToList();
+        if (!Settings.Player.AutoSaveTrophies || fresh.Count == 0) return;
+        var book = await GameBooks.CoatsAsync(GameDir);
+        foreach (var h in fresh)
+        {
+            var coat = book?.CoatOfHarvest(h.Species, h.Variation);
+            if (TrophyAutoSave.Reasons(h, coat, TrophyBackup.Rules).Count == 0) continue;
+            var name = TrophyAutoSave.BackupName(h, coat);
+            try { _backups.Create(snap.Folder, name, snap.ReserveName, automatic: true); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Log.Error("Trophy backup failed", e);
+                continue;
+            }
+            TrophyBackup.Saved.Insert(0, name);
+            Status = "Backed up your save: " + name;
+        }
+        Backups?.Reload();
+    }
 
     /// <summary>The window's status line: the last message a page sent.</summary>
     public string Status

@@ -60,11 +60,7 @@ internal static class SaveFiles
         Write(dir, "playerinformation_adf", S("Player", ("TimeOfDay", F32(6.5)),
             ("LastPlayerPositions_Memory", S("Memory", ("ChainMemory", A("Chain", Remembered(0, 0, 0),
                 Remembered(reserve, 100, 200)))))));
-        Write(dir, "hunting_log_adf", S("Log",
-            ("TopHarvestsBySpecies", A("Tops", S("Top", ("SpeciesName", U32(0)), ("TopHarvest", A("Harvests", Harvest(0, 0, 0, 0)))),
-                S("Top", ("SpeciesName", U32(Lookup3.Hash(Species))), ("TopHarvest", A("Harvests", Harvest(0, 0, 0, 0),
-                    Harvest(NameHash, 250.5, 0, 1_700_000_000)))))),
-            ("HarvestHistory", A("Harvests", Harvest(0, 0, 0, 0), Harvest(NameHash, 120, 3, 1_700_100_000)))));
+        Write(dir, "hunting_log_adf", HuntingLog(Harvest(NameHash, 120, 3, 1_700_100_000)));
         Write(dir, "found_need_zones_adf", S("Zones", ("NZData", A("Collections", Zones(0), Zones(reserve,
             S("Zone", ("NeedZoneId", U32(zone)), ("NeedType", U32(1)), ("Position", Xyz(300, 10, 400)),
                 ("NeedZoneStartTimeHours", F32(5)), ("NeedZoneEndTimeHours", F32(9)),
@@ -78,6 +74,13 @@ internal static class SaveFiles
             ("Cash", U32(1500)), ("SkillPoints", U32(2)), ("PerkPoints", U32(1))));
         return new SaveFolder(dir, Path.GetFileName(dir), DateTime.UtcNow);
     }
+
+    /// <summary>The hunting log: the species' top harvest (a Diamond, 250.5) and <paramref name="history"/>.</summary>
+    public static Node HuntingLog(params Node[] history) => S("Log",
+        ("TopHarvestsBySpecies", A("Tops", S("Top", ("SpeciesName", U32(0)), ("TopHarvest", A("Harvests", Harvest(0, 0, 0, 0)))),
+            S("Top", ("SpeciesName", U32(Lookup3.Hash(Species))), ("TopHarvest", A("Harvests", Harvest(0, 0, 0, 0),
+                Harvest(NameHash, 250.5, 0, 1_700_000_000)))))),
+        ("HarvestHistory", A("Harvests", Harvest(0, 0, 0, 0), history)));
 
     private static Node Remembered(int reserve, double x, double z) =>
         S("Remembered", ("Key", U32((uint)reserve)), ("Value", Xyz(x, 0, z)));
