@@ -82,6 +82,9 @@ public static class AnimalLooks
 
     public static AnimalLook? Find(uint pathHash) => All.Value.GetValueOrDefault(pathHash);
 
+    /// <summary>The hashes of every known model, for finding animals in the game's memory.</summary>
+    public static IReadOnlyCollection<uint> Hashes => All.Value.Keys;
+
     private static Dictionary<uint, AnimalLook> Load()
     {
         var dict = new Dictionary<uint, AnimalLook>();
