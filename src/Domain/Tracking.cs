@@ -213,6 +213,25 @@ public static class TrackStore
             ? Directory.GetFiles(dir,"*.trk").OrderByDescending(f=>f,StringComparer.Ordinal).ToList() : [];
     }
 
+    /// <summary>A track as Save wrote it; null when the file is missing or isn't one.</summary>
+    public static PathTrack? Load(string path)
+    {
+        try
+        {
+            using var f=File.OpenRead(path);
+            var magic=new byte[4];
+            if (f.Read(magic)<4 || !Magic.SequenceEqual(magic)) return null;
+            using var z=new System.IO.Compression.DeflateStream(f,System.IO.Compression.CompressionMode.Decompress);
+            using var r=new BinaryReader(z,System.Text.Encoding.UTF8);
+            if (r.ReadInt32()!=1) return null;
+            var t=new PathTrack{StartedUtc=new DateTime(r.ReadInt64(),DateTimeKind.Utc),Profile=r.ReadString(),Reserve=r.ReadInt32(),File=path};
+            for (int n=r.ReadInt32();n>0;n--)
+                t.Points.Add(new TrackPoint(r.ReadSingle(),r.ReadSingle(),r.ReadSingle(),r.ReadSingle(),r.ReadSingle(),r.ReadBoolean()));
+            return t;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException) { return null; }
+    }
+
     public static bool Delete(string path)
     {
         try

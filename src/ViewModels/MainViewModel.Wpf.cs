@@ -15,8 +15,10 @@ public sealed partial class MainViewModel
     /// <summary>Made on first use, once the session's reserve is known.</summary>
     public CoopViewModel Coop => _coop ??= new(LoadCoopPresets(), Clipboard.SetText, Session?.ReserveName);
 
-    // Until the live link is there, the range starts from its own default setup and sends it nowhere.
-    public PracticeRangeViewModel PracticeRange { get; } = new(() => new BallisticSetup(820, 100, true, true), _ => { });
+    private PracticeRangeViewModel? _range;
+
+    /// <summary>The range reads the live aids' setup and hands its own to them.</summary>
+    public PracticeRangeViewModel PracticeRange => _range ??= new(() => Live.Setup, s => Live.Setup = s);
 
     private static CoopPresetStore LoadCoopPresets()
     {

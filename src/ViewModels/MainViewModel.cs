@@ -13,6 +13,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private FileSystemWatcher? _watcher;
     private Timer? _rescanSoon;
     private string _status = "";
+    private LiveViewModel? _live;
 
     public MainViewModel(AppSettings settings)
     {
@@ -51,6 +52,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public string? Problem { get; }
 
     public AnimalNames Names { get; private set; }
+
+    /// <summary>The live link; made on first use, over the session when there is one.</summary>
+    public LiveViewModel Live => _live ??= NewLive();
+
+    private LiveViewModel NewLive()
+    {
+        var live = new LiveViewModel(Session, GameDir, OnUi);
+        live.Notify += m => Status = m;
+        return live;
+    }
 
     /// <summary>The window's status line: the last message a page sent.</summary>
     public string Status
@@ -105,5 +116,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         _watcher?.Dispose();
         _rescanSoon?.Dispose();
+        _live?.Dispose();
     }
 }
