@@ -20,8 +20,10 @@ public sealed partial class MainViewModel
     /// <summary>Made on first use; null without a session, whose reserve picks the species rows.</summary>
     public OddsViewModel? Odds => Session is null ? null : _odds ??= new(Session, Clipboard.SetText);
 
-    // Until the live link is there, the range starts from its own default setup and sends it nowhere.
-    public PracticeRangeViewModel PracticeRange { get; } = new(() => new BallisticSetup(820, 100, true, true), _ => { });
+    private PracticeRangeViewModel? _range;
+
+    /// <summary>The range reads the live aids' setup and hands its own to them.</summary>
+    public PracticeRangeViewModel PracticeRange => _range ??= new(() => Live.Setup, s => Live.Setup = s);
 
     /// <summary>The Grind page; null without a session.</summary>
     public GrindViewModel? Grind { get; private set; }
