@@ -37,6 +37,8 @@ public sealed class LiveGame : IDisposable
     private Dictionary<ulong, int> _records = new();
     private IReadOnlyList<AnimalRecord>? _saveAnimals;
     private ulong _progress;
+    private FloatSearch? _clock;
+    private bool _clockSure;
     private readonly ConcurrentDictionary<uint, ulong> _types = new();
 
     private LiveGame(ProcessMemory mem)
@@ -93,6 +95,7 @@ public sealed class LiveGame : IDisposable
             if (!PlayerFound && save.PlayerPosition is { } at) FindPlayer(at);
             if (_progress == 0 && save.Profile is { } profile) FindProgress(profile);
             if (!ReferenceEquals(_saveAnimals, save.Animals)) FindPopulation(save.Animals);
+            if (save.TimeOfDayHours is { } hour) FindClock(hour);
         }
         FindAnimals();
         Camera.Find();
@@ -166,6 +169,22 @@ public sealed class LiveGame : IDisposable
         if (hits.Count > 0) _progress = hits[0];
     }
 
+    /// <summary>The game's clock: every float near the save's hour, then, a find at a time, only those that moved on a
+    /// little with the game's time, until a few are left.</summary>
+    private void FindClock(double saved)
+    {
+        FloatSearch? clock;
+        lock (_gate) { if (_clockSure) return; clock = _clock; }
+        if (clock is not { Count: > 0 })
+        {
+            clock = FloatSearch.InRange(_mem, (float)saved - 0.1f, (float)saved + 0.1f);
+            lock (_gate) _clock = clock;
+            return;
+        }
+        clock.Refine((was, now) => now > was && now - was < 1);
+        lock (_gate) _clockSure = clock.Count is > 0 and <= 8;
+    }
+
     // ---- the hunter ----
 
     /// <summary>Where the hunter stands; null until found.</summary>
@@ -212,6 +231,23 @@ public sealed class LiveGame : IDisposable
         lock (_gate) { if (_player is not { Count: > 0 } s) return null; at = s.Items.First().Address + LiveLayout.PlayerWind; }
         if (Vec(at) is not { } w || w.HorizontalLength < 1e-3) return null;
         return (new Vec3(w.X, 0, w.Z) * (1 / w.HorizontalLength), w.Length);
+    }
+
+    /// <summary>The game's hour of the day; null until the clock is found.</summary>
+    public double? Hours()
+    {
+        ulong at;
+        lock (_gate) { if (!_clockSure) return null; at = _clock!.Items.First().Address; }
+        return _mem.TryRead(at, out float h) && h is >= 0 and < 24 ? h : null;
+    }
+
+    /// <summary>Sets the game's clock to <paramref name="hours"/> and holds it there; false until the clock is found.</summary>
+    public bool SetClock(double hours)
+    {
+        ulong[] at;
+        lock (_gate) { if (!_clockSure) return false; at = _clock!.Items.Select(i => i.Address).ToArray(); }
+        for (int i = 0; i < at.Length; i++) _freezer.Set("clock" + i, at[i], (float)Domain.Clock.Wrap(hours));
+        return true;
     }
 
     public LiveProgress? Progress()

@@ -330,13 +330,50 @@ public sealed partial class LiveViewModel
         if (_live is not { } live || live.PlayerPosition() is not Vec3 me) return;
         double away = new Vec3(m.At.X - me.X, 0, m.At.Y - me.Z).HorizontalLength;
         if (away <= AnimalLure.StopAt) { Notify?.Invoke($"The {m.Name} is already within {AnimalLure.StopAt:0} m"); return; }
+        Notify?.Invoke(Lure(live, [m.Character], away) ? $"Bringing the {m.Name} to you: it stops {AnimalLure.StopAt:0} m away" : $"The {m.Name} can't be called in");
+    }
+
+    /// <summary>Calls in the <paramref name="count"/> nearest animals of a species farther than the lure stops (a request's
+    /// "bring 3 moose").</summary>
+    public void Bring(string species, int count)
+    {
+        if (_live is not { } live || live.PlayerPosition() is not Vec3 me)
+        {
+            Notify?.Invoke($"Bring {species}: " + (PlayerUnavailable ?? "your hunter isn't readable right now"));
+            return;
+        }
+        var picked = _animals.Where(a => EspName(a.Kind) == species && a.Position.HorizontalDistanceTo(me) > AnimalLure.StopAt)
+            .OrderBy(a => a.Position.HorizontalDistanceTo(me)).Take(count).ToList();
+        Notify?.Invoke(picked.Count > 0 && Lure(live, picked.Select(a => a.Character).ToList(), picked[^1].Position.HorizontalDistanceTo(me))
+            ? $"Bringing {_lure!.Count} {species} to you: they stop {AnimalLure.StopAt:0} m away" : $"No {species} around you can be called in");
+    }
+
+    /// <summary>Starts the lure on exactly <paramref name="only"/>, reaching <paramref name="away"/> metres; false when none comes.</summary>
+    private bool Lure(LiveGame live, IReadOnlyCollection<ulong> only, double away)
+    {
         var io = new LiveAnimalMoverIo(live);
         io.SetAnimals(_animals.Select(a => new AimCandidate(a.Character, EspName(a.Kind), a.Group, a.Position)).ToList());
         _lure?.Dispose();
-        _lure = new AnimalLure(io) { Only = [m.Character], Radius = Math.Max(AnimalLure.PickRadius, away + 1) };
+        _lure = new AnimalLure(io) { Only = only, Radius = Math.Max(AnimalLure.PickRadius, away + 1) };
         _lure.Enabled = true;
-        Notify?.Invoke(_lure.Count > 0 ? $"Bringing the {m.Name} to you: it stops {AnimalLure.StopAt:0} m away" : $"The {m.Name} can't be called in");
+        return _lure.Count > 0;
     }
+
+    /// <summary>Takes the hunter 60 m short of the nearest animal of a species (a request's "take me to the nearest bear").</summary>
+    public async void GoToNearest(string species)
+    {
+        var me = _live?.PlayerPosition();
+        if (me is { } at && _animals.Where(a => EspName(a.Kind) == species).MinBy(a => a.Position.HorizontalDistanceTo(at)) is { } nearest)
+        {
+            if (await GoToAnimal(nearest.Position, species)) Notify?.Invoke($"The {species} is 60 m ahead; the Guide is on it");
+        }
+        else Notify?.Invoke($"Go to the nearest {species}: " + (me is null ? PlayerUnavailable ?? "your hunter isn't readable right now" : "none is around you"));
+    }
+
+    /// <summary>Sets the game's clock to <paramref name="hours"/> and holds it there (a request's "noon").</summary>
+    public void SetClock(double hours) => Notify?.Invoke(_live is not { } live ? "Set the clock: not linked to the game"
+        : live.SetClock(hours) ? $"The clock is set to {Clock.Format(hours)} and held there"
+        : "Set the clock: the game's clock isn't found yet (Deadeye finds it from your save's time while the game's time runs)");
 
     private async void Travel(bool back)
     {

@@ -16,6 +16,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private Timer? _rescanSoon;
     private string _status = "";
     private LiveViewModel? _live;
+    private AskViewModel? _ask;
 
     public MainViewModel(AppSettings settings)
     {
@@ -150,6 +151,18 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var live = new LiveViewModel(Session, GameDir, OnUi);
         live.Notify += m => Status = m;
         return live;
+    }
+
+    /// <summary>Requests, typed or said, carried out through the Live page's own moves.</summary>
+    public AskViewModel Ask => _ask ??= NewAsk();
+
+    private AskViewModel NewAsk()
+    {
+        var ask = new AskViewModel(() => Session is { } s
+            ? s.Snapshot.Herds.Select(h => h.Species.Name).Concat(s.LiveAnimals.Select(a => a.Name)).Distinct().ToList()
+            : [], Live.Bring, Live.GoToNearest, Live.SetClock);
+        ask.Notify += m => Status = m;
+        return ask;
     }
 
     /// <summary>The window's status line: the last message a page sent.</summary>

@@ -1,0 +1,5 @@
+namespace Deadeye.ViewModels;
+
+/// <summary>What one step of a request does (AskStep.Kind): a control on or off, bring animals, go to the
+/// nearest of a species, set the clock; or what Deadeye didn't understand.</summary>
+public enum AskKind { TurnOn, TurnOff, Bring, GoToNearest, SetClock, NotUnderstood }
