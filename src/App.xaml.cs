@@ -18,6 +18,8 @@ public partial class App : Application
         var main = _main = new MainViewModel(settings);
         MainWindow = new MainWindow { DataContext = main };
         MainWindow.Show();
+        // The overlay shows itself over the game while it runs.
+        new OverlayWindow { DataContext = main.Overlay };
         StartUpdates(main.Updates, settings);
     }
 

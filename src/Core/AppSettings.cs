@@ -27,6 +27,9 @@ public sealed class AppSettings
     /// <summary>The Updates section's own settings: checks on or off, install on start, last check.</summary>
     public UpdateSettings Updates { get; set; } = new();
 
+    /// <summary>Say the overlay Spotter's calls aloud.</summary>
+    public bool SpeakSpotter { get; set; }
+
     /// <summary>The player's own choices: the trophy auto-backup.</summary>
     public PlayerSettings Player { get; set; } = new();
 

@@ -48,6 +48,7 @@ public static class LiveLayout
     public const int CameraRight = -48, CameraUp = -32, CameraForward = -16;   // from the eye
 
     // The view's turn and tilt are kept as radians: turn = atan2(forward X, forward Z), tilt = asin(forward Y).
+    public const double VerticalFov = 55 * Math.PI / 180;   // the view's height as an angle, in radians: the overlay draws with it
 
     // ---- the clock: the hour of the day as a float (0-24), found by the save's TimeOfDay and kept where it moves on ----
 }

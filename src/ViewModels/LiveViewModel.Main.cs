@@ -91,6 +91,9 @@ public sealed partial class LiveViewModel
     /// <summary>Raised when something the live controls and the overlay show has changed.</summary>
     public event Action? ControlsChanged;
 
+    /// <summary>Raised on the UI thread with each read of the game: the hunter, the animals around it and their tones.</summary>
+    public event Action<LiveGame, Vec3?, IReadOnlyList<LiveAnimal>, IReadOnlyDictionary<ulong, EspTone>>? Read;
+
     public RelayCommand TrophyTourCommand { get; }
     public RelayCommand GreatOneCommand { get; }
     public RelayCommand DiamondCommand { get; }
@@ -107,6 +110,9 @@ public sealed partial class LiveViewModel
     public BallisticSetup Setup { get; set; } = new(820, 100, true, true);
 
     public bool IsLinked => _live != null;
+
+    /// <summary>The linked game; null while there is none.</summary>
+    public LiveGame? Game => _live;
 
     /// <summary>Why the hunter can't be moved; null when it can.</summary>
     public string? PlayerUnavailable => _live switch
@@ -251,6 +257,7 @@ public sealed partial class LiveViewModel
             }
         }
         Changed();
+        Read?.Invoke(live, me, animals, tones);
     }
 
     private void Changed()
@@ -358,6 +365,9 @@ public sealed partial class LiveViewModel
         _lure.Enabled = true;
         return _lure.Count > 0;
     }
+
+    /// <summary>Whether Deadeye is moving this animal itself (the lure), so its running is no scare.</summary>
+    public bool Moves(ulong character) => _lure is { Enabled: true } lure && lure.Members.Contains(character);
 
     /// <summary>Takes the hunter 60 m short of the nearest animal of a species (a request's "take me to the nearest bear").</summary>
     public async void GoToNearest(string species)

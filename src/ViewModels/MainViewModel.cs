@@ -17,6 +17,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private string _status = "";
     private LiveViewModel? _live;
     private AskViewModel? _ask;
+    private OverlayViewModel? _overlay;
 
     public MainViewModel(AppSettings settings)
     {
@@ -165,6 +166,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         return ask;
     }
 
+    /// <summary>The overlay over the game; made on first use, which starts the live link.</summary>
+    public OverlayViewModel Overlay => _overlay ??= new(Live, Session, Settings, Ask);
+
     /// <summary>The window's status line: the last message a page sent.</summary>
     public string Status
     {
@@ -218,6 +222,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         _watcher?.Dispose();
         _rescanSoon?.Dispose();
+        _overlay?.Dispose();
         _live?.Dispose();
     }
 }
