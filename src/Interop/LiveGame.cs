@@ -59,6 +59,9 @@ public sealed class LiveGame : IDisposable
     public static LiveGame Attach(int pid) => new(ProcessMemory.Open(pid, write: true));
 
     public int Pid => _mem.Pid;
+
+    /// <summary>What the live controls keep set (the hunter's health in a ride, an animal held still).</summary>
+    public MemoryFreezer Freezer => _freezer;
     public bool IsAlive => _mem.IsAlive;
     public LiveCamera Camera { get; }
 
@@ -237,6 +240,18 @@ public sealed class LiveGame : IDisposable
     /// <summary>False when the character is gone (killed, culled) or the write failed.</summary>
     public bool PutAnimal(ulong character, Vec3 at, Vec3 velocity) =>
         Block(character) is not null && Put(character + LiveLayout.Transform + 48, at) && Put(character + LiveLayout.Velocity, velocity);
+
+    /// <summary>Holds an animal where it stands, still, until let go (<paramref name="character"/> 0); false when it's gone.</summary>
+    public bool HoldAnimal(ulong character)
+    {
+        _freezer.Clear("hold");
+        _freezer.Clear("hold.velocity");
+        if (character == 0) return true;
+        if (AnimalPosition(character) is not { } at) return false;
+        _freezer.Set("hold", character + LiveLayout.Transform + 48, new System.Numerics.Vector3((float)at.X, (float)at.Y, (float)at.Z));
+        _freezer.Set("hold.velocity", character + LiveLayout.Velocity, System.Numerics.Vector3.Zero);
+        return true;
+    }
 
     public AnimalLook? AnimalLookOf(ulong character) =>
         _mem.TryRead(character + LiveLayout.ModelHash, out uint hash) ? AnimalLooks.Find(hash) : null;

@@ -47,6 +47,7 @@ public sealed partial class LiveViewModel
     private int _reserve;
     private DateTime _trackSavedUtc = DateTime.UtcNow;
     private AnimalLure? _lure;
+    private LiveAnimalMoverIo? _mover;
     private Vec3? _me;
     private string? _linkProblem, _autopilot;
     private string _newSpotName = "";
@@ -144,6 +145,21 @@ public sealed partial class LiveViewModel
 
     public string AutopilotLabel => _autopilot is { } a ? a + " running: press it again to stop" : "";
 
+    /// <summary>The live controls' seams over the linked game; null while not linked.</summary>
+    public ControlIos? Ios { get; private set; }
+
+    /// <summary>The animals around the hunter as the live tools take them, named as the map names them.</summary>
+    public IReadOnlyList<AimCandidate> Candidates() =>
+        _animals.Select(a => new AimCandidate(a.Character, EspName(a.Kind), a.Group, a.Position)).ToList();
+
+    private ControlIos NewIos(LiveGame live)
+    {
+        _mover = new LiveAnimalMoverIo(live);
+        return new ControlIos(_mover, live.Camera.Pose, new LiveRodeoIo(live, Candidates), new LiveGravityIo(live, Candidates),
+            new LiveAutoHuntIo(live, () => Candidates().Select(a => new HuntTarget(a.Character, a.Name, a.LastSeen)).ToList()),
+            new LiveTracerIo(live.Camera, live.Pid), new LiveHitWatchIo(live, () => _animals), live.Freezer);
+    }
+
     // ---- attaching, reading, letting go ----
 
     private void Tick(object? _)
@@ -186,11 +202,12 @@ public sealed partial class LiveViewModel
         }
         try
         {
-            _live = LiveGame.Attach(pid);
+            var live = _live = LiveGame.Attach(pid);
             _foundAt = long.MinValue / 2;
             _onUi(() =>
             {
                 _linkProblem = null;
+                Ios = NewIos(live);
                 Notify?.Invoke("Linked to the game: finding your hunter and the animals around you");
                 Changed();
             });
@@ -214,6 +231,7 @@ public sealed partial class LiveViewModel
     {
         if (_live is not { } live) return;
         _live = null;
+        Ios = null;
         _huntCts?.Cancel();
         _lure?.Dispose();
         _lure = null;
@@ -239,6 +257,7 @@ public sealed partial class LiveViewModel
         _animals = animals;
         _tones = tones;
         _me = me;
+        _mover?.SetAnimals(Candidates());
         if (_session is { } s)
         {
             s.LivePosition = me is { } p ? new Vec2(p.X, p.Z) : null;
@@ -331,7 +350,7 @@ public sealed partial class LiveViewModel
         double away = new Vec3(m.At.X - me.X, 0, m.At.Y - me.Z).HorizontalLength;
         if (away <= AnimalLure.StopAt) { Notify?.Invoke($"The {m.Name} is already within {AnimalLure.StopAt:0} m"); return; }
         var io = new LiveAnimalMoverIo(live);
-        io.SetAnimals(_animals.Select(a => new AimCandidate(a.Character, EspName(a.Kind), a.Group, a.Position)).ToList());
+        io.SetAnimals(Candidates());
         _lure?.Dispose();
         _lure = new AnimalLure(io) { Only = [m.Character], Radius = Math.Max(AnimalLure.PickRadius, away + 1) };
         _lure.Enabled = true;

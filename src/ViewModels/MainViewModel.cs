@@ -16,6 +16,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private Timer? _rescanSoon;
     private string _status = "";
     private LiveViewModel? _live;
+    private ControlsViewModel? _controls;
 
     public MainViewModel(AppSettings settings)
     {
@@ -152,6 +153,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         return live;
     }
 
+    /// <summary>The Controls page: the live controls over the live link's seams; made on first use.</summary>
+    public ControlsViewModel Controls => _controls ??= NewControls();
+
+    private ControlsViewModel NewControls()
+    {
+        var controls = new ControlsViewModel(() => Live.Ios, OnUi, () => Live.Setup);
+        controls.Notify += m => Status = m;
+        Live.ControlsChanged += controls.Refresh;
+        return controls;
+    }
+
     /// <summary>The window's status line: the last message a page sent.</summary>
     public string Status
     {
@@ -205,6 +217,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         _watcher?.Dispose();
         _rescanSoon?.Dispose();
+        _controls?.Dispose();
         _live?.Dispose();
     }
 }
