@@ -18,6 +18,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private LiveViewModel? _live;
     private AskViewModel? _ask;
     private OverlayViewModel? _overlay;
+    private ControlsViewModel? _controls;
 
     public MainViewModel(AppSettings settings)
     {
@@ -161,13 +162,41 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         var ask = new AskViewModel(() => Session is { } s
             ? s.Snapshot.Herds.Select(h => h.Species.Name).Concat(s.LiveAnimals.Select(a => a.Name)).Distinct().ToList()
-            : [], Live.Bring, Live.GoToNearest, Live.SetClock);
+            : [], Live.Bring, Live.GoToNearest, Live.SetClock)
+        {
+            Controls = [.. Controls.Rows.Where(r => !r.IsAction).Select(r => (r.Id, r.Name))],
+            SetControl = (id, on) => { if (Controls.Row(id) is { } row) row.IsOn = on; },
+        };
         ask.Notify += m => Status = m;
         return ask;
     }
 
-    /// <summary>The overlay over the game; made on first use, which starts the live link.</summary>
-    public OverlayViewModel Overlay => _overlay ??= new(Live, Session, Settings, Ask);
+    /// <summary>The overlay over the game; made on first use, which starts the live link. Its HUD shows the
+    /// Controls page's tracers and hit feed.</summary>
+    public OverlayViewModel Overlay => _overlay ??= NewOverlay();
+
+    private OverlayViewModel NewOverlay()
+    {
+        var overlay = new OverlayViewModel(Live, Session, Settings, Ask)
+        {
+            Tracers = () => Controls.Tracer is { } t ? t.Segments(t.NowMs) : [],
+            HitFeed = () => [.. Controls.Hits.Select(h => h.Text)],
+            HitByYou = c => Controls.Hits.Any(h => h.Character == c),
+        };
+        Controls.Fired += overlay.ShotFired;
+        return overlay;
+    }
+
+    /// <summary>The Controls page: the live controls over the live link's seams; made on first use.</summary>
+    public ControlsViewModel Controls => _controls ??= NewControls();
+
+    private ControlsViewModel NewControls()
+    {
+        var controls = new ControlsViewModel(() => Live.Ios, OnUi, () => Live.Setup);
+        controls.Notify += m => Status = m;
+        Live.ControlsChanged += controls.Refresh;
+        return controls;
+    }
 
     /// <summary>The window's status line: the last message a page sent.</summary>
     public string Status
@@ -223,6 +252,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _watcher?.Dispose();
         _rescanSoon?.Dispose();
         _overlay?.Dispose();
+        _controls?.Dispose();
         _live?.Dispose();
     }
 }
