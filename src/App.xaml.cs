@@ -1,6 +1,8 @@
 using System.Windows;
 using Chromefern.Update;
+using Deadeye.Controls;
 using Deadeye.Core;
+using Deadeye.Interop;
 using Deadeye.ViewModels;
 using Deadeye.Views;
 
@@ -18,8 +20,15 @@ public partial class App : Application
         var main = _main = new MainViewModel(settings);
         MainWindow = new MainWindow { DataContext = main };
         MainWindow.Show();
-        // The overlay shows itself over the game while it runs.
-        new OverlayWindow { DataContext = main.Overlay };
+        // The overlay shows itself over the game while it runs; its quick panel lists the bound keys.
+        main.Overlay.Keys = () => [.. main.Keys.Rows.Where(r => r.Chord.Length > 0)
+            .Select(r => new SheetRow(KeyRecorder.Display(r.Chord, settings.LayerKey), r.Name, r.IsOn))];
+        var overlay = new OverlayWindow { DataContext = main.Overlay };
+        overlay.AllOff.DataContext = main.Keys;
+        // Deadeye's keys work wherever the focus is; the key boxes learn of the layer key from the hook.
+        KeyboardHook.Pressed = main.Keys.Handle;
+        KeyboardHook.LayerChanged += KeyRecorder.LayerFromHook;
+        KeyboardHook.Start();
         StartUpdates(main.Updates, settings);
     }
 
@@ -49,7 +58,8 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // The apply bar's auto-apply and the trophy backup rules are kept with the settings.
+        // The apply bar's auto-apply, the trophy backup rules and the keys are kept with the settings.
+        KeyboardHook.Stop();
         if (_main is not null) Save(_main.Settings);
         _main?.Updates.Dispose();
         _main?.Dispose();

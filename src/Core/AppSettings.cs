@@ -33,6 +33,12 @@ public sealed class AppSettings
     /// <summary>The player's own choices: the trophy auto-backup.</summary>
     public PlayerSettings Player { get; set; } = new();
 
+    /// <summary>The key held for the second layer.</summary>
+    public string LayerKey { get; set; } = "CapsLock";
+
+    /// <summary>Control id → the chord bound to it ("Layer+Ctrl+F5").</summary>
+    public Dictionary<string, string> Keys { get; set; } = new() { ["overlay"] = "F8", ["all-off"] = "F9", ["listen"] = "Layer+D9" };
+
     public static AppSettings Load() => JsonFile.Load(AppPaths.Settings, () => new AppSettings()).Value;
 
     public void Save() => JsonFile.Save(AppPaths.Settings, this);

@@ -19,6 +19,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private AskViewModel? _ask;
     private OverlayViewModel? _overlay;
     private ControlsViewModel? _controls;
+    private KeysViewModel? _keys;
 
     public MainViewModel(AppSettings settings)
     {
@@ -197,6 +198,18 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Live.ControlsChanged += controls.Refresh;
         return controls;
     }
+
+    /// <summary>The keys: every control of the Controls and Live pages, the overlay, listening for a request, All off.</summary>
+    public KeysViewModel Keys => _keys ??= new(Settings, Controls.Rows,
+    [
+        ("overlay", "Overlay panel", Overlay.TogglePanel),
+        ("listen", "Listen for a request", () => _ = Ask.ListenAsync()),
+        ("tour", "Trophy tour", () => Live.TrophyTourCommand.Execute(null)),
+        ("great-one", "Great One autopilot", () => Live.GreatOneCommand.Execute(null)),
+        ("diamond", "Diamond autopilot", () => Live.DiamondCommand.Execute(null)),
+        ("rare-coat", "Rare coat autopilot", () => Live.RareCoatCommand.Execute(null)),
+        ("clean-view", "Clean view", () => Live.CleanView = !Live.CleanView),
+    ], OnUi);
 
     /// <summary>The window's status line: the last message a page sent.</summary>
     public string Status

@@ -1,4 +1,6 @@
+using Deadeye.Core;
 using Deadeye.Interop;
+using Deadeye.ViewModels;
 
 namespace Deadeye.Tests;
 
@@ -41,5 +43,43 @@ public class KeysTests
             KeyboardHook.OnKey(0x14, down: false);
             KeyboardHook.OnKey(0xA2, down: false);
         }
+    }
+
+    private static (KeysViewModel Keys, List<ControlRow> Controls) Keys(AppSettings settings)
+    {
+        var controls = new[] { "lure", "tornado", "tracers" }.Select(id => new ControlRow(id, id, on => on)).ToList();
+        return (new KeysViewModel(settings, controls, [], run => run()), controls);
+    }
+
+    [Fact]
+    public void A_chord_bound_in_the_settings_runs_its_control()
+    {
+        var settings = new AppSettings { Keys = { ["tornado"] = "Layer+Ctrl+Shift+F5" } };
+        var (keys, controls) = Keys(settings);
+
+        Assert.True(keys.Handle(new KeyPress(0x74, true, true, true, false)));
+        Assert.True(controls[1].IsOn);
+        Assert.False(keys.Handle(new KeyPress(0x74, false, true, true, false)));
+
+        keys.Rows.Single(r => r.Id == "lure").Chord = "G";
+        Assert.Equal("G", settings.Keys["lure"]);
+        Assert.True(keys.Handle(new KeyPress('G', false, false, false, false)));
+        Assert.True(controls[0].IsOn);
+    }
+
+    [Fact]
+    public void All_off_then_Restore_gives_back_the_controls_that_were_on()
+    {
+        var (keys, controls) = Keys(new AppSettings());
+        controls[0].IsOn = true;
+        controls[2].IsOn = true;
+
+        keys.AllOff();
+        Assert.All(controls, c => Assert.False(c.IsOn));
+        Assert.Equal("Restore", keys.AllOffLabel);
+
+        keys.AllOff();
+        Assert.Equal([true, false, true], controls.Select(c => c.IsOn));
+        Assert.Equal("All off", keys.AllOffLabel);
     }
 }
