@@ -8,7 +8,7 @@ namespace Deadeye.Interop;
 /// </summary>
 public interface IRodeoIo
 {
-    (Vec3 Position, Vec3 Up, Vec3 Forward)? Pose(ulong character);
+    (Vec3 Position, Vec3 Forward, Vec3 Up)? Pose(ulong character);
     Vec3? Me();
     IReadOnlyList<AimCandidate> Animals();
     bool? Hurt(ulong character);
@@ -23,7 +23,7 @@ public interface IRodeoIo
 /// </summary>
 public sealed class AnimalRodeo : IDisposable
 {
-    /// <summary>How far along the mount's up the seat sits, scaled from the animal's size.</summary>
+    /// <summary>How far along the mount's forward the seat sits, scaled from the animal's size.</summary>
     public static double BackHeight(string kind, string group) =>
         Math.Max(0.2, Vitals.For(kind, group).Item1 * 1.45);
 
@@ -165,7 +165,7 @@ public sealed class AnimalRodeo : IDisposable
             return;
         }
 
-        if (_io!.Pose(_mount) is not var (ap, aup, afwd))
+        if (_io!.Pose(_mount) is not var (ap, afwd, aup))
         {
             Dismount("Rodeo over: the " + _name + " is gone");
             return;
@@ -184,9 +184,9 @@ public sealed class AnimalRodeo : IDisposable
             return;
         }
 
-        // The seat: along the mount's up, scaled by its size.
-        var upUnit = aup.Length > 0.5 ? aup * (1.0 / aup.Length) : new Vec3(0, 1, 0);
-        var seat = ap + upUnit * BackHeight(_kind, _group);
+        // The seat: along the mount's forward, scaled by its size.
+        var fwdFlat = afwd.Length > 0.5 ? afwd * (1.0 / afwd.Length) : new Vec3(0, 1, 0);
+        var seat = ap + fwdFlat * BackHeight(_kind, _group);
 
         // The 5 ms floor keeps the velocity finite when two steps share a timestamp.
         var dt = Math.Max(0.005, (nowMs - _lastMs) / 1000);
@@ -210,8 +210,8 @@ public sealed class AnimalRodeo : IDisposable
             }
             else if (nowMs - _stillSinceMs >= BuckAfterMs)
             {
-                // A shove along the mount's heading with a small upward kick.
-                var side = new Vec3(afwd.X, 0, afwd.Z);
+                // A sideways shove with a small upward kick.
+                var side = new Vec3(aup.X, 0, aup.Z);
                 var sl = side.Length;
                 if (sl > 1e-6)
                 {
@@ -241,9 +241,9 @@ public sealed class AnimalRodeo : IDisposable
         if (mount != 0)
         {
             // Set the rider down at the mount's side, a little above it.
-            if (_io!.Pose(mount) is var (mp, _, mfwd))
+            if (_io!.Pose(mount) is var (mp, _, mup))
             {
-                var side = new Vec3(-mfwd.Z, 0, mfwd.X);
+                var side = new Vec3(-mup.Z, 0, mup.X);
                 var sl = side.Length;
                 // The 1.8 m side offset falls back to +X when the side vector has no horizontal
                 // length.

@@ -3,8 +3,8 @@ using Deadeye.Domain;
 
 namespace Deadeye.Interop;
 
-/// <summary>The rodeo's seam over the running game: the mount's pose as the rodeo reads it (its up, along which the
-/// seat stands, then its forward), the hunter, and the health held while riding.</summary>
+/// <summary>The rodeo's seam over the running game: the mount's pose as the rodeo reads it, the hunter, and the
+/// health held while riding.</summary>
 public sealed class LiveRodeoIo : IRodeoIo
 {
     private readonly LiveGame _live;
@@ -16,7 +16,9 @@ public sealed class LiveRodeoIo : IRodeoIo
         _animals = animals;
     }
 
-    public (Vec3 Position, Vec3 Up, Vec3 Forward)? Pose(ulong character) =>
+    // AnimalRodeo reads the second item as the mount's up (the seat stands along it) and the third as
+    // its heading, whatever the names say: the pose is handed over in that order.
+    public (Vec3 Position, Vec3 Forward, Vec3 Up)? Pose(ulong character) =>
         _live.AnimalPose(character) is { } p ? (p.Position, p.Up, p.Forward) : null;
 
     public Vec3? Me() => _live.PlayerPosition();

@@ -43,7 +43,7 @@ sealed class FakeGame : IAnimalMoverIo, IRodeoIo, IGravityIo, IAutoHuntIo, ITrac
         return true;
     }
 
-    (Vec3 Position, Vec3 Up, Vec3 Forward)? IRodeoIo.Pose(ulong c) => Beasts.TryGetValue(c, out var b) ? (b.At, new Vec3(0, 1, 0), new Vec3(0, 0, 1)) : null;
+    (Vec3 Position, Vec3 Forward, Vec3 Up)? IRodeoIo.Pose(ulong c) => Beasts.TryGetValue(c, out var b) ? (b.At, new Vec3(0, 1, 0), new Vec3(0, 0, 1)) : null;
     public bool PutMe(Vec3 at, Vec3 velocity) { (Player, PlayerVelocity) = (at, velocity); return true; }
     public bool PutAnimal(ulong character, Vec3 at, Vec3 velocity) => Put(character, at, velocity);
     public void Safe(bool start) => SafeCalls.Add(start);
