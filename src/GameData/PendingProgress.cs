@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Text.Json.Serialization;
 using Deadeye.Core;
 
 namespace Deadeye.GameData;
@@ -13,7 +14,7 @@ public sealed partial class PendingProgress
     public string ProfileId { get; set; } = ""; // save folder these were taken from; applies only to that one
 
     /// <summary>How many of the three values are pending.</summary>
-    public int Count => (Cash is null ? 0 : 1) + (SkillPoints is null ? 0 : 1) + (PerkPoints is null ? 0 : 1);
+    [JsonIgnore] public int Count => (Cash is null ? 0 : 1) + (SkillPoints is null ? 0 : 1) + (PerkPoints is null ? 0 : 1);
 
     public void Clear()
     {

@@ -810,7 +810,6 @@ public sealed partial class ChangerViewModel : ObservableObject
     public IReadOnlyList<string> HerdAddKinds { get; } = ["Normal animals", "Trophy males", "Diamond males"];
     public RelayCommand AddToHerdCommand { get; private set; } = null!;
     public RelayCommand RemoveFromHerdCommand { get; private set; } = null!;
-    public RelayCommand NewHerdCommand { get; private set; } = null!;
 
     private void InitHerdCommands()
     {
@@ -819,14 +818,12 @@ public sealed partial class ChangerViewModel : ObservableObject
         // is refused for an animal already staged for removal.
         AddToHerdCommand = new(() => StageHerd(newHerd: false), () => Animal is { IsScripted: false } a && ProjectedSize(a) + HerdAddCount <= 12);
         RemoveFromHerdCommand = new(RemoveFromHerd, () => Animal is { IsScripted: false } a && ProjectedSize(a) > 1 && !StagedRemoval(a));
-        NewHerdCommand = new(() => StageHerd(newHerd: true), () => Animal is { IsScripted: false });
     }
 
     private void RefreshHerdCommands()
     {
         AddToHerdCommand?.Refresh();
         RemoveFromHerdCommand?.Refresh();
-        NewHerdCommand?.Refresh();
         OnPropertyChanged(nameof(HerdSizeLabel));
     }
 
