@@ -38,29 +38,33 @@ internal static class GameRestarter
         }
     }
 
-    /// <summary>The running game: a process named after an executable in the game's folder, with
-    /// a window. Null when none runs or the folder isn't known.</summary>
-    public static (int Pid, IntPtr Window)? Find(string? gameDir)
+    /// <summary>The running game and its window; null when it isn't running or has no window (yet).</summary>
+    public static (int Pid, IntPtr Window)? Find()
     {
-        if (gameDir is null || !Directory.Exists(gameDir)) return null;
-        foreach (var exe in Directory.GetFiles(gameDir, "*.exe"))
-            foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe)))
-                using (p)
-                    if (p.MainWindowHandle != IntPtr.Zero) return (p.Id, p.MainWindowHandle);
-        return null;
+        if (LiveGame.FindProcess() is not int pid) return null;
+        try
+        {
+            using var p = Process.GetProcessById(pid);
+            return p.MainWindowHandle != IntPtr.Zero ? (pid, p.MainWindowHandle) : null;
+        }
+        catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return null; }
     }
 
     /// <summary>The game's Steam app id, from the library manifest (steamapps\appmanifest_*.acf)
-    /// whose install folder is the game's. Null when no manifest names it.</summary>
+    /// whose install folder is the game's. Null when no manifest names it or the library can't be read.</summary>
     public static string? SteamAppId(string gameDir)
     {
         var dir = new DirectoryInfo(gameDir);
         // The game sits in steamapps\common\<folder>; the manifests in steamapps.
         if (dir.Parent?.Parent is not { Exists: true } library) return null;
-        foreach (var manifest in library.GetFiles("appmanifest_*.acf"))
-            if (Regex.Match(File.ReadAllText(manifest.FullName), "\"installdir\"\\s+\"([^\"]*)\"") is { Success: true } m
-                && m.Groups[1].Value.Equals(dir.Name, StringComparison.OrdinalIgnoreCase))
-                return manifest.Name["appmanifest_".Length..^".acf".Length];
+        try
+        {
+            foreach (var manifest in library.GetFiles("appmanifest_*.acf"))
+                if (Regex.Match(File.ReadAllText(manifest.FullName), "\"installdir\"\\s+\"([^\"]*)\"") is { Success: true } m
+                    && m.Groups[1].Value.Equals(dir.Name, StringComparison.OrdinalIgnoreCase))
+                    return manifest.Name["appmanifest_".Length..^".acf".Length];
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         return null;
     }
 

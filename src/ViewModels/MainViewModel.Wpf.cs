@@ -95,13 +95,13 @@ public sealed partial class MainViewModel
 
     private void WriteIfClosed()
     {
-        if (!_applying && GameRestarter.Find(GameDir) is null) ApplyAndRestart();
+        if (!_applying && GameRestarter.Find() is null) ApplyAndRestart();
     }
 
     /// <summary>The game closed by hand (or isn't running at the start) with work queued: written at once.</summary>
     private void WatchGame()
     {
-        bool running = GameRestarter.Find(GameDir) is not null;
+        bool running = GameRestarter.Find() is not null;
         if (!running && _gameWasRunning && (PendingCount > 0 || PendingRestore is not null)) WriteIfClosed();
         _gameWasRunning = running;
     }
@@ -114,7 +114,9 @@ public sealed partial class MainViewModel
         _applying = true;
         try
         {
-            var game = GameRestarter.Find(GameDir);
+            var game = GameRestarter.Find();
+            // The running game's own folder, read before it closes: its Steam record relaunches it.
+            var gameDir = game is null ? null : OddsViewModel.GameDir();
             if (game is { } g)
             {
                 Status = "Closing the game to write your changes…";
@@ -127,7 +129,7 @@ public sealed partial class MainViewModel
             await WriteQueued();
             ApplyBar.Update(PendingCount, false);
             if (game is null) { ApplyBar.Restarted(); return; }
-            if (GameDir is null || GameRestarter.SteamAppId(GameDir) is not { } app)
+            if (gameDir is null || GameRestarter.SteamAppId(gameDir) is not { } app)
             {
                 ApplyBar.Abandoned("Steam's record of the game wasn't found: start the game yourself.");
                 return;
@@ -152,7 +154,7 @@ public sealed partial class MainViewModel
         for (int waited = 0; waited < 180; waited += 5)
         {
             await Task.Delay(TimeSpan.FromSeconds(5));
-            if (GameRestarter.Find(GameDir) is not null) return true;
+            if (GameRestarter.Find() is not null) return true;
         }
         return false;
     }
