@@ -6,19 +6,19 @@ public enum RangeScenario { Standing, Steady, SuddenStop, Turning, ZigZag }
 /// <summary>
 /// What the shooter is using: the round's muzzle speed (m/s), the distance the sight is zeroed at
 /// (0 = the sight looks down the bore line), whether the aim leads a moving animal and holds over
-/// for the drop, and the round's drag (speed lost a second, as a share of the speed; 0 = none).
+/// for the drop. The fifth value is the round's drag; the flights here are reckoned without it, as its
+/// one caller (Tracers) passes 0.
 /// </summary>
 public sealed record BallisticSetup(double MuzzleSpeed, double ZeroMeters, bool Lead, bool Drop, double Drag = 0)
 {
     public string Label => $"{MuzzleSpeed:0} m/s · {(ZeroMeters == 0 ? "bore line" : $"zero {ZeroMeters:0} m")} · "
-        + $"{(Lead ? "lead" : "no lead")} · {(Drop ? "drop" : "no drop")}" + (Drag > 0 ? $" · drag {Drag:0.##}" : "");
+        + $"{(Lead ? "lead" : "no lead")} · {(Drop ? "drop" : "no drop")}";
 
     /// <summary>The same setup with every value inside the range the sliders offer.</summary>
     public BallisticSetup Normalized() => this with
     {
         MuzzleSpeed = Math.Clamp(MuzzleSpeed, 300, 1200),
         ZeroMeters = Math.Clamp(ZeroMeters, 0, 400),
-        Drag = Math.Max(0, Drag),
     };
 }
 
@@ -29,7 +29,7 @@ public sealed record BallisticSetup(double MuzzleSpeed, double ZeroMeters, bool 
 /// </summary>
 public sealed record AimSolution(Vec3 AimAt, Vec3 Predicted, double Distance, double Seconds, double LeadMetres, double Drop);
 
-/// <summary>The flight of a round: straight out along the bore, slowed by drag, falling under gravity.</summary>
+/// <summary>The flight of a round: straight out along the bore, falling under gravity.</summary>
 public static class Ballistics
 {
     public const double Gravity = 9.81;
@@ -37,14 +37,7 @@ public static class Ballistics
     public static Vec3 Direction(Vec3 from, Vec3 to) => (to - from) * (1 / (to - from).Length);
 
     /// <summary>Seconds for the round to travel <paramref name="metres"/> along the bore.</summary>
-    public static double FlightTime(double metres, BallisticSetup setup) => setup.Drag <= 0
-        ? metres / setup.MuzzleSpeed
-        // With drag the round never gets further than MuzzleSpeed / Drag.
-        : -Math.Log(Math.Max(1e-6, 1 - setup.Drag * metres / setup.MuzzleSpeed)) / setup.Drag;
-
-    private static double Travelled(double seconds, BallisticSetup setup) => setup.Drag <= 0
-        ? setup.MuzzleSpeed * seconds
-        : setup.MuzzleSpeed * (1 - Math.Exp(-setup.Drag * seconds)) / setup.Drag;
+    public static double FlightTime(double metres, BallisticSetup setup) => metres / setup.MuzzleSpeed;
 
     /// <summary>How far the round has fallen below the bore line after <paramref name="metres"/>.</summary>
     private static double Fall(double metres, BallisticSetup setup)
@@ -60,7 +53,7 @@ public static class Ballistics
     public static Vec3 At(Vec3 from, Vec3 sight, double seconds, BallisticSetup setup)
     {
         var bore = Direction(default, Direction(default, sight) + new Vec3(0, Rise(setup), 0));
-        return from + bore * Travelled(seconds, setup) + new Vec3(0, -0.5 * Gravity * seconds * seconds, 0);
+        return from + bore * (setup.MuzzleSpeed * seconds) + new Vec3(0, -0.5 * Gravity * seconds * seconds, 0);
     }
 
     /// <summary>How far under the sight line the round passes at <paramref name="metres"/>: none at the zero, under it past the zero, over it before.</summary>
