@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text;
 using Deadeye.GameData;
 
@@ -93,19 +92,13 @@ internal static class SaveFiles
 
     // ---- the formats ----
 
-    /// <summary>Wraps a payload in the SAVE/COMP container.</summary>
+    /// <summary>Wraps a payload in the SAVE/COMP container, through the program's own SaveContainer.Pack.</summary>
     public static byte[] Save(byte[] payload)
     {
-        var output = new MemoryStream();
-        output.Write(Encoding.ASCII.GetBytes("SAVE"));
-        output.Write(new byte[4]);
-        output.Write(BitConverter.GetBytes((ulong)payload.Length));
-        output.Write(Encoding.ASCII.GetBytes("COMP"));
-        output.Write(new byte[4]);
-        output.Write(BitConverter.GetBytes((uint)payload.Length));
-        output.Write(new byte[4]);
-        using (var zlib = new ZLibStream(output, CompressionLevel.Fastest, leaveOpen: true)) zlib.Write(payload);
-        return output.ToArray();
+        var header = new byte[34];
+        "SAVE"u8.CopyTo(header);
+        "COMP"u8.CopyTo(header.AsSpan(16));
+        return SaveContainer.Pack(header, payload);
     }
 
     private sealed class TypeDef
