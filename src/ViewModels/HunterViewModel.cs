@@ -99,6 +99,14 @@ public sealed class HunterViewModel : ObservableObject
         // HasUnnamed is computed from Unnamed, so the view only learns it changed when it is
         // raised here after the refill.
         OnPropertiesChanged(nameof(FolderPath), nameof(HasUnnamed));
+        // Once the queued amounts have been written into the save, nothing is waiting any more.
+        if (_progress.Count > 0 && PendingProgress.Load().Count == 0)
+        {
+            _progress = new();
+            ProgressStatus = "";
+            CancelProgressCommand.Refresh();
+            OnPropertyChanged(nameof(PendingProgressCount));
+        }
         FillProgress(force: false);
     }
 

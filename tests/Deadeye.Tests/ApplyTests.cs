@@ -29,6 +29,7 @@ public class ApplyTests
         new PendingProgress { ProfileId = folder.ProfileId, Cash = 99_000 }.Save();
         using var main = new MainViewModel(new AppSettings { SaveFolder = folder.Path });
         Assert.Equal(5, main.PendingCount);
+        Assert.Equal(1, main.Hunter!.PendingProgressCount);
 
         await main.WriteQueued();
 
@@ -41,6 +42,7 @@ public class ApplyTests
         Assert.Equal(99_000, after.Profile!.Cash);
         Assert.Contains("Deer 13: replaced by another animal since", main.Status);
         Assert.Equal(0, main.PendingCount);
+        Assert.Equal(0, main.Hunter.PendingProgressCount);
         Assert.Contains(new BackupStore().List(folder.ProfileId), b => b.Automatic);
         ChangeMarks.Apply(after.Animals, 3, PendingAnimalEdits.Load(), AppliedAnimalEdits.Load());
         Assert.Equal(AnimalChange.Changed, written.Change);
