@@ -84,6 +84,10 @@ public sealed class ControlsViewModel : ObservableObject, IDisposable
     /// <summary>The tracers while on, for the overlay to draw their segments.</summary>
     public Tracers? Tracer => _tracers;
 
+    /// <summary>Whether a control here is moving this animal (a show, the rodeo, the gravity gun), so its running is no scare.</summary>
+    public bool Moves(ulong character) =>
+        _shows.Values.Any(s => s.Show.Members.Contains(character)) || _rodeo?.Mount == character || _gun?.Held == character;
+
     /// <summary>After each read of the game: a new or lost link stops everything, shows that are done turn off, the
     /// hit feed moves on.</summary>
     public void Refresh()

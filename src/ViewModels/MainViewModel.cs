@@ -183,6 +183,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             Tracers = () => Controls.Tracer is { } t ? t.Segments(t.NowMs) : [],
             HitFeed = () => [.. Controls.Hits.Select(h => h.Text)],
             HitByYou = c => Controls.Hits.Any(h => h.Character == c),
+            MovedByUs = Controls.Moves,
         };
         Controls.Fired += overlay.ShotFired;
         return overlay;

@@ -99,6 +99,9 @@ public sealed class OverlayViewModel : ObservableObject, IDisposable
     /// <summary>Whether the hunter's shot hit that animal lately, for the spook watch.</summary>
     public Func<ulong, bool>? HitByYou { get; set; }
 
+    /// <summary>Whether the Controls page is moving that animal, for the spook watch.</summary>
+    public Func<ulong, bool>? MovedByUs { get; set; }
+
     /// <summary>A shot was fired now: the spook watch can blame it.</summary>
     public void ShotFired() => _spooks.LastShotMs = _clock.Elapsed.TotalMilliseconds;
 
@@ -161,7 +164,7 @@ public sealed class OverlayViewModel : ObservableObject, IDisposable
             var mySpeed = _lastMe is { } was && now > was.Ms ? was.At.HorizontalDistanceTo(at) / ((now - was.Ms) / 1000) : 0;
             _lastMe = (at, now);
             var spooks = animals.Select(a => new SpookAnimal(a.Character, _live.EspName(a.Kind), a.Group, a.Position, a.Speed)).ToList();
-            foreach (var e in _spooks.Step(now, DateTime.Now, at, mySpeed, false, spooks, HitByYou ?? (_ => false), _live.Moves))
+            foreach (var e in _spooks.Step(now, DateTime.Now, at, mySpeed, false, spooks, HitByYou ?? (_ => false), c => _live.Moves(c) || MovedByUs?.Invoke(c) == true))
                 Show($"{(e.Count > 1 ? e.Count + " " : "")}{e.Name} bolted {Units.Distance(e.Distance)} away · {e.Cause}", $"spook {e.When.Ticks} {e.Name}");
             if (_session is { } s && game.Hours() is { } hour)
                 foreach (var line in _zones.Due(hour, new Vec2(at.X, at.Z),
