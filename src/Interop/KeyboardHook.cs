@@ -90,6 +90,7 @@ public static class KeyboardHook
         }
         if (Paused) return false;
         if (!down) return Swallowed.Remove(vk);
+        if (Swallowed.Contains(vk)) return true;
         if (Pressed?.Invoke(new KeyPress(vk, _layer, _ctrl, _shift, _alt)) != true) return false;
         Swallowed.Add(vk);
         return true;

@@ -29,6 +29,7 @@ public class KeysTests
             Assert.True(KeyboardHook.OnKey(0x14, down: true));
             Assert.False(KeyboardHook.OnKey(0xA2, down: true));
             Assert.True(KeyboardHook.OnKey(0x74, down: true));
+            Assert.True(KeyboardHook.OnKey(0x74, down: true));
             Assert.True(KeyboardHook.OnKey(0x74, down: false));
             Assert.False(KeyboardHook.OnKey(0x41, down: true));
             Assert.Equal([new KeyPress(0x74, true, true, false, false), new KeyPress(0x41, true, true, false, false)], seen);
