@@ -138,7 +138,7 @@ public sealed class ControlsViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>A row's name up to its colon: "Tornado".</summary>
-    private static string Short(string name) => name.Split(':')[0];
+    internal static string Short(string name) => name.Split(':')[0];
 
     private void Say(string message) => _onUi(() => Notify?.Invoke(message));
 

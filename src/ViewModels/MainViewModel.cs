@@ -165,7 +165,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             ? s.Snapshot.Herds.Select(h => h.Species.Name).Concat(s.LiveAnimals.Select(a => a.Name)).Distinct().ToList()
             : [], Live.Bring, Live.GoToNearest, Live.SetClock)
         {
-            Controls = [.. Controls.Rows.Where(r => !r.IsAction).Select(r => (r.Id, r.Name))],
+            Controls = [.. Controls.Rows.Where(r => !r.IsAction).Select(r => (r.Id, ControlsViewModel.Short(r.Name)))],
             SetControl = (id, on) => { if (Controls.Row(id) is { } row) row.IsOn = on; },
         };
         ask.Notify += m => Status = m;
