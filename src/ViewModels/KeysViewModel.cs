@@ -58,7 +58,7 @@ public sealed class KeysViewModel : ObservableObject
         set
         {
             _settings.LayerKey = value;
-            if (HotkeyChord.TryParse(value) is { } chord) KeyboardHook.LayerVk = chord.Vk;
+            KeyboardHook.LayerVk = HotkeyChord.TryParse(value)?.Vk ?? 0;
             OnPropertyChanged();
         }
     }
