@@ -223,7 +223,7 @@ public sealed class ControlsViewModel : ObservableObject, IDisposable
         if (!on) return false;
         if (Ios() is not { } io) return NeedsGame("Tracers");
         _tracers = _setup is { } setup ? new Tracers(io.Tracer) { Setup = setup } : new Tracers(io.Tracer);
-        _tracers.Fired += () => { Say("Tracer: a shot"); Fired?.Invoke(); };
+        _tracers.Fired += () => { Say("Tracer: a shot"); _onUi(() => Fired?.Invoke()); };
         _tracers.Enabled = true;
         return true;
     }
