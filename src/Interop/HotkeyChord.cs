@@ -13,7 +13,7 @@ public sealed record HotkeyChord(bool Layer, bool Ctrl, bool Shift, bool Alt, st
     {
         var keys = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
-            ["Back"] = 0x08, ["Tab"] = 0x09, ["Return"] = 0x0D, ["Enter"] = 0x0D, ["Pause"] = 0x13, ["CapsLock"] = 0x14,
+            ["Back"] = 0x08, ["Tab"] = 0x09, ["Return"] = 0x0D, ["Enter"] = 0x0D, ["Pause"] = 0x13, ["CapsLock"] = 0x14, ["Capital"] = 0x14,
             ["Space"] = 0x20, ["PageUp"] = 0x21, ["Prior"] = 0x21, ["PageDown"] = 0x22, ["Next"] = 0x22, ["End"] = 0x23,
             ["Home"] = 0x24, ["Left"] = 0x25, ["Up"] = 0x26, ["Right"] = 0x27, ["Down"] = 0x28, ["PrintScreen"] = 0x2C,
             ["Snapshot"] = 0x2C, ["Insert"] = 0x2D, ["Delete"] = 0x2E, ["Apps"] = 0x5D, ["Multiply"] = 0x6A, ["Add"] = 0x6B,
@@ -37,7 +37,7 @@ public sealed record HotkeyChord(bool Layer, bool Ctrl, bool Shift, bool Alt, st
         "OemComma" => ",", "OemPeriod" => ".", "OemMinus" => "-", "OemPlus" => "=", "OemSemicolon" or "Oem1" => ";",
         "OemQuestion" or "Oem2" => "/", "OemTilde" or "Oem3" => "`", "OemOpenBrackets" or "Oem4" => "[",
         "OemPipe" or "Oem5" => "\\", "OemCloseBrackets" or "Oem6" => "]", "OemQuotes" or "Oem7" => "'",
-        "Return" => "Enter", "Back" => "Backspace", "Prior" => "PageUp", "Next" => "PageDown",
+        "Return" => "Enter", "Back" => "Backspace", "Prior" => "PageUp", "Next" => "PageDown", "Capital" => "CapsLock",
         _ => part,
     };
 
