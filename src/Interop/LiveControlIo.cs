@@ -59,17 +59,19 @@ public sealed class LiveAutoHuntIo : IAutoHuntIo
     /// the left fires.</summary>
     public const ushort DrawKey = 0x31, HarvestKey = 0x45;
 
-    /// <summary>Metres above the ground a move puts the hunter, and how far ahead of it an animal is harvested.</summary>
-    private const double Lift = 1.5, HarvestReach = 1.5;
+    /// <summary>How far ahead of the hunter an animal is harvested.</summary>
+    private const double HarvestReach = 1.5;
 
     private readonly LiveGame _live;
     private readonly Func<IReadOnlyList<HuntTarget>> _targets;
+    private readonly Func<Vec2, double, string, Task<bool>> _teleport;
     private volatile bool _aiming;
 
-    internal LiveAutoHuntIo(LiveGame live, Func<IReadOnlyList<HuntTarget>> targets)
+    internal LiveAutoHuntIo(LiveGame live, Func<IReadOnlyList<HuntTarget>> targets, Func<Vec2, double, string, Task<bool>> teleport)
     {
         _live = live;
         _targets = targets;
+        _teleport = teleport;
     }
 
     private bool InFront => Native.InFront(_live.Pid);
@@ -175,13 +177,7 @@ public sealed class LiveAutoHuntIo : IAutoHuntIo
     }
 
     /// <summary>Puts the hunter there, a little above the ground; true when the move stuck.</summary>
-    public async Task<bool> GoTo(Vec2 at, double height, string name)
-    {
-        var to = new Vec3(at.X, height + Lift, at.Y);
-        if (!_live.PutPlayer(to, default)) return false;
-        await Task.Delay(300);
-        return Me() is { } now && now.HorizontalDistanceTo(to) <= 5;
-    }
+    public Task<bool> GoTo(Vec2 at, double height, string name) => _teleport(at, height, name);
 
     /// <summary>Puts the hunter <paramref name="within"/> metres short of <paramref name="at"/>, on the line from where it stands.</summary>
     public Task<bool> GoNear(Vec3 at, double within, string name)

@@ -162,7 +162,7 @@ public sealed partial class LiveViewModel
     {
         _mover = new LiveAnimalMoverIo(live);
         return new ControlIos(_mover, live.Camera.Pose, new LiveRodeoIo(live, Candidates), new LiveGravityIo(live, Candidates),
-            new LiveAutoHuntIo(live, () => Candidates().Select(a => new HuntTarget(a.Character, a.Name, a.LastSeen)).ToList()),
+            new LiveAutoHuntIo(live, () => Candidates().Select(a => new HuntTarget(a.Character, a.Name, a.LastSeen)).ToList(), (at, h, n) => TeleportAsync(new TeleportTarget(at, h, n), null, false)),
             new LiveTracerIo(live.Camera, live.Pid), new LiveHitWatchIo(live, () => _animals), live.Freezer);
     }
 
