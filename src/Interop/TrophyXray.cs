@@ -90,7 +90,7 @@ public static class TrophyXray
     /// <summary>
     /// Estimated width: 7.5 px per character plus 14 px padding, so "Moose" is 51.5 px.
     /// </summary>
-    static double W(TrophyTag t) => t.Text.Length * 7.5 + 14;
+    internal static double W(TrophyTag t) => t.Text.Length * 7.5 + 14;
 
     static double Dot(Vec3 a, Vec3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 }
