@@ -84,6 +84,10 @@ public sealed class ControlsViewModel : ObservableObject, IDisposable
     /// <summary>The tracers while on, for the overlay to draw their segments.</summary>
     public Tracers? Tracer => _tracers;
 
+    /// <summary>Whether a control here is moving this animal (a show, the rodeo, the gravity gun), so its running is no scare.</summary>
+    public bool Moves(ulong character) =>
+        _shows.Values.Any(s => s.Show.Members.Contains(character)) || _rodeo?.Mount == character || _gun?.Held == character;
+
     /// <summary>After each read of the game: a new or lost link stops everything, shows that are done turn off, the
     /// hit feed moves on.</summary>
     public void Refresh()
@@ -134,7 +138,7 @@ public sealed class ControlsViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>A row's name up to its colon: "Tornado".</summary>
-    private static string Short(string name) => name.Split(':')[0];
+    internal static string Short(string name) => name.Split(':')[0];
 
     private void Say(string message) => _onUi(() => Notify?.Invoke(message));
 
@@ -219,7 +223,7 @@ public sealed class ControlsViewModel : ObservableObject, IDisposable
         if (!on) return false;
         if (Ios() is not { } io) return NeedsGame("Tracers");
         _tracers = _setup is { } setup ? new Tracers(io.Tracer) { Setup = setup } : new Tracers(io.Tracer);
-        _tracers.Fired += () => { Say("Tracer: a shot"); Fired?.Invoke(); };
+        _tracers.Fired += () => { Say("Tracer: a shot"); _onUi(() => Fired?.Invoke()); };
         _tracers.Enabled = true;
         return true;
     }
