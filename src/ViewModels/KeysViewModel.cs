@@ -46,7 +46,7 @@ public sealed class KeysViewModel : ObservableObject
         Rows = [.. controls.Select(c => new KeyRow(c.Id, c.Name, () => c.Command.Execute(null), settings.Keys, () => c.IsOn)),
             .. more.Select(m => new KeyRow(m.Id, m.Name, m.Run, settings.Keys)),
             new KeyRow("all-off", "All off / Restore", AllOff, settings.Keys)];
-        KeyboardHook.LayerVk = HotkeyChord.TryParse(settings.LayerKey)?.Vk ?? KeyboardHook.LayerVk;
+        KeyboardHook.LayerVk = HotkeyChord.TryParse(settings.LayerKey)?.Vk ?? 0;
     }
 
     public IReadOnlyList<KeyRow> Rows { get; }
