@@ -408,9 +408,12 @@ public sealed partial class LiveViewModel
     {
         if (_live?.PlayerPosition() is not Vec3 me) return;
         var here = new TravelStop(me, null, "Where you were");
-        if ((back ? _travel.Back(here) : _travel.Forward(here)) is not { Position: Vec3 at } stop) return;
-        if (await TeleportAsync(new TeleportTarget(new Vec2(at.X, at.Z), at.Y, stop.Label), null, false))
+        if ((back ? _travel.Back(here) : _travel.Forward(here)) is not { } stop) return;
+        if (stop.Position is Vec3 at && await TeleportAsync(new TeleportTarget(new Vec2(at.X, at.Z), at.Y, stop.Label), null, false))
             Notify?.Invoke((back ? "Back: " : "Forward: ") + stop.Describe);
+        // Not moved: the step is undone, so the stop stays where it was.
+        else if (back) _travel.Forward(stop);
+        else _travel.Back(stop);
     }
 
     /// <summary>This session's travel history, newest first.</summary>
