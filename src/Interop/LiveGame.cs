@@ -32,6 +32,7 @@ public sealed class LiveGame : IDisposable
     private readonly MemoryFreezer _freezer;
     private readonly object _gate = new();
     private FloatSearch? _player;
+    private Dictionary<ulong, Domain.Vec2> _playerFound = new();
     private bool _playerSure;
     private volatile ulong[] _characters = [];
     private Dictionary<ulong, int> _records = new();
@@ -113,7 +114,10 @@ public sealed class LiveGame : IDisposable
                 if (Math.Abs(F32(span, i) - saved.X) <= 2 && Math.Abs(F32(span, i + 8) - saved.Y) <= 2 && Math.Abs(F32(span, i + 4)) < 5000)
                     hit(start + (ulong)i);
         }, 12);
-        lock (_gate) { _player = FloatSearch.FromAddresses(_mem, hits); _playerSure = false; }
+        var player = FloatSearch.FromAddresses(_mem, hits);
+        // Where each copy stood on the ground (X, Z) when found, so a move any way is seen.
+        var found = player.Items.ToDictionary(i => i.Address, i => new Domain.Vec2(i.Value, _mem.ReadOr(i.Address + 8, float.NaN)));
+        lock (_gate) { _player = player; _playerFound = found; _playerSure = false; }
     }
 
     /// <summary>Once the hunter has moved, keeps only the copies that moved with it; drops them all when the first no
@@ -128,9 +132,11 @@ public sealed class LiveGame : IDisposable
                 if (!_mem.TryRead(s.Items.First().Address, out float _)) _player = null;
                 return;
             }
-            if (!s.Items.Any(i => Math.Abs(_mem.ReadOr(i.Address, i.Value) - i.Value) > 0.5f)) return;
-            s.Refine((was, now) => Math.Abs(now - was) > 0.5f);
-            _playerSure = s.Count > 0;
+            var moved = s.Items.Where(i => Vec(i.Address) is { } v && new Domain.Vec2(v.X, v.Z).DistanceTo(_playerFound[i.Address]) > 0.5)
+                .Select(i => i.Address).ToList();
+            if (moved.Count == 0) return;
+            _player = FloatSearch.FromAddresses(_mem, moved);
+            _playerSure = _player.Count > 0;
         }
     }
 
