@@ -268,7 +268,7 @@ public sealed partial class LiveViewModel
         {
             s.LivePosition = me is { } p ? new Vec2(p.X, p.Z) : null;
             s.SetLiveAnimals(animals);
-            if (me is { } at && _recorder is { } r && r.Add(at, null, DateTime.UtcNow))
+            if (me is { } at && _recorder is { } r && r.Add(at, live.Hours(), DateTime.UtcNow))
             {
                 s.Track = r.Current!.Points;
                 if (r.Current.Points.Count == 1 || r.Current.Points[^1].Jump) OnPropertyChanged(nameof(HuntRows));
