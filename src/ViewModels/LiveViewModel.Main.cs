@@ -356,7 +356,7 @@ public sealed partial class LiveViewModel
         if (_live is not { } live || live.PlayerPosition() is not Vec3 me) return;
         double away = new Vec3(m.At.X - me.X, 0, m.At.Y - me.Z).HorizontalLength;
         if (away <= AnimalLure.StopAt) { Notify?.Invoke($"The {m.Name} is already within {AnimalLure.StopAt:0} m"); return; }
-        Notify?.Invoke(Lure(live, [m.Character], away) ? $"Bringing the {m.Name} to you: it stops {AnimalLure.StopAt:0} m away" : $"The {m.Name} can't be called in");
+        Notify?.Invoke(Lure([m.Character], away) ? $"Bringing the {m.Name} to you: it stops {AnimalLure.StopAt:0} m away" : $"The {m.Name} can't be called in");
     }
 
     /// <summary>Calls in the <paramref name="count"/> nearest animals of a species farther than the lure stops (a request's
@@ -370,17 +370,16 @@ public sealed partial class LiveViewModel
         }
         var picked = _animals.Where(a => EspName(a.Kind) == species && a.Position.HorizontalDistanceTo(me) > AnimalLure.StopAt)
             .OrderBy(a => a.Position.HorizontalDistanceTo(me)).Take(count).ToList();
-        Notify?.Invoke(picked.Count > 0 && Lure(live, picked.Select(a => a.Character).ToList(), picked[^1].Position.HorizontalDistanceTo(me))
+        Notify?.Invoke(picked.Count > 0 && Lure(picked.Select(a => a.Character).ToList(), picked[^1].Position.HorizontalDistanceTo(me))
             ? $"Bringing {_lure!.Count} {species} to you: they stop {AnimalLure.StopAt:0} m away" : $"No {species} around you can be called in");
     }
 
     /// <summary>Starts the lure on exactly <paramref name="only"/>, reaching <paramref name="away"/> metres; false when none comes.</summary>
-    private bool Lure(LiveGame live, IReadOnlyCollection<ulong> only, double away)
+    private bool Lure(IReadOnlyCollection<ulong> only, double away)
     {
-        var io = new LiveAnimalMoverIo(live);
-        io.SetAnimals(Candidates());
+        _mover!.SetAnimals(Candidates());
         _lure?.Dispose();
-        _lure = new AnimalLure(io) { Only = only, Radius = Math.Max(AnimalLure.PickRadius, away + 1) };
+        _lure = new AnimalLure(_mover) { Only = only, Radius = Math.Max(AnimalLure.PickRadius, away + 1) };
         _lure.Enabled = true;
         return _lure.Count > 0;
     }
