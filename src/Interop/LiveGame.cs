@@ -68,16 +68,6 @@ public sealed class LiveGame : IDisposable
     public bool IsAlive => _mem.IsAlive;
     public LiveCamera Camera { get; }
 
-    /// <summary>The game's main window; 0 when it has none or has gone.</summary>
-    public nint Window
-    {
-        get
-        {
-            try { using var p = Process.GetProcessById(Pid); return p.MainWindowHandle; }
-            catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return 0; }
-        }
-    }
-
     /// <summary>Copies of the hunter's position are found.</summary>
     public bool PlayerFound { get { lock (_gate) return _player is { Count: > 0 }; } }
 

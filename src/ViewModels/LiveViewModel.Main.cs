@@ -110,8 +110,6 @@ public sealed partial class LiveViewModel
     /// <summary>The ballistics the live aim aids work with; the practice range reads and sets it.</summary>
     public BallisticSetup Setup { get; set; } = new(820, 100, true, true);
 
-    public bool IsLinked => _live != null;
-
     /// <summary>The linked game; null while there is none.</summary>
     public LiveGame? Game => _live;
 
@@ -145,9 +143,6 @@ public sealed partial class LiveViewModel
 
     public string GuideLabel => Guide is { } g
         ? "Guide: " + g.Label + (_me is { } me ? " · " + Units.Distance(me.HorizontalDistanceTo(g.At)) : "") : "";
-
-    /// <summary>Which autopilot runs ("greatone", "diamond", "rarecoat"); null for none.</summary>
-    public string? Autopilot { get; private set; }
 
     public string AutopilotLabel => _autopilot is { } a ? a + " running: press it again to stop" : "";
 
@@ -281,7 +276,7 @@ public sealed partial class LiveViewModel
 
     private void Changed()
     {
-        OnPropertiesChanged(nameof(IsLinked), nameof(LinkLabel), nameof(PlayerUnavailable), nameof(HarvestUnavailable),
+        OnPropertiesChanged(nameof(LinkLabel), nameof(PlayerUnavailable), nameof(HarvestUnavailable),
             nameof(CanTeleport), nameof(OverlayWanted), nameof(GuideLabel), nameof(CashLabel), nameof(PointsLabel),
             nameof(ProgressUnavailable));
         foreach (var c in new[] { TrophyTourCommand, GreatOneCommand, DiamondCommand, RareCoatCommand, TeleportCommand,
@@ -485,8 +480,8 @@ public sealed partial class LiveViewModel
         if (HarvestUnavailable != null) { Notify?.Invoke(title + ": " + HarvestUnavailable); return; }
         if (_live is not { } live || live.PlayerPosition() is not Vec3 me) { Notify?.Invoke(title + ": your hunter isn't readable right now"); return; }
         using var cts = _huntCts = new CancellationTokenSource();
-        (Autopilot, _autopilot) = (key, title);
-        OnPropertiesChanged(nameof(Autopilot), nameof(AutopilotLabel));
+        _autopilot = title;
+        OnPropertyChanged(nameof(AutopilotLabel));
         try
         {
             async Task<bool> Found(Vec3 from)
@@ -517,8 +512,8 @@ public sealed partial class LiveViewModel
         finally
         {
             _huntCts = null;
-            (Autopilot, _autopilot) = (null, null);
-            OnPropertiesChanged(nameof(Autopilot), nameof(AutopilotLabel));
+            _autopilot = null;
+            OnPropertyChanged(nameof(AutopilotLabel));
         }
     }
 
