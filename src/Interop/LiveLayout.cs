@@ -33,7 +33,7 @@ public static class LiveLayout
     public const int CoatStride = 0x14;       // each coat: key hash u32, sex u32, rarity u32, weight u32, Great One u32
 
     // ---- a population record: as the save keeps an animal ----
-    public const int RecordStride = 32;
+    public const int RecordStride = GameData.HerdEditor.AnimalSize;
     public const int RecordGender = 0;        // u8: 1 male, 2 female
     public const int RecordWeight = 4;        // float
     public const int RecordScore = 8;         // float
