@@ -41,10 +41,10 @@ public static class CoatMath
     /// weights 3 and 1 the shares are 0.75 and 1.0, so a roll of 0.8 gives the second coat. An
     /// empty or all-zero table gives null.
     /// </summary>
-    public static Fur? CoatOf(uint seed, IReadOnlyList<(Fur Fur, double Weight)> table)
+    public static T? CoatOf<T>(uint seed, IReadOnlyList<(T Fur, double Weight)> table)
     {
         var total = table.Sum(t => t.Weight);
-        if (total <= 0) return null;
+        if (total <= 0) return default;
         var roll = Roll(seed); double acc = 0;
         foreach (var (fur, w) in table) { acc += w / total; if (acc >= roll) return fur; }
         // Summed fractions can fall just short of 1, so a roll above the last share goes to the

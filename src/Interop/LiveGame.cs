@@ -353,11 +353,9 @@ public sealed class LiveGame : IDisposable
     /// (<see cref="CoatMath.Roll"/> against each coat's share of the weights, sex 0 fitting either).</summary>
     private uint CoatOf(ulong type, (bool Male, bool GreatOne, float Weight, float Score, uint Seed) f)
     {
-        var table = Coats(type).Where(c => f.GreatOne ? c.GreatOne && c.Sex != 2 : !c.GreatOne && (c.Sex == 0 || c.Sex == (f.Male ? 1u : 2u))).ToList();
-        double total = table.Sum(c => (double)c.Weight), roll = CoatMath.Roll(f.Seed), share = 0;
-        foreach (var c in table)
-            if (c.Weight > 0 && (share += c.Weight / total) >= roll) return (uint)c.Entry.Index;
-        return (uint)(table.LastOrDefault(c => c.Weight > 0).Entry.Index);
+        var table = Coats(type).Where(c => f.GreatOne ? c.GreatOne && c.Sex != 2 : !c.GreatOne && (c.Sex == 0 || c.Sex == (f.Male ? 1u : 2u)))
+            .Select(c => (c.Entry, (double)c.Weight)).ToList();
+        return (uint)CoatMath.CoatOf(f.Seed, table).Index;
     }
 
     private (bool Male, bool GreatOne, float Weight, float Score, uint Seed)? Facts(ulong record) =>
