@@ -38,6 +38,7 @@ public sealed class LiveGame : IDisposable
     private Dictionary<ulong, int> _records = new();
     private IReadOnlyList<AnimalRecord>? _saveAnimals;
     private ulong _progress;
+    private bool _progressMissing;
     private FloatSearch? _clock;
     private bool _clockSure;
     private readonly ConcurrentDictionary<uint, ulong> _types = new();
@@ -77,7 +78,8 @@ public sealed class LiveGame : IDisposable
     /// <summary>A scan for the animals around the hunter has run.</summary>
     public bool AnimalsFound { get; private set; }
 
-    public bool ProgressSupported => _progress != 0;
+    /// <summary>False once a search for the save's money and points found nothing.</summary>
+    public bool ProgressSupported => !_progressMissing;
 
     // ---- finding: the slow part, off the UI thread ----
 
@@ -166,6 +168,7 @@ public sealed class LiveGame : IDisposable
     {
         var hits = _mem.FindU32Sequence([(uint)p.Cash, (uint)p.SkillPoints, (uint)p.PerkPoints], LiveLayout.ProgressStride);
         if (hits.Count > 0) _progress = hits[0];
+        _progressMissing = hits.Count == 0;
     }
 
     /// <summary>The game's clock: every float near the save's hour, then, a find at a time, only those that moved on a
