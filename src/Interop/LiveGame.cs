@@ -32,11 +32,13 @@ public sealed class LiveGame : IDisposable
     private readonly MemoryFreezer _freezer;
     private readonly object _gate = new();
     private FloatSearch? _player;
+    private Dictionary<ulong, Domain.Vec2> _playerFound = new();
     private bool _playerSure;
     private volatile ulong[] _characters = [];
     private Dictionary<ulong, int> _records = new();
     private IReadOnlyList<AnimalRecord>? _saveAnimals;
     private ulong _progress;
+    private bool _progressMissing;
     private FloatSearch? _clock;
     private bool _clockSure;
     private readonly ConcurrentDictionary<uint, ulong> _types = new();
@@ -67,16 +69,6 @@ public sealed class LiveGame : IDisposable
     public bool IsAlive => _mem.IsAlive;
     public LiveCamera Camera { get; }
 
-    /// <summary>The game's main window; 0 when it has none or has gone.</summary>
-    public nint Window
-    {
-        get
-        {
-            try { using var p = Process.GetProcessById(Pid); return p.MainWindowHandle; }
-            catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return 0; }
-        }
-    }
-
     /// <summary>Copies of the hunter's position are found.</summary>
     public bool PlayerFound { get { lock (_gate) return _player is { Count: > 0 }; } }
 
@@ -86,7 +78,8 @@ public sealed class LiveGame : IDisposable
     /// <summary>A scan for the animals around the hunter has run.</summary>
     public bool AnimalsFound { get; private set; }
 
-    public bool ProgressSupported => _progress != 0;
+    /// <summary>False once a search for the save's money and points found nothing.</summary>
+    public bool ProgressSupported => !_progressMissing;
 
     // ---- finding: the slow part, off the UI thread ----
 
@@ -113,7 +106,10 @@ public sealed class LiveGame : IDisposable
                 if (Math.Abs(F32(span, i) - saved.X) <= 2 && Math.Abs(F32(span, i + 8) - saved.Y) <= 2 && Math.Abs(F32(span, i + 4)) < 5000)
                     hit(start + (ulong)i);
         }, 12);
-        lock (_gate) { _player = FloatSearch.FromAddresses(_mem, hits); _playerSure = false; }
+        var player = FloatSearch.FromAddresses(_mem, hits);
+        // Where each copy stood on the ground (X, Z) when found, so a move any way is seen.
+        var found = player.Items.ToDictionary(i => i.Address, i => new Domain.Vec2(i.Value, _mem.ReadOr(i.Address + 8, float.NaN)));
+        lock (_gate) { _player = player; _playerFound = found; _playerSure = false; }
     }
 
     /// <summary>Once the hunter has moved, keeps only the copies that moved with it; drops them all when the first no
@@ -128,9 +124,11 @@ public sealed class LiveGame : IDisposable
                 if (!_mem.TryRead(s.Items.First().Address, out float _)) _player = null;
                 return;
             }
-            if (!s.Items.Any(i => Math.Abs(_mem.ReadOr(i.Address, i.Value) - i.Value) > 0.5f)) return;
-            s.Refine((was, now) => Math.Abs(now - was) > 0.5f);
-            _playerSure = s.Count > 0;
+            var moved = s.Items.Where(i => Vec(i.Address) is { } v && new Domain.Vec2(v.X, v.Z).DistanceTo(_playerFound[i.Address]) > 0.5)
+                .Select(i => i.Address).ToList();
+            if (moved.Count == 0) return;
+            _player = FloatSearch.FromAddresses(_mem, moved);
+            _playerSure = _player.Count > 0;
         }
     }
 
@@ -170,6 +168,7 @@ public sealed class LiveGame : IDisposable
     {
         var hits = _mem.FindU32Sequence([(uint)p.Cash, (uint)p.SkillPoints, (uint)p.PerkPoints], LiveLayout.ProgressStride);
         if (hits.Count > 0) _progress = hits[0];
+        _progressMissing = hits.Count == 0;
     }
 
     /// <summary>The game's clock: every float near the save's hour, then, a find at a time, only those that moved on a
@@ -357,11 +356,9 @@ public sealed class LiveGame : IDisposable
     /// (<see cref="CoatMath.Roll"/> against each coat's share of the weights, sex 0 fitting either).</summary>
     private uint CoatOf(ulong type, (bool Male, bool GreatOne, float Weight, float Score, uint Seed) f)
     {
-        var table = Coats(type).Where(c => f.GreatOne ? c.GreatOne && c.Sex != 2 : !c.GreatOne && (c.Sex == 0 || c.Sex == (f.Male ? 1u : 2u))).ToList();
-        double total = table.Sum(c => (double)c.Weight), roll = CoatMath.Roll(f.Seed), share = 0;
-        foreach (var c in table)
-            if (c.Weight > 0 && (share += c.Weight / total) >= roll) return (uint)c.Entry.Index;
-        return (uint)(table.LastOrDefault(c => c.Weight > 0).Entry.Index);
+        var table = Coats(type).Where(c => f.GreatOne ? c.GreatOne && c.Sex != 2 : !c.GreatOne && (c.Sex == 0 || c.Sex == (f.Male ? 1u : 2u)))
+            .Select(c => (c.Entry, (double)c.Weight)).ToList();
+        return (uint)CoatMath.CoatOf(f.Seed, table).Index;
     }
 
     private (bool Male, bool GreatOne, float Weight, float Score, uint Seed)? Facts(ulong record) =>

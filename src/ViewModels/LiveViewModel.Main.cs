@@ -110,8 +110,6 @@ public sealed partial class LiveViewModel
     /// <summary>The ballistics the live aim aids work with; the practice range reads and sets it.</summary>
     public BallisticSetup Setup { get; set; } = new(820, 100, true, true);
 
-    public bool IsLinked => _live != null;
-
     /// <summary>The linked game; null while there is none.</summary>
     public LiveGame? Game => _live;
 
@@ -145,9 +143,6 @@ public sealed partial class LiveViewModel
 
     public string GuideLabel => Guide is { } g
         ? "Guide: " + g.Label + (_me is { } me ? " · " + Units.Distance(me.HorizontalDistanceTo(g.At)) : "") : "";
-
-    /// <summary>Which autopilot runs ("greatone", "diamond", "rarecoat"); null for none.</summary>
-    public string? Autopilot { get; private set; }
 
     public string AutopilotLabel => _autopilot is { } a ? a + " running: press it again to stop" : "";
 
@@ -268,7 +263,7 @@ public sealed partial class LiveViewModel
         {
             s.LivePosition = me is { } p ? new Vec2(p.X, p.Z) : null;
             s.SetLiveAnimals(animals);
-            if (me is { } at && _recorder is { } r && r.Add(at, null, DateTime.UtcNow))
+            if (me is { } at && _recorder is { } r && r.Add(at, live.Hours(), DateTime.UtcNow))
             {
                 s.Track = r.Current!.Points;
                 if (r.Current.Points.Count == 1 || r.Current.Points[^1].Jump) OnPropertyChanged(nameof(HuntRows));
@@ -281,7 +276,7 @@ public sealed partial class LiveViewModel
 
     private void Changed()
     {
-        OnPropertiesChanged(nameof(IsLinked), nameof(LinkLabel), nameof(PlayerUnavailable), nameof(HarvestUnavailable),
+        OnPropertiesChanged(nameof(LinkLabel), nameof(PlayerUnavailable), nameof(HarvestUnavailable),
             nameof(CanTeleport), nameof(OverlayWanted), nameof(GuideLabel), nameof(CashLabel), nameof(PointsLabel),
             nameof(ProgressUnavailable));
         foreach (var c in new[] { TrophyTourCommand, GreatOneCommand, DiamondCommand, RareCoatCommand, TeleportCommand,
@@ -356,7 +351,7 @@ public sealed partial class LiveViewModel
         if (_live is not { } live || live.PlayerPosition() is not Vec3 me) return;
         double away = new Vec3(m.At.X - me.X, 0, m.At.Y - me.Z).HorizontalLength;
         if (away <= AnimalLure.StopAt) { Notify?.Invoke($"The {m.Name} is already within {AnimalLure.StopAt:0} m"); return; }
-        Notify?.Invoke(Lure(live, [m.Character], away) ? $"Bringing the {m.Name} to you: it stops {AnimalLure.StopAt:0} m away" : $"The {m.Name} can't be called in");
+        Notify?.Invoke(Lure([m.Character], away) ? $"Bringing the {m.Name} to you: it stops {AnimalLure.StopAt:0} m away" : $"The {m.Name} can't be called in");
     }
 
     /// <summary>Calls in the <paramref name="count"/> nearest animals of a species farther than the lure stops (a request's
@@ -370,17 +365,16 @@ public sealed partial class LiveViewModel
         }
         var picked = _animals.Where(a => EspName(a.Kind) == species && a.Position.HorizontalDistanceTo(me) > AnimalLure.StopAt)
             .OrderBy(a => a.Position.HorizontalDistanceTo(me)).Take(count).ToList();
-        Notify?.Invoke(picked.Count > 0 && Lure(live, picked.Select(a => a.Character).ToList(), picked[^1].Position.HorizontalDistanceTo(me))
+        Notify?.Invoke(picked.Count > 0 && Lure(picked.Select(a => a.Character).ToList(), picked[^1].Position.HorizontalDistanceTo(me))
             ? $"Bringing {_lure!.Count} {species} to you: they stop {AnimalLure.StopAt:0} m away" : $"No {species} around you can be called in");
     }
 
     /// <summary>Starts the lure on exactly <paramref name="only"/>, reaching <paramref name="away"/> metres; false when none comes.</summary>
-    private bool Lure(LiveGame live, IReadOnlyCollection<ulong> only, double away)
+    private bool Lure(IReadOnlyCollection<ulong> only, double away)
     {
-        var io = new LiveAnimalMoverIo(live);
-        io.SetAnimals(Candidates());
+        _mover!.SetAnimals(Candidates());
         _lure?.Dispose();
-        _lure = new AnimalLure(io) { Only = only, Radius = Math.Max(AnimalLure.PickRadius, away + 1) };
+        _lure = new AnimalLure(_mover) { Only = only, Radius = Math.Max(AnimalLure.PickRadius, away + 1) };
         _lure.Enabled = true;
         return _lure.Count > 0;
     }
@@ -408,9 +402,12 @@ public sealed partial class LiveViewModel
     {
         if (_live?.PlayerPosition() is not Vec3 me) return;
         var here = new TravelStop(me, null, "Where you were");
-        if ((back ? _travel.Back(here) : _travel.Forward(here)) is not { Position: Vec3 at } stop) return;
-        if (await TeleportAsync(new TeleportTarget(new Vec2(at.X, at.Z), at.Y, stop.Label), null, false))
+        if ((back ? _travel.Back(here) : _travel.Forward(here)) is not { } stop) return;
+        if (stop.Position is Vec3 at && await TeleportAsync(new TeleportTarget(new Vec2(at.X, at.Z), at.Y, stop.Label), null, false))
             Notify?.Invoke((back ? "Back: " : "Forward: ") + stop.Describe);
+        // Not moved: the step is undone, so the stop stays where it was.
+        else if (back) _travel.Forward(stop);
+        else _travel.Back(stop);
     }
 
     /// <summary>This session's travel history, newest first.</summary>
@@ -483,8 +480,8 @@ public sealed partial class LiveViewModel
         if (HarvestUnavailable != null) { Notify?.Invoke(title + ": " + HarvestUnavailable); return; }
         if (_live is not { } live || live.PlayerPosition() is not Vec3 me) { Notify?.Invoke(title + ": your hunter isn't readable right now"); return; }
         using var cts = _huntCts = new CancellationTokenSource();
-        (Autopilot, _autopilot) = (key, title);
-        OnPropertiesChanged(nameof(Autopilot), nameof(AutopilotLabel));
+        _autopilot = title;
+        OnPropertyChanged(nameof(AutopilotLabel));
         try
         {
             async Task<bool> Found(Vec3 from)
@@ -515,8 +512,8 @@ public sealed partial class LiveViewModel
         finally
         {
             _huntCts = null;
-            (Autopilot, _autopilot) = (null, null);
-            OnPropertiesChanged(nameof(Autopilot), nameof(AutopilotLabel));
+            _autopilot = null;
+            OnPropertyChanged(nameof(AutopilotLabel));
         }
     }
 
