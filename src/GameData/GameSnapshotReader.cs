@@ -41,7 +41,7 @@ public static class GameSnapshotReader
         SourcePrefixes.Any(p => fileName.StartsWith(p, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// Only reserveworlddata_adf is required; if it is missing or unreadable, this throws
+    /// Only reserveworlddata_adf is required; if it is missing, empty or unreadable, this throws
     /// InvalidDataException. Any other file can be absent or unreadable, and the snapshot is built
     /// without it.
     /// </summary>
@@ -76,6 +76,7 @@ public static class GameSnapshotReader
                 {
                     // A manual-backup slot nothing was ever written to.
                     sources.Add(new SourceFile(file, written, "empty"));
+                    if (required) throw new InvalidDataException(file + " in " + folder.Path + " is empty.");
                     return null!;
                 }
                 var root = SaveContainer.Read(bytes).Read() as Dictionary<string, object?>;

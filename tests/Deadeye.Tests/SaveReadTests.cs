@@ -32,7 +32,7 @@ public class SaveReadTests
     }
 
     [Fact]
-    public void A_missing_required_file_throws_and_a_missing_optional_one_warns()
+    public void A_missing_or_empty_required_file_throws_and_a_missing_optional_one_warns()
     {
         var folder = Standard();
         File.Delete(Path.Combine(folder.Path, "animal_population_3"));
@@ -43,6 +43,8 @@ public class SaveReadTests
         File.WriteAllText(Path.Combine(folder.Path, "hunting_log_adf"), "broken");
         Assert.Contains(GameSnapshotReader.Read(folder).Warnings, w => w.StartsWith("hunting_log_adf"));
 
+        File.WriteAllBytes(Path.Combine(folder.Path, "reserveworlddata_adf"), new byte[64]);
+        Assert.Throws<InvalidDataException>(() => GameSnapshotReader.Read(folder));
         File.Delete(Path.Combine(folder.Path, "reserveworlddata_adf"));
         Assert.Throws<InvalidDataException>(() => GameSnapshotReader.Read(folder));
     }
