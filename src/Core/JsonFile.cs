@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Deadeye.Core;
 
-/// <summary>A value read by <see cref="JsonFile.Load{T}"/>, with why the fallback was used.</summary>
+/// <summary>A value read by <see cref="JsonFile.Load{T}"/>, with why the fallback was used for a file that is there.</summary>
 public sealed record JsonLoad<T>(T Value, string? Warning);
 
 /// <summary>Reads and writes the app's small JSON files.</summary>
@@ -10,12 +10,12 @@ public static class JsonFile
 {
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
 
-    /// <summary>Reads <paramref name="path"/>; a missing or broken file gives the fallback and a warning, never an exception.</summary>
+    /// <summary>Reads <paramref name="path"/>; a missing file gives the fallback, an empty or broken one the fallback and a warning, never an exception.</summary>
     public static JsonLoad<T> Load<T>(string path, Func<T> fallback)
     {
         try
         {
-            if (!File.Exists(path)) return new(fallback(), $"{Path.GetFileName(path)} not found; starting empty");
+            if (!File.Exists(path)) return new(fallback(), null);
             var value = JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options);
             return value is null ? new(fallback(), $"{Path.GetFileName(path)} is empty; starting empty") : new(value, null);
         }

@@ -7,14 +7,14 @@ public class CoreTests
     private sealed record Sample(string Name, int Count);
 
     [Fact]
-    public void JsonFile_falls_back_with_a_warning_and_round_trips()
+    public void JsonFile_falls_back_warning_only_for_a_broken_file_and_round_trips()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var path = Path.Combine(dir, "sub", "a.json");
 
         var missing = JsonFile.Load(path, () => new Sample("fallback", 0));
         Assert.Equal("fallback", missing.Value.Name);
-        Assert.NotNull(missing.Warning);
+        Assert.Null(missing.Warning);
 
         JsonFile.Save(path, new Sample("kept", 3));
         var read = JsonFile.Load(path, () => new Sample("fallback", 0));
