@@ -28,8 +28,9 @@ public sealed partial class MainViewModel
     /// <summary>The Grind page; null without a session.</summary>
     public GrindViewModel? Grind { get; private set; }
 
-    // Records the history once at the start (the page does it again on each rescan). A nickname the
-    // page saves is stamped on the session's snapshot, so the map shows it.
+    // Records the history once at the start (the page does it again on each rescan), and starts the
+    // Changer's read of the game's data. A nickname the page saves is stamped on the session's
+    // snapshot, so the map shows it.
     partial void StartPages(HuntSession session)
     {
         Grind = new GrindViewModel(session, () => Names, names =>
@@ -42,6 +43,14 @@ public sealed partial class MainViewModel
         Changer.Notify += m => Status = m;
         Changer.QueueChanged += QueueChanged;
         Hunter!.ProgressQueued += QueueChanged;
+        // The score ranges and coats the Grind page and the map show come with the Changer's read.
+        Changer.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(ChangerViewModel.IsLoaded)) return;
+            Grind?.RefreshPipeline();
+            session.Redraw();
+        };
+        Changer.EnsureLoaded();
     }
 
     /// <summary>The Changer page; null without a session. Its messages go to the status line.</summary>
@@ -112,6 +121,8 @@ public sealed partial class MainViewModel
     {
         if (_applying) return;
         _applying = true;
+        // The bar hides once nothing is pending, so the message goes to the status line too.
+        void Abandon(string message) { ApplyBar.Abandoned(message); Status = message; }
         try
         {
             var game = GameRestarter.Find();
@@ -122,7 +133,7 @@ public sealed partial class MainViewModel
                 Status = "Closing the game to write your changes…";
                 if (!GameRestarter.RequestClose(g.Window) || !await GameRestarter.WaitForExitAsync(g.Pid, TimeSpan.FromMinutes(2)))
                 {
-                    ApplyBar.Abandoned("The game didn't close, so nothing was written yet. It is written when you close the game.");
+                    Abandon("The game didn't close, so nothing was written yet. It is written when you close the game.");
                     return;
                 }
             }
@@ -131,16 +142,16 @@ public sealed partial class MainViewModel
             if (game is null) { ApplyBar.Restarted(); return; }
             if (gameDir is null || GameRestarter.SteamAppId(gameDir) is not { } app)
             {
-                ApplyBar.Abandoned("Steam's record of the game wasn't found: start the game yourself.");
+                Abandon("Steam's record of the game wasn't found: start the game yourself.");
                 return;
             }
             GameRestarter.Launch(app);
             if (await GameBack()) ApplyBar.Restarted();
-            else ApplyBar.Abandoned("The game didn't start again by itself: start it from Steam.");
+            else Abandon("The game didn't start again by itself: start it from Steam.");
         }
         catch (InvalidOperationException e)
         {
-            ApplyBar.Abandoned(e.Message);
+            Abandon(e.Message);
         }
         finally
         {
