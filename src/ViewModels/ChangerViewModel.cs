@@ -593,6 +593,7 @@ public sealed partial class ChangerViewModel : ObservableObject
     public void SetArea(Vec2 center)
     {
         _areaCenter = center;
+        ClearAreaPressureCommand.Refresh();
         Section = ChangerSection.Herd;
         // Setting Scope already replans through its setter, so the code returns early. When the
         // scope is already Area, the label and plan are refreshed by hand.
