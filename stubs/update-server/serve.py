@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stands in for the update server (updates.example) that Chromefern.Update talks to: serves a
 # release feed (/feed.json) and one package on 127.0.0.1, for Deadeye's Updates section to use.
-#   python3 stubs/update-server/serve.py PACKAGE [--version 1.0.1] [--port 8642] [--minimum V] [--note TEXT]...
+#   python3 stubs/update-server/serve.py PACKAGE [--version 1.0.1] [--port 8642] [--minimum V] [--note TEXT]... [--notes-url URL]
 import argparse, hashlib, http.server, json, os
 from urllib.parse import quote
 
@@ -10,6 +10,7 @@ ap.add_argument("package", help="the file offered as the new build (an .exe that
 ap.add_argument("--version", default="1.0.1", help="the version the feed offers")
 ap.add_argument("--minimum", help="the lowest version still allowed (older builds are told to update)")
 ap.add_argument("--note", action="append", default=[], help="a release-notes line (repeatable)")
+ap.add_argument("--notes-url", help="the link What's new opens (Deadeye opens only https)")
 ap.add_argument("--port", type=int, default=8642)
 args = ap.parse_args()
 
@@ -21,7 +22,7 @@ feed = json.dumps({
     "version": args.version,
     "minimumVersion": args.minimum,
     "notes": args.note,
-    "notesUrl": None,
+    "notesUrl": args.notes_url,
     "url": path.lstrip("/"),
     "sha256": hashlib.sha256(body).hexdigest(),
 }, indent=2).encode()
