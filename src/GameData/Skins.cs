@@ -35,14 +35,15 @@ public sealed class SkinItem
     public override string ToString() => Name;
 }
 
-/// <summary>Which bundles carry weapon and ATV files, cached per game version.</summary>
+/// <summary>Which bundles carry weapon, ATV and animal model files, cached per game version.</summary>
 public sealed class SkinIndex
 {
-    /// <summary>The folders a weapon or ATV file lives under.</summary>
+    /// <summary>The folders a weapon or ATV file lives under, and the animals' models (the live link's AnimalLooks).</summary>
     public static readonly string[] Prefixes =
     {
         "models/hp_weapons/", "models/vehicles/01_land/v001_car_atv/",
         "editor/entities/hp_weapons/", "editor/entities/vehicles/01_land/v001_car_atv/",
+        "models/hp_characters/animals/",
     };
 
     /// <summary>One bundle and the weapon or ATV entries it carries.</summary>
@@ -53,11 +54,11 @@ public sealed class SkinIndex
         public List<string> Entries { get; set; } = new();
     }
 
-    public int Schema { get; set; } = 1;
+    public int Schema { get; set; } = 2;
     public string GameVersion { get; set; } = "";
     public List<Bundle> Bundles { get; set; } = new();
 
-    /// <summary>Whether a contained file is a weapon or an ATV at all.</summary>
+    /// <summary>Whether a contained file is a weapon, an ATV or an animal's model at all.</summary>
     public static bool Interesting(string name) => Prefixes.Any(p => name.StartsWith(p, StringComparison.Ordinal));
 }
 
@@ -119,6 +120,15 @@ public sealed class SkinCatalog
     public static SkinCatalog Load(string gameDir, Action<string> progress = null)
     {
         var archives = GameArchives.Shared(gameDir);
+        var index = LoadIndex(gameDir, progress);
+        var text = ReadText(archives);
+        return new SkinCatalog(archives, index, ListItems(index, text));
+    }
+
+    /// <summary>The index of this game version, from the cache, else built by walking the archives and cached.</summary>
+    public static SkinIndex LoadIndex(string gameDir, Action<string> progress = null)
+    {
+        var archives = GameArchives.Shared(gameDir);
         var version = GameVersion(gameDir);
         var cached = CachePath(version);
 
@@ -128,7 +138,7 @@ public sealed class SkinCatalog
             var loaded = JsonFile.Load(cached, () => new SkinIndex()).Value;
             // A cached index is used only when its schema, game version and non-empty bundle list
             // all match. An empty index is rebuilt on every load.
-            if (loaded.Schema == 1 && loaded.GameVersion == version && loaded.Bundles.Count > 0)
+            if (loaded.Schema == 2 && loaded.GameVersion == version && loaded.Bundles.Count > 0)
                 index = loaded;
         }
 
@@ -141,9 +151,7 @@ public sealed class SkinCatalog
             try { JsonFile.Save(cached, index); }
             catch (IOException e) { Log.Warn("Skins: couldn't cache the index: " + e.Message); }
         }
-
-        var text = ReadText(archives);
-        return new SkinCatalog(archives, index, ListItems(index, text));
+        return index;
     }
 
     public static string GameVersion(string gameDir)

@@ -69,7 +69,7 @@ public sealed record AnimalLook(string Species, bool? Male, string? Coat, bool G
 }
 
 /// <summary>The game's animal models, loaded from the embedded text table
-/// (<c>AnimalModels.txt</c>), keyed by the lookup3 hash of the model path.</summary>
+/// (<c>AnimalModels.txt</c>), else read from the installed game's bundles, keyed by the lookup3 hash of the model path.</summary>
 public static class AnimalLooks
 {
     /// <summary>
@@ -77,13 +77,27 @@ public static class AnimalLooks
     /// </summary>
     private static readonly Lazy<Dictionary<uint, AnimalLook>> All = new(Load);
 
-    /// <summary>How many distinct models are known.</summary>
-    public static int Count => All.Value.Count;
+    /// <summary>The models found in the game's bundles (<see cref="ReadGame"/>).</summary>
+    private static volatile Dictionary<uint, AnimalLook>? _fromGame;
 
-    public static AnimalLook? Find(uint pathHash) => All.Value.GetValueOrDefault(pathHash);
+    /// <summary>AnimalModels.txt's table, else the game's once read.</summary>
+    private static Dictionary<uint, AnimalLook> Table => All.Value.Count == 0 && _fromGame is { } game ? game : All.Value;
+
+    /// <summary>How many distinct models are known.</summary>
+    public static int Count => Table.Count;
+
+    public static AnimalLook? Find(uint pathHash) => Table.GetValueOrDefault(pathHash);
 
     /// <summary>The hashes of every known model, for finding animals in the game's memory.</summary>
-    public static IReadOnlyCollection<uint> Hashes => All.Value.Keys;
+    public static IReadOnlyCollection<uint> Hashes => Table.Keys;
+
+    /// <summary>When AnimalModels.txt holds no model: the animal models listed in the installed game's bundles, from
+    /// the index the Skins page keeps (cached per game version). Slow the first time: call it off the UI thread.</summary>
+    public static void ReadGame(string gameDir)
+    {
+        if (Count > 0) return;
+        _fromGame = Build(SkinCatalog.LoadIndex(gameDir).Bundles.SelectMany(b => b.Entries));
+    }
 
     private static Dictionary<uint, AnimalLook> Load()
     {

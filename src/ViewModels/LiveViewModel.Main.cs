@@ -39,6 +39,7 @@ public sealed partial class LiveViewModel
     private int _busy, _ticks;
     private long _foundAt = long.MinValue / 2;
     private Task? _finding;
+    private volatile bool _readingModels;
     private int _tourIndex = -1;
     private CancellationTokenSource? _huntCts;
     private AnimalTypes? _types;
@@ -126,7 +127,8 @@ public sealed partial class LiveViewModel
 
     /// <summary>Why the trophy autopilots can't run; null when they can.</summary>
     public string? HarvestUnavailable => PlayerUnavailable ?? (_live!.AnimalsFound ? null
-        : AnimalLooks.Count == 0 ? "Deadeye knows none of the game's animal models (AnimalModels.txt), so it can't find the animals"
+        : _readingModels ? "Deadeye is reading the game's animal models from its files"
+        : AnimalLooks.Count == 0 ? "Deadeye knows none of the game's animal models (AnimalModels.txt or the game's files), so it can't find the animals"
         : "the animals around you are still being looked for");
 
     public bool CanTeleport => PlayerUnavailable == null;
@@ -136,6 +138,7 @@ public sealed partial class LiveViewModel
 
     public string LinkLabel => _live is { } live
         ? $"Linked to the game (process {live.Pid})" + (PlayerUnavailable is { } why ? ": " + why : "")
+            + (_readingModels ? " · reading the game's animal models…" : "")
         : _linkProblem ?? "The game is needed: start it and Deadeye links to it (Inject) by itself. Everything that reads your saves works without it.";
 
     /// <summary>Where the Guide points, and its label; null when it points nowhere.</summary>
@@ -205,6 +208,11 @@ public sealed partial class LiveViewModel
         {
             var live = _live = LiveGame.Attach(pid);
             _foundAt = long.MinValue / 2;
+            if (AnimalLooks.Count == 0 && !_readingModels)
+            {
+                _readingModels = true;
+                _ = Task.Run(ReadModels);
+            }
             _onUi(() =>
             {
                 _linkProblem = null;
@@ -217,6 +225,20 @@ public sealed partial class LiveViewModel
         {
             _onUi(() => { _linkProblem = e.Message; OnPropertyChanged(nameof(LinkLabel)); });
         }
+    }
+
+    /// <summary>Without AnimalModels.txt's list, the animal models from the running game's folder or the found
+    /// install; the animals are looked for again once they are in.</summary>
+    private void ReadModels()
+    {
+        try { if ((GameArchives.RunningGameDir() ?? _gameDir) is { } dir) AnimalLooks.ReadGame(dir); }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            Log.Warn("Live link: the game's animal models weren't read: " + e.Message);
+        }
+        _readingModels = false;
+        _foundAt = long.MinValue / 2;
+        _onUi(Changed);
     }
 
     private static void Find(LiveGame live, GameSnapshot? save)

@@ -295,23 +295,7 @@ public sealed class OddsViewModel : ObservableObject
   /// <summary>
   /// The game folder, preferring the running game's own install.
   /// </summary>
-  internal static string? GameDir()
-  {
-    try
-    {
-      // A process whose main module can't be named is skipped. The next one is tried, and failing
-      // all, discovery.
-      foreach (var p in Process.GetProcessesByName("theHunterCotW_F"))
-        using (p)
-          if (p.MainModule?.FileName is { } path)
-            return Path.GetDirectoryName(path);
-    }
-    catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception)
-    {
-      // Not running, or not readable: fall through to discovery.
-    }
-    return GameArchives.FindGameDir();
-  }
+  internal static string? GameDir() => GameArchives.RunningGameDir() ?? GameArchives.FindGameDir();
 
   private void UsePreset(OddsProfile preset)
   {

@@ -85,4 +85,15 @@ public class LiveTests
         session.RadarFilter = HuntSession.RadarNoBirds;
         Assert.Equal([1ul, 3ul], session.ShownLiveAnimals.Select(a => a.Character));
     }
+
+    [Fact]
+    public void Without_a_model_list_the_link_knows_the_animal_models_in_the_games_bundles()
+    {
+        const string wolf = "models/hp_characters/animals/gray_wolf/gray_wolf_male_01.modelc";
+        var game = GameFolder.Create(("editor/entities/hp_characters/animals/gray_wolf.ee",
+            GameFolder.Bundle((wolf, [1]), ("models/hp_weapons/rifle/rifle.modelc", [2]))));
+        AnimalLooks.ReadGame(game);
+        Assert.Equal(1, AnimalLooks.Count);
+        Assert.Equal("gray_wolf", AnimalLooks.Find(Lookup3.Hash(wolf))?.Species);
+    }
 }
