@@ -72,6 +72,9 @@ public sealed class LiveCamera
         }
     }
 
+    /// <summary>Whether <paramref name="at"/> is a pose matrix's eye (or position) row.</summary>
+    internal bool IsEye(ulong at) => Read(at) is not null;
+
     /// <summary>The pose whose eye is at <paramref name="eye"/>, when the three rows before it are unit axes at right
     /// angles.</summary>
     private CameraPose? Read(ulong eye)

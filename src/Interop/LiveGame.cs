@@ -97,7 +97,8 @@ public sealed class LiveGame : IDisposable
         Camera.Find();
     }
 
-    /// <summary>Every X Y Z of floats within 2 m of where the save last put the hunter (any height).</summary>
+    /// <summary>Every X Y Z of floats within 2 m of where the save last put the hunter (any height), but a pose matrix's
+    /// position row.</summary>
     private void FindPlayer(Domain.Vec2 saved)
     {
         var hits = _mem.Scan((span, start, hit) =>
@@ -106,7 +107,8 @@ public sealed class LiveGame : IDisposable
                 if (Math.Abs(F32(span, i) - saved.X) <= 2 && Math.Abs(F32(span, i + 8) - saved.Y) <= 2 && Math.Abs(F32(span, i + 4)) < 5000)
                     hit(start + (ulong)i);
         }, 12);
-        var player = FloatSearch.FromAddresses(_mem, hits);
+        // The camera's eye row (a pose matrix, LiveLayout) moves with the hunter but is no copy of it.
+        var player = FloatSearch.FromAddresses(_mem, hits.Where(h => !Camera.IsEye(h)));
         // Where each copy stood on the ground (X, Z) when found, so a move any way is seen.
         var found = player.Items.ToDictionary(i => i.Address, i => new Domain.Vec2(i.Value, _mem.ReadOr(i.Address + 8, float.NaN)));
         lock (_gate) { _player = player; _playerFound = found; _playerSure = false; }
