@@ -57,7 +57,8 @@ public sealed class AnimalLure : AnimalShowBase
                 if (Io.AnimalAt(ch) is not { } pos) { _coming.Remove(ch); continue; }
                 Vec3 to = new(me.X - pos.X, 0, me.Z - pos.Z);
                 double d = to.HorizontalLength;
-                if (d <= StopAt) { Io.Put(ch, pos, default); _coming.Remove(ch); Arrived++; continue; }
+                // Positions are 32-bit floats: one brought to StopAt may read a fraction of a millimetre beyond it.
+                if (d <= StopAt + 0.01) { Io.Put(ch, pos, default); _coming.Remove(ch); Arrived++; continue; }
                 // The step never passes StopAt. At d = 26 m and dt = 0.5 s it is min(1, 3.5) = 1
                 // m.
                 double step = Math.Min(d - StopAt, Speed * dt);

@@ -90,6 +90,13 @@ public class ControlsTests
         Assert.Equal(25, game.Beasts[1].At.HorizontalDistanceTo(game.Player), 3);
         Assert.Equal((1, 0), (lure.Arrived, lure.Count));
         Assert.Equal(new Vec3(0, 0, 50), game.Beasts[2].At);
+
+        // The game keeps floats: an animal brought to StopAt reads a little beyond it, and has arrived.
+        var near = new FakeGame().Add(1, "Red Deer", "deer", new(0, 0, AnimalLure.StopAt + 4e-5));
+        var held = new AnimalLure(near) { Manual = true };
+        held.Enabled = true;
+        held.Step(0, 0.1);
+        Assert.Equal((1, 0, default(Vec3)), (held.Arrived, held.Count, near.Beasts[1].Velocity));
     }
 
     [Fact]
