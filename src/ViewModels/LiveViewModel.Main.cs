@@ -156,11 +156,16 @@ public sealed partial class LiveViewModel
     public IReadOnlyList<AimCandidate> Candidates() =>
         _animals.Select(a => new AimCandidate(a.Character, EspName(a.Kind), a.Group, a.Position)).ToList();
 
+    /// <summary>The AI hunter's targets: the animals around the hunter that the radar's Show filter keeps.</summary>
+    public IReadOnlyList<HuntTarget> HuntTargets() => _session is { } s
+        ? [.. s.ShownLiveAnimals.Select(m => new HuntTarget(m.Character, m.Name, new Vec3(m.At.X, m.Height, m.At.Y)))]
+        : [.. Candidates().Select(a => new HuntTarget(a.Character, a.Name, a.LastSeen))];
+
     private ControlIos NewIos(LiveGame live)
     {
         _mover = new LiveAnimalMoverIo(live);
         return new ControlIos(_mover, live.Camera.Pose, new LiveRodeoIo(live, Candidates), new LiveGravityIo(live, Candidates),
-            new LiveAutoHuntIo(live, () => Candidates().Select(a => new HuntTarget(a.Character, a.Name, a.LastSeen)).ToList(), (at, h, n) => TeleportAsync(new TeleportTarget(at, h, n), null, false)),
+            new LiveAutoHuntIo(live, HuntTargets, (at, h, n) => TeleportAsync(new TeleportTarget(at, h, n), null, false)),
             new LiveTracerIo(live.Camera, live.Pid), new LiveHitWatchIo(live, () => _animals), live.Freezer);
     }
 

@@ -1,4 +1,5 @@
 using Deadeye.Domain;
+using Deadeye.GameData;
 using Deadeye.Interop;
 using Deadeye.ViewModels;
 
@@ -55,7 +56,9 @@ sealed class FakeGame : IAnimalMoverIo, IRodeoIo, IGravityIo, IAutoHuntIo, ITrac
 
     IReadOnlyList<(ulong Character, string Name, Vec3 At)> IHitWatchIo.Animals() => Beasts.Select(b => (b.Key, b.Value.Name, b.Value.At)).ToList();
 
-    public IEnumerable<HuntTarget> Targets() => Beasts.Select(b => new HuntTarget(b.Key, b.Value.Name, b.Value.At));
+    /// <summary>Where the AI hunter's targets come from when the program hands them in (the Live page's radar).</summary>
+    public Func<IEnumerable<HuntTarget>>? Radar;
+    public IEnumerable<HuntTarget> Targets() => Radar?.Invoke() ?? Beasts.Select(b => new HuntTarget(b.Key, b.Value.Name, b.Value.At));
     public Vec3? Drawn(ulong character) => AnimalAt(character);
     public double? ViewPitch() => 0;
     public Task LevelView(double pitch, CancellationToken token) => Task.CompletedTask;
@@ -185,6 +188,15 @@ public class ControlsTests
 
         var far = new FakeGame().Add(1, "Red Deer", "deer", new(0, 0, AutoHunter.MaxRange + 1));
         Assert.Equal(HuntOutcome.NothingInRange, (await new AutoHunter(far).HuntOnceAsync(CancellationToken.None)).Outcome);
+
+        // With the map's radar on Gray Wolf, the nearer deer is left alone.
+        var session = new HuntSession(GameSnapshotReader.Read(SaveFiles.Standard()), new PinStore());
+        session.SetLiveAnimals([new LiveAnimal(1, "gray_wolf", "wolves", new(0, 0, 50), null, 0), new LiveAnimal(2, "red_deer", "deer", new(0, 0, 30), null, 0)]);
+        session.RadarFilter = "Gray Wolf";
+        using var live = new LiveViewModel(session, null, a => a());
+        var radar = new FakeGame().Add(1, "Gray Wolf", "wolves", new(0, 0, 50)).Add(2, "Red Deer", "deer", new(0, 0, 30));
+        radar.Radar = live.HuntTargets;
+        Assert.Equal("Gray Wolf", (await new AutoHunter(radar).HuntOnceAsync(CancellationToken.None)).Name);
     }
 
     [Fact]
