@@ -205,10 +205,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [
         ("overlay", "Overlay panel", Overlay.TogglePanel),
         ("listen", "Listen for a request", () => _ = Ask.ListenAsync()),
-        ("tour", "Trophy tour", () => Live.TrophyTourCommand.Execute(null)),
-        ("great-one", "Great One autopilot", () => Live.GreatOneCommand.Execute(null)),
-        ("diamond", "Diamond autopilot", () => Live.DiamondCommand.Execute(null)),
-        ("rare-coat", "Rare coat autopilot", () => Live.RareCoatCommand.Execute(null)),
+        ("tour", "Trophy tour", () => Live.TrophyTour()),
+        ("great-one", "Great One autopilot", () => Live.GreatOneAutopilot()),
+        ("diamond", "Diamond autopilot", () => Live.DiamondAutopilot()),
+        ("rare-coat", "Rare coat autopilot", () => Live.RareCoatAutopilot()),
         ("clean-view", "Clean view", () => Live.CleanView = !Live.CleanView),
     ], OnUi);
 
