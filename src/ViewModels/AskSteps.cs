@@ -4,8 +4,9 @@ namespace Deadeye.ViewModels;
 
 /// <summary>
 /// A request, typed or heard, as the steps to carry out: the phrases VoiceCommands listens for ("bring 3 moose",
-/// "take me to the nearest bear", "turn on tracers", "noon"), several joined by "and", "then" or commas. A part that
-/// is none of them is a NotUnderstood step.
+/// "take me to the nearest bear", "turn on tracers", "noon", "hunt a moose", "track the nearest bear", "show only
+/// moose", "everything off", "go back"), several joined by "and", "then" or commas. A part that is none of them is a
+/// NotUnderstood step.
 /// </summary>
 public static class AskSteps
 {
@@ -19,6 +20,13 @@ public static class AskSteps
     {
         ["midnight"] = 0, ["dawn"] = 5, ["sunrise"] = 6, ["morning"] = 8, ["noon"] = 12, ["midday"] = 12,
         ["afternoon"] = 15, ["sunset"] = 18, ["dusk"] = 19, ["evening"] = 20, ["night"] = 22,
+    };
+
+    /// <summary>VoiceCommands' phrases that stand alone: a hunt of the nearest animal, the radar showing every animal.</summary>
+    static readonly Dictionary<string, AskKind> Alone = new()
+    {
+        ["hunt"] = AskKind.Hunt, ["show everything"] = AskKind.Show, ["everything off"] = AskKind.AllOff,
+        ["back"] = AskKind.Back, ["go back"] = AskKind.Back,
     };
 
     /// <param name="controls">The controls a request can turn on or off, by id and name.</param>
@@ -57,6 +65,15 @@ public static class AskSteps
             return new(same, said, sameId);
         if (Times.TryGetValue(Skip(said, "make it", "set the time to", "time"), out var hours))
             return new(AskKind.SetClock, said, Hours: hours);
+        if (Alone.TryGetValue(said, out var alone))
+            return new(alone, said);
+        if (After(said, "hunt", "kill", "shoot") is { } hunt
+            && Species(Skip(hunt.EndsWith(" for me") ? hunt[..^" for me".Length] : hunt, "a", "an", "the"), species) is { } prey)
+            return new(AskKind.Hunt, said, Species: prey);
+        if (After(said, "track") is { } track && Species(Skip(Skip(track, "the", "a"), "nearest"), species) is { } tracked)
+            return new(AskKind.Track, said, Species: tracked);
+        if (After(said, "show only", "show me only", "only show", "show") is { } show && Species(show, species) is { } shown)
+            return new(AskKind.Show, said, Species: shown);
         return new(AskKind.NotUnderstood, said);
     }
 

@@ -39,6 +39,13 @@ public sealed class AskViewModel : ObservableObject
     public IReadOnlyList<(string Id, string Name)> Controls { get; set; } = [];
     public Action<string, bool>? SetControl { get; set; }
 
+    /// <summary>The AI hunter on a species (null: the nearest animal), the Guide on the nearest of a species, the
+    /// radar's Show filter (null: every animal), and the Live page's Back.</summary>
+    public Action<string?>? Hunt { get; set; }
+    public Action<string>? Track { get; set; }
+    public Action<string?>? Show { get; set; }
+    public Action? Back { get; set; }
+
     /// <summary>The typed request.</summary>
     public string Text
     {
@@ -62,6 +69,17 @@ public sealed class AskViewModel : ObservableObject
                 case AskKind.Bring: _bring(step.Species!, step.Count); break;
                 case AskKind.GoToNearest: _goToNearest(step.Species!); break;
                 case AskKind.SetClock: _setClock(step.Hours); break;
+                case AskKind.Hunt: Hunt?.Invoke(step.Species); break;
+                case AskKind.Track: Track?.Invoke(step.Species!); break;
+                case AskKind.Show:
+                    Show?.Invoke(step.Species);
+                    Notify?.Invoke(step.Species is { } shown ? $"The radar shows only {shown}" : "The radar shows every animal");
+                    break;
+                case AskKind.AllOff:
+                    foreach (var (id, _) in Controls) SetControl?.Invoke(id, false);
+                    Notify?.Invoke("Every control is off");
+                    break;
+                case AskKind.Back: Back?.Invoke(); break;
                 default: Notify?.Invoke($"Deadeye didn't understand \"{step.Said}\""); break;
             }
         }

@@ -412,12 +412,28 @@ public sealed partial class LiveViewModel
     /// <summary>Takes the hunter 60 m short of the nearest animal of a species (a request's "take me to the nearest bear").</summary>
     public async void GoToNearest(string species)
     {
+        if (Nearest("Go to the nearest " + species, species) is { } nearest && await GoToAnimal(nearest.Position, species))
+            Notify?.Invoke($"The {species} is 60 m ahead; the Guide is on it");
+    }
+
+    /// <summary>Points the Guide at the nearest animal of a species without moving the hunter (a request's "track the
+    /// nearest moose").</summary>
+    public void TrackNearest(string species)
+    {
+        if (Nearest("Track the nearest " + species, species) is not { } nearest) return;
+        GuideTo(species, nearest.Position);
+        Notify?.Invoke($"The Guide is on the nearest {species}");
+    }
+
+    /// <summary>The live animal of a species nearest the hunter; null, said under <paramref name="title"/>, when the
+    /// hunter isn't readable or none is around.</summary>
+    private LiveAnimal? Nearest(string title, string species)
+    {
         var me = _live?.PlayerPosition();
         if (me is { } at && _animals.Where(a => EspName(a.Kind) == species).MinBy(a => a.Position.HorizontalDistanceTo(at)) is { } nearest)
-        {
-            if (await GoToAnimal(nearest.Position, species)) Notify?.Invoke($"The {species} is 60 m ahead; the Guide is on it");
-        }
-        else Notify?.Invoke($"Go to the nearest {species}: " + (me is null ? PlayerUnavailable ?? "your hunter isn't readable right now" : "none is around you"));
+            return nearest;
+        Notify?.Invoke(title + ": " + (me is null ? PlayerUnavailable ?? "your hunter isn't readable right now" : "none is around you"));
+        return null;
     }
 
     /// <summary>Sets the game's clock to <paramref name="hours"/> and holds it there (a request's "noon").</summary>
@@ -425,13 +441,15 @@ public sealed partial class LiveViewModel
         : live.SetClock(hours) ? $"The clock is set to {Clock.Format(hours)} and held there"
         : "Set the clock: the game's clock isn't found yet (Deadeye finds it from your save's time while the game's time runs)");
 
-    private async void Travel(bool back)
+    /// <summary>The Live page's Back and Forward (a request's "go back"); says why when it can't go.</summary>
+    public async void Travel(bool back)
     {
-        if (_live?.PlayerPosition() is not Vec3 me) return;
+        var title = back ? "Back: " : "Forward: ";
+        if (_live?.PlayerPosition() is not Vec3 me) { Notify?.Invoke(title + (PlayerUnavailable ?? "your hunter isn't readable right now")); return; }
         var here = new TravelStop(me, null, "Where you were");
-        if ((back ? _travel.Back(here) : _travel.Forward(here)) is not { } stop) return;
+        if ((back ? _travel.Back(here) : _travel.Forward(here)) is not { } stop) { Notify?.Invoke(title + "there's nowhere to go"); return; }
         if (stop.Position is Vec3 at && await TeleportAsync(new TeleportTarget(new Vec2(at.X, at.Z), at.Y, stop.Label), null, false))
-            Notify?.Invoke((back ? "Back: " : "Forward: ") + stop.Describe);
+            Notify?.Invoke(title + stop.Describe);
         // Not moved: the step is undone, so the stop stays where it was.
         else if (back) _travel.Forward(stop);
         else _travel.Back(stop);

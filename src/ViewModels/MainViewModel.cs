@@ -167,6 +167,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             Controls = [.. Controls.Rows.Where(r => !r.IsAction).Select(r => (r.Id, ControlsViewModel.Short(r.Name)))],
             SetControl = (id, on) => { if (Controls.Row(id) is { } row) row.IsOn = on; },
+            Hunt = Controls.Hunt,
+            Track = Live.TrackNearest,
+            Show = species => { if (Session is { } s) s.RadarFilter = species ?? HuntSession.RadarAll; },
+            Back = () => Live.Travel(true),
         };
         ask.Notify += m => Status = m;
         return ask;

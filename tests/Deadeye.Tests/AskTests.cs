@@ -15,6 +15,11 @@ public class AskTests
         Assert.Equal([new AskStep(AskKind.GoToNearest, "take me to the nearest bear", Species: "Brown Bear")], Parse("Take me to the nearest bear"));
         Assert.Equal([new AskStep(AskKind.TurnOn, "turn on tracers", "tracers")], Parse("turn on tracers"));
         Assert.Equal([new AskStep(AskKind.SetClock, "noon", Hours: 12)], Parse("noon"));
+        Assert.Equal([new AskStep(AskKind.Hunt, "kill the moose for me", Species: "Moose")], Parse("kill the moose for me"));
+        Assert.Equal([new AskStep(AskKind.Track, "track the nearest bear", Species: "Brown Bear")], Parse("track the nearest bear"));
+        Assert.Equal([new AskStep(AskKind.Show, "show me only red deer", Species: "Red Deer")], Parse("show me only red deer"));
+        Assert.Equal([new AskStep(AskKind.AllOff, "everything off")], Parse("everything off"));
+        Assert.Equal([new AskStep(AskKind.Back, "go back")], Parse("go back"));
         Assert.Equal(AskKind.NotUnderstood, Assert.Single(Parse("fly me to the moon")).Kind);
     }
 
