@@ -190,6 +190,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             MovedByUs = Controls.Moves,
         };
         Controls.Fired += overlay.ShotFired;
+        Controls.Notify += m => overlay.Show(m);
         return overlay;
     }
 

@@ -128,7 +128,7 @@ public sealed class OverlayViewModel : ObservableObject, IDisposable
     public ObservableCollection<string> Recent { get; } = [];
 
     /// <summary>Puts a line on the HUD (in place of the one with the same <paramref name="key"/>) and the Spotter tab.</summary>
-    private void Show(string text, string? key = null)
+    public void Show(string text, string? key = null)
     {
         var now = _clock.Elapsed.TotalMilliseconds;
         _shown.RemoveAll(x => now - x.Ms > HudSeconds * 1000 || (key != null && x.Key == key));
