@@ -30,25 +30,6 @@ public sealed class GameArchives
         return null;
     }
 
-    /// <summary>The running game's own folder; null when it isn't running or can't be read.</summary>
-    public static string? RunningGameDir()
-    {
-        try
-        {
-            // A process whose main module can't be named is skipped. The next one is tried, and failing
-            // all, null.
-            foreach (var p in System.Diagnostics.Process.GetProcessesByName("theHunterCotW_F"))
-                using (p)
-                    if (p.MainModule?.FileName is { } path)
-                        return Path.GetDirectoryName(path);
-        }
-        catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception)
-        {
-            // Not running, or not readable.
-        }
-        return null;
-    }
-
     /// <summary>
     /// One open archive set per game folder, reused so the indexes are read once per session
     /// rather than on every lookup.

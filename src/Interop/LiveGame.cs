@@ -58,6 +58,25 @@ public sealed class LiveGame : IDisposable
         return null;
     }
 
+    /// <summary>The running game's own folder; null when it isn't running or can't be read.</summary>
+    public static string? RunningGameDir()
+    {
+        try
+        {
+            // A process whose main module can't be named is skipped. The next one is tried, and failing
+            // all, null.
+            foreach (var p in Process.GetProcessesByName(ProcessName))
+                using (p)
+                    if (p.MainModule?.FileName is { } path)
+                        return Path.GetDirectoryName(path);
+        }
+        catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            // Not running, or not readable.
+        }
+        return null;
+    }
+
     /// <summary>Opens the game's memory for reading and writing. Throws InvalidOperationException when Windows refuses,
     /// ArgumentException when the game has gone.</summary>
     public static LiveGame Attach(int pid) => new(ProcessMemory.Open(pid, write: true));

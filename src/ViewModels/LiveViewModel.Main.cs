@@ -236,7 +236,7 @@ public sealed partial class LiveViewModel
     /// install; the animals are looked for again once they are in.</summary>
     private void ReadModels()
     {
-        try { if ((GameArchives.RunningGameDir() ?? _gameDir) is { } dir) AnimalLooks.ReadGame(dir); }
+        try { if ((LiveGame.RunningGameDir() ?? _gameDir) is { } dir) AnimalLooks.ReadGame(dir); }
         catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
         {
             Log.Warn("Live link: the game's animal models weren't read: " + e.Message);

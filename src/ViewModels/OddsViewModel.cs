@@ -295,7 +295,7 @@ public sealed class OddsViewModel : ObservableObject
   /// <summary>
   /// The game folder, preferring the running game's own install.
   /// </summary>
-  internal static string? GameDir() => GameArchives.RunningGameDir() ?? GameArchives.FindGameDir();
+  internal static string? GameDir() => Interop.LiveGame.RunningGameDir() ?? GameArchives.FindGameDir();
 
   private void UsePreset(OddsProfile preset)
   {
