@@ -565,7 +565,7 @@ public sealed partial class LiveViewModel
     /// <summary>The game's animal tables, read on first request from the game's folder; null until they are.</summary>
     public AnimalTypes? Types()
     {
-        if (_types == null && GameBooks.CoatsAsync(_gameDir) is { IsCompletedSuccessfully: true } book) _types = book.Result?.Types;
+        if (_types == null && GameBooks.CoatsAsync(LiveGame.RunningGameDir() ?? _gameDir) is { IsCompletedSuccessfully: true } book) _types = book.Result?.Types;
         return _types;
     }
 
