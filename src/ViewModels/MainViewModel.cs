@@ -128,7 +128,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var snap = Session!.Snapshot;
         var fresh = snap.Harvests.Where(h => _seenHarvests.Add(TrophyAutoSave.Key(h))).ToList();
         if (!Settings.Player.AutoSaveTrophies || fresh.Count == 0) return;
-        var book = await GameBooks.CoatsAsync(GameDir);
+        var book = await GameBooks.CoatsAsync(Interop.LiveGame.RunningGameDir() ?? GameDir);
         foreach (var h in fresh)
         {
             var coat = book?.CoatOfHarvest(h.Species, h.Variation);
