@@ -185,7 +185,7 @@ public sealed partial class MainViewModel
         get
         {
             if (_customize is not null) return _customize;
-            _customize = new(copyToClipboard: Clipboard.SetText);
+            _customize = new(gameDir: OddsViewModel.GameDir(), copyToClipboard: Clipboard.SetText);
             _customize.RestartGameRequested += ApplyAndRestart;
             _customize.Notify += m => Status = m;
             return _customize;
