@@ -175,32 +175,36 @@ public sealed class SkinInstaller
         var next = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (rel, bytes) in onDisk)
         {
+            // A cancel keeps what this run already wrote on the manifest, so a later apply still
+            // knows those files as ours.
+            if (token.IsCancellationRequested) { var kept = Load(); foreach (var (r, h) in next) kept.Files[r] = h; JsonFile.Save(_manifestPath, kept); }
             token.ThrowIfCancellationRequested();
             string full = Full(rel);
             string hash = Sha256(bytes);
-            if (File.Exists(full))
-            {
-                // A file already there is adopted if it matches, replaced only if it's still what we
-                // last wrote, and otherwise left to whatever put it there.
-                string existing = Sha256(File.ReadAllBytes(full));
-                if (existing == hash) { next[rel] = hash; continue; }
-                // Differs from what's on disk, and either was never ours or has been changed since
-                // we wrote it.
-                if (!m.Files.TryGetValue(rel, out string? ours) || ours != existing) { notes.Add($"{rel} belongs to another mod; not replaced"); continue; }
-            }
+            // Writing to a temp file and then moving it over means the target never holds a
+            // half-written file. A failed write leaves the previous file in place and no temp file.
+            var tmp = full + ".deadeye-tmp";
             try
             {
+                if (File.Exists(full))
+                {
+                    // A file already there is adopted if it matches, replaced only if it's still what we
+                    // last wrote, and otherwise left to whatever put it there. One the game holds open
+                    // fails like a write.
+                    string existing = Sha256(File.ReadAllBytes(full));
+                    if (existing == hash) { next[rel] = hash; continue; }
+                    // Differs from what's on disk, and either was never ours or has been changed since
+                    // we wrote it.
+                    if (!m.Files.TryGetValue(rel, out string? ours) || ours != existing) { notes.Add($"{rel} belongs to another mod; not replaced"); continue; }
+                }
                 Directory.CreateDirectory(Path.GetDirectoryName(full)!);
-                // Writing to a temp file and then moving it over means the target never holds a
-                // half-written file. A failed write leaves the previous file in place.
-                var tmp = full + ".deadeye-tmp";
                 File.WriteAllBytes(tmp, bytes);
                 File.Move(tmp, full, overwrite: true);
                 next[rel] = hash;
                 written++;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            { notes.Add($"{Path.GetFileName(rel)} couldn't be written ({e.Message.Split('.')[0]}). Close the game and apply again."); if (m.Files.TryGetValue(rel, out string? ours)) next[rel] = ours; }
+            { notes.Add($"{Path.GetFileName(rel)} couldn't be written ({e.Message.Split('.')[0]}). Close the game and apply again."); if (m.Files.TryGetValue(rel, out string? ours)) next[rel] = ours; if (File.Exists(tmp)) File.Delete(tmp); }
         }
         // Files from the last run that this run didn't produce. Each is deleted only if it still
         // hashes to what we wrote.

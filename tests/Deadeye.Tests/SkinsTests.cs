@@ -28,6 +28,11 @@ public class SkinsTests
         Assert.Equal(recipe, manifest.Applied[GameFolder.WeaponKey].Recipe);
         Assert.Equal([GameFolder.WeaponBundle], manifest.Files.Keys);
 
+        // A file the game holds open is noted and stays on the manifest as ours.
+        using (File.Open(written, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.False(installer.Apply(new Dictionary<SkinItem, SkinRecipe> { [rifle] = new SkinRecipe { Parts = { ["stock"] = PartStyle.Of("#3A74C8", SkinFinish.Matte) } } }).Ok);
+        Assert.Equal([GameFolder.WeaponBundle], installer.Load().Files.Keys);
+
         Assert.False(installer.IsStale(manifest));
         File.WriteAllText(Path.Combine(game, "versions.test.txt"), "1.1");
         Assert.True(installer.IsStale(manifest));
