@@ -556,11 +556,12 @@ public sealed class SkinSubject
             var seat   = SkinSubject.Raster(seatTris.Where(t => t.Piece.SectionSets.Length > 0 && SkinSubject.SetOfTriangle(t.Piece, t.T) == setNo).ToList(), size);
             // The map reads byte 0 of each texel, the blue channel of the _mpm.
             var mask   = set.Mpm == null ? null : SkinSubject.Resize(set.Mpm.Decode(size), size);
-            var dif    = SkinSubject.Resize(set.Dif.Decode(size), size);
+            var dif    = set.Dif == null ? null : SkinSubject.Resize(set.Dif.Decode(size), size);
             // Texels whose colour another set on disk paints differently are paint: the factory variants tell us where it is.
             var paint = new bool[size * size];
             // Siblings are other diffuses with the same base name; the set's own path is excluded.
-            foreach (var v in variants.Where(v => v != set.DifPath && Base(v) == Base(set.DifPath)))
+            // A set whose diffuse couldn't be read has nothing to compare, so no texel is paint.
+            foreach (var v in variants.Where(v => dif != null && v != set.DifPath && Base(v) == Base(set.DifPath)))
             {
                 // A sibling is read from the first bundle that holds it and skipped if unreadable.
                 if (catalog.Holders(v).FirstOrDefault() is not { } holder || catalog.ReadFile(v, holder.Hash) is not { } dds) continue;
