@@ -19,7 +19,7 @@ public sealed class PartStyle : IEquatable<PartStyle>
 
     /// <summary>
     /// Colour ignores case, so "#FFaa00" equals "#ffAA00". Scale and rotation count as equal within
-    /// 1e-9.
+    /// 1e-9, so the hash leaves them out.
     /// </summary>
     public bool Equals(PartStyle? o) => o is not null
         && string.Equals(Color, o.Color, StringComparison.OrdinalIgnoreCase)
@@ -27,7 +27,7 @@ public sealed class PartStyle : IEquatable<PartStyle>
         && Math.Abs(PatternScale - o.PatternScale) < 1e-9 && Math.Abs(PatternRotation - o.PatternRotation) < 1e-9;
 
     public override bool Equals(object? obj) => Equals(obj as PartStyle);
-    public override int GetHashCode() => HashCode.Combine(Color?.ToUpperInvariant(), Finish, Pattern, PatternScale, PatternRotation);
+    public override int GetHashCode() => HashCode.Combine(Color?.ToUpperInvariant(), Finish, Pattern);
 
     public static PartStyle Of(string? color, SkinFinish finish, string? pattern = null, double scale = 1) =>
         new() { Color = color, Finish = finish, Pattern = pattern, PatternScale = scale };
