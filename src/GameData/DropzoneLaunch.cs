@@ -18,9 +18,9 @@ public static class DropzoneLaunch
     public static bool ReadsDropzone(string commandLine)
     {
         if (string.IsNullOrEmpty(commandLine)) return false;
-        var t = commandLine.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim('"')).ToList();
+        var t = System.Text.RegularExpressions.Regex.Matches(commandLine, "\"[^\"]*\"|\\S+").Select(x => x.Value.Trim('"')).ToList();
         // A match is "--vfs-fs" followed by any path ending in dropzone, case-insensitive,
-        // trailing slashes ignored. "--vfs-fs C:\x\dropzone\" counts.
+        // trailing slashes ignored; a quoted path stays whole. "--vfs-fs C:\x\dropzone\" counts.
         for (var i = 0; i + 1 < t.Count; i++)
             if (t[i].Equals("--vfs-fs", StringComparison.OrdinalIgnoreCase) && t[i + 1].TrimEnd('\\', '/').EndsWith("dropzone", StringComparison.OrdinalIgnoreCase)) return true;
         return false;
