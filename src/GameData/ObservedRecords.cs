@@ -208,10 +208,10 @@ public sealed class AnimalRecord : ObservableObject
 
 	public string RankLabel => Rank is 0 ? "" : $"#{Rank} of {RankOf}";
 	/// <summary>
-	/// Rank 3 of 200 gives 1.5. The result never falls below 0.1, and an empty roster counts as
-	/// 100.
+	/// Rank 3 of 200 gives 1.5. The result never falls below 0.1, and an empty roster or an
+	/// unranked animal counts as 100.
 	/// </summary>
-	public double TopPercent => RankOf is 0 ? 100 : Math.Max(0.1, Rank * 100.0 / RankOf);
+	public double TopPercent => RankOf is 0 || Rank is 0 ? 100 : Math.Max(0.1, Rank * 100.0 / RankOf);
 	/// <summary>
 	/// Great One takes precedence over any rank. For example, TopPercent 1.5 falls in "Top 5%".
 	/// </summary>
