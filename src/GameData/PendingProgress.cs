@@ -69,8 +69,8 @@ public sealed partial class PendingProgress
             // nothing pending: drop the file rather than keep an empty one
             try
             {
-                // An IOException while deleting is swallowed. The old file stays and its values
-                // come back on the next Load.
+                // An IOException while deleting falls back to writing the empty queue over it, so
+                // its values don't come back on the next Load; if that fails too, the caller hears.
                 if (File.Exists(PathName))
                 {
                     File.Delete(PathName);
@@ -78,6 +78,7 @@ public sealed partial class PendingProgress
             }
             catch (IOException)
             {
+                JsonFile.Save(PathName, this);
             }
 
             return;
