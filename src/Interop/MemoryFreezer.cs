@@ -22,7 +22,7 @@ public sealed class MemoryFreezer : IDisposable
 
     public void Set<T>(string key, ulong address, T value) where T : unmanaged
     {
-        var bytes = new byte[System.Runtime.InteropServices.Marshal.SizeOf<T>()];
+        var bytes = new byte[System.Runtime.CompilerServices.Unsafe.SizeOf<T>()];
         System.Runtime.InteropServices.MemoryMarshal.Write(bytes, in value);
         // Setting an existing key replaces both its address and its value.
         lock (_gate) _items[key] = (address, bytes);

@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Deadeye.Interop;
@@ -194,7 +195,7 @@ public sealed class ProcessMemory : IDisposable
 
     public bool TryRead<T>(ulong address, out T value) where T : unmanaged
     {
-        Span<byte> b = stackalloc byte[Marshal.SizeOf<T>()];
+        Span<byte> b = stackalloc byte[Unsafe.SizeOf<T>()];
         if (!Read(address, b)) { value = default; return false; }
         // Reads the bytes in native layout, which is little-endian on x86 and x64.
         value = MemoryMarshal.Read<T>(b);
@@ -206,7 +207,7 @@ public sealed class ProcessMemory : IDisposable
 
     public bool WriteValue<T>(ulong address, T value) where T : unmanaged
     {
-        Span<byte> b = stackalloc byte[Marshal.SizeOf<T>()];
+        Span<byte> b = stackalloc byte[Unsafe.SizeOf<T>()];
         MemoryMarshal.Write(b, in value);
         return Write(address, b);
     }
