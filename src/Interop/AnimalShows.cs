@@ -117,8 +117,11 @@ public abstract class AnimalShowBase : IDisposable
     {
         Perf.NameThread();
         var lastMs = _clock.Elapsed.TotalMilliseconds;
-        while (_enabled && !_disposed)
+        while (true)
         {
+            // The loop ends under _gate and clears _thread there, so a quick off/on either finds it
+            // going on or starts a new one.
+            lock (_gate) if (!_enabled || _disposed) { _thread = null; return; }
             var nowMs = _clock.Elapsed.TotalMilliseconds;
             // dt is clamped to 0–0.1 s. The first pass gets about 0, and a 500 ms stall moves
             // animals as if only 100 ms had passed.

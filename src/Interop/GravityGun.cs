@@ -113,9 +113,11 @@ public sealed partial class GravityGun : IDisposable
 	void Loop()
 	{
 		Perf.NameThread();
-		// The loop ends once nothing is held or flying, and the next Grab starts a new thread.
-		while (!disposed && (Holding || Flying))
+		// The loop ends once nothing is held or flying, and the next Grab starts a new thread. It
+		// ends under the gate and clears the thread there, so a Grab meanwhile is never left unstepped.
+		while (true)
 		{
+			lock (gate) if (disposed || !(Holding || Flying)) { thread = null; return; }
 			try { Step(NowMs); }
 			catch (Exception) { }
 			Thread.Sleep((int)StepMs);

@@ -82,8 +82,11 @@ public sealed class Tracers : IDisposable
     private void Loop()
     {
         Perf.NameThread();
-        while (_enabled && !_disposed)
+        while (true)
         {
+            // Clearing the field under _gate, where the loop ends, lets the next Enabled start a
+            // fresh thread, and an Enabled set meanwhile finds this loop going on.
+            lock (_gate) if (!_enabled || _disposed) { _thread = null; return; }
             try
             {
                 Step(NowMs);
@@ -96,8 +99,6 @@ public sealed class Tracers : IDisposable
             // A 4 ms sleep gives at most about 250 polls a second, enough to catch a short click.
             Thread.Sleep(4);
         }
-        // Clearing the field under _gate lets the next Enabled start a fresh thread.
-        lock (_gate) _thread = null;
     }
 
     /// <summary>One frame of tracer bookkeeping: record a shot when the fire button has just gone down.
