@@ -105,7 +105,7 @@ public sealed class AnimalRodeo : IDisposable
             }
             else
             {
-                Dismount(null);
+                lock (_gate) Dismount(null);
             }
         }
     }
@@ -150,9 +150,16 @@ public sealed class AnimalRodeo : IDisposable
     private void Loop()
     {
         Perf.NameThread();
-        while (_enabled && !_disposed)
+        while (true)
         {
-            try { Step(NowMs); } catch { } // a read that tears mid-step; next pass re-reads.
+            // Step runs under _gate, as a dismount from another thread does, so a ride turned off is
+            // not put back on the seat. The loop ends there too and clears _thread, so a quick off/on
+            // either finds it going on or starts a new one.
+            lock (_gate)
+            {
+                if (!_enabled || _disposed) { _thread = null; return; }
+                try { Step(NowMs); } catch { } // a read that tears mid-step; next pass re-reads.
+            }
 
             Thread.Sleep((int)StepMs);
         }
@@ -264,7 +271,7 @@ public sealed class AnimalRodeo : IDisposable
     {
         if (_enabled)
         {
-            Dismount(null);
+            lock (_gate) Dismount(null);
         }
         _disposed = true;
     }
