@@ -176,7 +176,7 @@ public sealed class ZeroGravity : AnimalShowBase
         {
             X = from.X + (Drift * Math.Sin(0.5 * t + phase) * eased),
             Y = from.Y + (lift * eased) + (Bob * Math.Sin(0.9 * t + phase) * eased),
-            Z = from.Z + (Drift * Math.Cos(Bob * t + phase) * eased),
+            Z = from.Z + (Drift * Math.Cos(0.5 * t + phase) * eased),
         };
     }
 

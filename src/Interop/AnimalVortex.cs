@@ -65,9 +65,9 @@ public sealed class AnimalVortex : AnimalShowBase
             _center = new(me.X + fwd.X / g * Ahead, me.Y + Lift, me.Z + fwd.Z / g * Ahead);
             var ordered = Io.Animals().Where(a => a.Group != "birds").Select(a => (a.Character, Dist: a.LastSeen.HorizontalDistanceTo(_center)))
                 .Where(a => a.Dist <= PickRadius).OrderBy(a => a.Dist).Take(MaxAnimals).ToList();
-            // Base angles step by 3·2π/n, so with n = 4 they are i·1.5π. Tiers cycle 0, 1, 2 in
-            // pick order.
-            for (int i = 0; i < ordered.Count; i++) _caught.Add((ordered[i].Character, Math.PI * 2 * i / Math.Max(1, ordered.Count) * 3, i % 3));
+            // Base angles step by 2π/n, so with n = 4 they are i·0.5π. Tiers cycle 0, 1, 2 in
+            // pick order; no two animals share an angle.
+            for (int i = 0; i < ordered.Count; i++) _caught.Add((ordered[i].Character, Math.PI * 2 * i / Math.Max(1, ordered.Count), i % 3));
         }
     }
     public override void Step(double nowMs, double dt)
