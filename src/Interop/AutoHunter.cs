@@ -324,7 +324,8 @@ public sealed class AutoHunter
                 if (await io.Harvest(t.Character, token))
                     return new HuntResult(HuntOutcome.Down, name, d, shots, $"{kill}, harvested") { Harvested = true };
             }
-            await io.GoNear(end.Value, ByTheKill, name);
+            if (!await io.GoNear(end.Value, ByTheKill, name))
+                return new HuntResult(HuntOutcome.Down, name, d, shots, $"{kill}; couldn't walk up to it");
             if (!HarvestToo)
                 return new HuntResult(HuntOutcome.Down, name, d, shots, $"{kill}; you're beside it, ready to harvest");
             Say($"{kill}; harvesting it…");
