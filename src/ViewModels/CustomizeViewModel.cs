@@ -1574,7 +1574,8 @@ public sealed class CustomizeViewModel : ObservableObject
             // The manifest is reread from disk rather than patched, so row states follow what the
             // installer recorded.
             _manifest = installer.Load();
-            foreach (var i in pending) _drafts.Remove(i.Key);
+            // A draft edited again during the apply differs from what was written, so it stays.
+            foreach (var i in pending) if (_drafts.TryGetValue(i.Key, out var d) && d.Equals(changes[i])) _drafts.Remove(i.Key);
             foreach (var row in _all) row.State = RowState(row.Item);
             var names = changes.Keys.Select(i => i.Name).ToList();
             var what = names.Count == 1 ? names[0] : $"{names.Count} items";
