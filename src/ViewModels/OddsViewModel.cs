@@ -489,7 +489,7 @@ public sealed class OddsViewModel : ObservableObject
       }
       RefreshInstallState();
     }
-    catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
+    catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
     {
       Log.Error("Odds: install failed", e);
       InstallStatus = "Couldn't write to the game folder: " + e.Message;
