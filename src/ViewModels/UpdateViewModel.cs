@@ -77,7 +77,7 @@ public sealed class UpdateViewModel : ObservableObject, IDisposable
             else
             {
                 // Cancels any check or download in flight. Its cancel handler then sees Check off
-                // and sets Off, unless Ready or Installing is kept below.
+                // and sets Off, unless an update was Ready; Ready or Installing is kept below.
                 _cts?.Cancel();
                 // Keep a download in hand: turning checks off should not throw one away.
                 if (_phase is not (UpdatePhase.Ready or UpdatePhase.Installing)) Phase = UpdatePhase.Off;
@@ -249,20 +249,24 @@ public sealed class UpdateViewModel : ObservableObject, IDisposable
         }
         catch (OperationCanceledException)
         {
-            Phase = _settings.Check ? UpdatePhase.Idle : UpdatePhase.Off;
+            // An update that was Ready stays offered, under its own release rather than the newer
+            // one the re-check found.
+            if (keepReady) _offered = _ready?.Release;
+            Phase = keepReady ? UpdatePhase.Ready : _settings.Check ? UpdatePhase.Idle : UpdatePhase.Off;
         }
         catch (UpdateException ex)
         {
             Log.Warn("Updates: " + ex.Message + (ex.InnerException is { } i ? " (" + i.Message + ")" : ""));
-            // When an update was already Ready, a failed re-check keeps it offered and sets no
-            // error.
-            if (keepReady) { Phase = UpdatePhase.Ready; return; }
+            // When an update was already Ready, a failed re-check or download keeps it offered,
+            // under its own release, and sets no error.
+            if (keepReady) { _offered = _ready?.Release; Phase = UpdatePhase.Ready; return; }
             _error = ex.Message;
             Phase = UpdatePhase.Failed;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Log.Warn("Updates: " + ex.Message);
+            if (keepReady) { _offered = _ready?.Release; Phase = UpdatePhase.Ready; return; }
             _error = ex.Message;
             Phase = UpdatePhase.Failed;
         }
