@@ -850,7 +850,7 @@ public sealed class MapView : FrameworkElement
     private static readonly Brush Text = Rgb(0xFFF3F5F9);
     private static readonly Brush TextDim = Rgb(0xFFBAC1CD);
     private static readonly Brush TextMuted = Rgb(0xFF7D8596);
-    private static readonly Brush Orange = Rgb(0xFFFFFFFF);
+    private static readonly Brush Orange = Rgb(0xFFFF6A13);
     private static readonly Brush LabelPlate = Rgb(0xE6111520);
     private static readonly Brush MapDim = Rgb(0x30000000);
     private static readonly Brush OutsideReserve = Rgb(0xA6090B0F);
