@@ -124,7 +124,7 @@ public sealed partial class HuntSession : ObservableObject
         LoadPins();
         OnPropertiesChanged(nameof(Snapshot), nameof(ReserveName), nameof(GameTimeLabel),
             nameof(SelectedAnimal), nameof(SelectedZone), nameof(SelectedHarvest), nameof(Inspected),
-            nameof(SelectedForecast), nameof(PlanHour), nameof(PlanLabel), nameof(PinCount));
+            nameof(SelectedSpot), nameof(SelectedForecast), nameof(PlanHour), nameof(PlanLabel), nameof(PinCount));
         SnapshotReplaced?.Invoke();
         SceneChanged?.Invoke();
     }
