@@ -243,11 +243,11 @@ public sealed class HunterViewModel : ObservableObject
 
     private void CancelProgress()
     {
-        _progress.Clear();
-        // The now-empty queue is written, and InitProgress ignores a queue with a count of 0.
-        try { _progress.Save(); }
+        // The now-empty queue is written first, and InitProgress ignores a queue with a count of 0.
+        try { new PendingProgress().Save(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { ProgressProblem("Couldn't drop the change: " + ex.Message); return; }
+        _progress.Clear();
         ProgressIsError = false;
         ProgressStatus = "Dropped: nothing about your money or points is waiting.";
         CancelProgressCommand.Refresh();
