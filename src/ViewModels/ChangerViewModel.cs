@@ -749,7 +749,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         List<AnimalRecord> pool = [.. _s.Snapshot.Animals.Where(a => a.Species.Hash == choice.Hash && a.Sex == Sex.Male && !a.IsScripted && !a.IsGreatOne)];
         // Males already staged to become Great Ones (Flags 1 in the queue) are left out, so
         // pressing again picks a different male.
-        HashSet<(int, int, int)> queued = [.. _pending.Edits.Where(e => e.Flags is 1).Select(e => (e.Population, e.Group, e.Animal))];
+        HashSet<(int, int, int)> queued = [.. _pending.Edits.Where(e => e.Flags is 1 && e.Reserve == _s.Snapshot.ReserveIndex).Select(e => (e.Population, e.Group, e.Animal))];
         pool.RemoveAll(a => queued.Contains((a.PopulationIndex, a.GroupIndex, a.AnimalIndex)));
         if (pool.Count == 0) { Notify?.Invoke($"No {choice.Name} male left to make a Great One."); return; }
         var me = _s.Me;
