@@ -492,7 +492,7 @@ public sealed class OddsViewModel : ObservableObject
     catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
     {
       Log.Error("Odds: install failed", e);
-      InstallStatus = "Couldn't write to the game folder: " + e.Message;
+      InstallStatus = (e is InvalidDataException ? "Couldn't read the game's animal data: " : "Couldn't write to the game folder: ") + e.Message;
     }
     finally
     {
