@@ -81,7 +81,7 @@ public sealed class CoopPreset
         if (string.IsNullOrWhiteSpace(Name)) p.Add("Give the preset a name.");
         else if (Name.Trim().Length>40) p.Add("Keep the name under 40 characters.");
         // The match is exact and case-sensitive against the fixed list.
-        if (!Deadeye.Domain.Reserves.All.Contains(Reserve)) p.Add("Pick a reserve.");
+        if (!Reserves.All.Contains(Reserve)) p.Add("Pick a reserve.");
         if (Species.Count==0) p.Add("Pick at least one species.");
         // Both bounds are allowed: 10 and 360 pass.
         if (TimeLimitMinutes is <10 or >360) p.Add("Time limit must be between 10 and 360 minutes.");

@@ -34,7 +34,7 @@ public sealed class PinStore
     private readonly string _path;
     public List<PinRecord> Items { get; private set; }=[];
 
-    public PinStore(string? path=null)=>_path=path??Path.Combine(Core.AppPaths.Root,"pins.json");
+    public PinStore(string? path=null)=>_path=path??Path.Combine(AppPaths.Root,"pins.json");
 
     /// <summary>
     /// Load replaces Items with a new list. Anything holding the old list stops seeing the store.
