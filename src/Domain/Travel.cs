@@ -29,7 +29,7 @@ public static class ClockWindow
     public static double? Loop(double hour, double from, double to) => Inside(hour, from, to) ? null : Clock.Wrap(from);
 
     /// <summary>Hours the window spans, going forward round the clock.</summary>
-    public static double Length(double from, double to) { var l = Clock.Wrap(to) - Clock.Wrap(from); return l > 0 ? l : l + 24; }
+    public static double Length(double from, double to) { var l = Clock.Wrap(to) - Clock.Wrap(from); return l > 0 ? l : l + Clock.HoursPerDay; }
 
     /// <summary>The clock hour the given fraction of the way through the window.</summary>
     public static double Sweep(double from, double to, double t) => Clock.Wrap(from + Length(from, to) * Math.Clamp(t, 0, 1));
