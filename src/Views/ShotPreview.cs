@@ -1,8 +1,3 @@
-using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Shapes;
-using Path = System.Windows.Shapes.Path;
-using Point = System.Windows.Point;
 using Deadeye.Interop;
 
 namespace Deadeye.Views;
