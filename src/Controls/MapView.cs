@@ -557,9 +557,9 @@ public sealed class MapView : FrameworkElement
         if (_mouseDown is { } start && IsMouseCaptured)
         {
             double dx = p.X - start.X, dy = p.Y - start.Y;
-            // LegendRow is 16, so a drag starts once the pointer is more than 4 px from where it
-            // was pressed. Any smaller movement still counts as a click on release.
-            if (!_panning && dx * dx + dy * dy > LegendRow)
+            // A drag starts once the pointer is more than 4 px from where it was pressed. Any
+            // smaller movement still counts as a click on release.
+            if (!_panning && dx * dx + dy * dy > 4 * 4)
             {
                 _panning = true;
                 StopGlide();
