@@ -942,7 +942,8 @@ public sealed class MapView : FrameworkElement
     private static readonly Brush ReplayBrush = Rgb(0xFF4CC9F0);
     private static readonly Brush SpotBrush = Rgb(0xFFB46CFF);
 
-    private const double LegendX = 14, LegendY = 14, LegendRow = 16, LegendMaxSpecies = 8;
+    private const double LegendX = 14, LegendY = 14, LegendRow = 16;
+    private const int LegendMaxSpecies = 8;
 
     private static Brush Frozen(Brush b)
     {
@@ -1720,7 +1721,7 @@ public sealed class MapView : FrameworkElement
     /// too, or the plate will be the wrong height.
     /// </summary>
     private int LegendRows(HuntSession s, int species) =>
-        Math.Min(species, 8) + (species > LegendMaxSpecies ? 1 : 0) + 1 +
+        Math.Min(species, LegendMaxSpecies) + (species > LegendMaxSpecies ? 1 : 0) + 1 +
         (s.ChangedCount > 0 ? 1 : 0) +
         (s.LiveAnimals.Count > 0 ? 1 : 0) +
         (_herdMarkers.Any(h => h.Herd.Animals.Any(a => a.IsGreatOne)) ? 1 : 0) +
@@ -1738,7 +1739,7 @@ public sealed class MapView : FrameworkElement
 
     private double LegendWidth(HuntSession s, List<(Brush Brush, string Name, int Count)> species)
     {
-        double widest = species.Take(8)
+        double widest = species.Take(LegendMaxSpecies)
             .Select(x => Txt($"{x.Name}  {x.Count}", 10, Text).Width)
             .DefaultIfEmpty(0)
             .Max();
@@ -1759,7 +1760,7 @@ public sealed class MapView : FrameworkElement
         // The first row's centre sits 14 px below the plate's top.
         double y = box.Y + 6 + 8;
 
-        foreach (var sp in species.Take(8))
+        foreach (var sp in species.Take(LegendMaxSpecies))
         {
             dc.DrawEllipse(sp.Brush, InkPen, new Point(x + 5, y), 5, 5);
             var name = Txt(sp.Name, 10, Text);
@@ -1770,7 +1771,7 @@ public sealed class MapView : FrameworkElement
         }
         if (species.Count > LegendMaxSpecies)
         {
-            var more = Txt($"+{species.Count - 8} more species", 9.5, TextMuted);
+            var more = Txt($"+{species.Count - LegendMaxSpecies} more species", 9.5, TextMuted);
             dc.DrawText(more, new Point(x + LegendRow, y - more.Height / 2));
             y += LegendRow;
         }
