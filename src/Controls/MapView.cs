@@ -314,16 +314,16 @@ public sealed class MapView : FrameworkElement
     /// <summary>
     /// Imagery is refreshed first because FitToData reads its PlayArea. RefreshImagery may already
     /// have set _fittedReserve, so the check below does not fit the same reserve twice. A null
-    /// session gives a null serial, which also counts as a new reserve.
+    /// session gives a null reserve, which also counts as a new reserve.
     /// </summary>
     private void OnSnapshot()
     {
         RefreshImagery();
 
-        var serial = Session?.Snapshot.ReserveIndex;
-        if (serial != _fittedReserve)
+        var reserve = Session?.Snapshot.ReserveIndex;
+        if (reserve != _fittedReserve)
         {
-            _fittedReserve = serial;
+            _fittedReserve = reserve;
             if (ActualWidth > 1) FitToData(animate: false);
             else _fitPending = true;
         }
@@ -335,11 +335,11 @@ public sealed class MapView : FrameworkElement
     {
         var sess = Session;
         // −1 keys the imagery when there is no session.
-        int serial = sess?.Snapshot.ReserveIndex ?? -1;
+        int reserve = sess?.Snapshot.ReserveIndex ?? -1;
 
         // Same reserve and same folder (case-insensitive): the existing imagery is kept, along
         // with any tiles it has already loaded.
-        if (_imagery is { } have && have.Reserve == serial && string.Equals(have.GameDir, GameDir,
+        if (_imagery is { } have && have.Reserve == reserve && string.Equals(have.GameDir, GameDir,
                 StringComparison.OrdinalIgnoreCase))
             return;
 
@@ -349,7 +349,7 @@ public sealed class MapView : FrameworkElement
 
         // Before the player's position is known, the first zone is enough to choose the reserve.
         var onSite = sess?.Me ?? sess?.Snapshot.Zones.Select(z => (Vec2?)z.Position).FirstOrDefault();
-        _imagery = MapImagery.Create(GameDir, serial, onSite);
+        _imagery = MapImagery.Create(GameDir, reserve, onSite);
         // With no imagery there is nothing to subscribe to. The repaint shows the status text
         // instead.
         if (_imagery is null) { InvalidateVisual(); return; }
@@ -357,7 +357,7 @@ public sealed class MapView : FrameworkElement
         // Tile bytes land on a background thread; the canvas only needs repainting.
         _imagery.Changed += InvalidateVisual;
         // Recording the reserve here stops OnSnapshot from fitting it a second time.
-        _fittedReserve = serial;
+        _fittedReserve = reserve;
 
         // Before the first layout ActualWidth is still 0; fit once the control has a size.
         if (ActualWidth > 1) FitToData(animate: false);
@@ -745,16 +745,16 @@ public sealed class MapView : FrameworkElement
     /// <summary>Where a herd glyph is drawn — off to one side when a zone rectangle would sit under it.</summary>
     private Point HerdScreen(HerdRecord herd)
     {
-        var me = ToScreen(herd.Location!.Value);
-        if (!ShowZones) return me;
+        var at = ToScreen(herd.Location!.Value);
+        if (!ShowZones) return at;
         double reach = ZoneHalf + 4;
         foreach (var z in herd.Zones)
         {
             var zp = ToScreen(z.Position);
-            if (Math.Abs(zp.X - me.X) < reach && Math.Abs(zp.Y - me.Y) < reach)
-                return new Point(me.X + ZoneHalf + 3, me.Y - ZoneHalf - 3);
+            if (Math.Abs(zp.X - at.X) < reach && Math.Abs(zp.Y - at.Y) < reach)
+                return new Point(at.X + ZoneHalf + 3, at.Y - ZoneHalf - 3);
         }
-        return me;
+        return at;
     }
 
     /// <summary>A location shared by several separately-tracked herds (theHunter does this) is drawn as one
@@ -815,10 +815,10 @@ public sealed class MapView : FrameworkElement
             var sp = ToScreen(p.Position);
             yield return ("pin:" + p.AnimalId, "Pin " + p.Label, p, new Rect(sp.X - 7, sp.Y - 20, 14, 14));
         }
-        foreach (var sp0 in s.Spots)
+        foreach (var spot in s.Spots)
         {
-            var sp = ToScreen(sp0.Map);
-            yield return ("spot:" + sp0.Id, "Saved spot " + sp0.Name, sp0, new Rect(sp.X - 3, sp.Y - 17, 14, 14));
+            var sp = ToScreen(spot.Map);
+            yield return ("spot:" + spot.Id, "Saved spot " + spot.Name, spot, new Rect(sp.X - 3, sp.Y - 17, 14, 14));
         }
         if (ShowZones)
             foreach (var z in s.Snapshot.Zones)
