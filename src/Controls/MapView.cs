@@ -1313,15 +1313,15 @@ public sealed class MapView : FrameworkElement
     }
 
     /// <summary>
-    /// Item1 is the centre and Item2 the radius in metres.
+    /// At is the centre and Radius the radius in metres.
     /// </summary>
     private void DrawArea(DrawingContext dc, HuntSession s)
     {
         if (s.Area is not { } area) return;
-        var c = ToScreen(area.Item1);
-        double r = area.Item2 * Scale;
+        var c = ToScreen(area.At);
+        double r = area.Radius * Scale;
         dc.DrawEllipse(AreaFill, AreaPen, c, r, r);
-        DrawLabel(dc, $"Herd changer · {area.Item2:0} m", new Point(c.X - 40, c.Y - r - 12), Text, 10, true, CondensedFace);
+        DrawLabel(dc, $"Herd changer · {area.Radius:0} m", new Point(c.X - 40, c.Y - r - 12), Text, 10, true, CondensedFace);
     }
 
     private void DrawSelectedRoute(DrawingContext dc, HuntSession s)
