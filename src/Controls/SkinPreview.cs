@@ -141,7 +141,7 @@ public sealed class SkinPreview : Grid
     /// <summary>
     /// Zoom factor relative to the fitted distance; 1 means the whole item fits.
     /// </summary>
-    private double _distance = 1f;
+    private double _distance = 1;
     private Point? _dragFrom;
     private bool _draggingSplit;
 
@@ -319,10 +319,10 @@ public sealed class SkinPreview : Grid
         // 1.6 stands in for the aspect before the first layout.
         var aspect = ActualWidth > 0 && ActualHeight > 0 ? ActualWidth / ActualHeight : 1.6;
 
-        var vFov = _cameraAfter.FieldOfView * Math.PI / 180;
+        var hFov = _cameraAfter.FieldOfView * Math.PI / 180;
         // WPF's PerspectiveCamera.FieldOfView is the horizontal angle, so this derives the
         // vertical one. For example, 38° at aspect 1.6 gives 2·atan(tan 19° / 1.6) ≈ 24.3°.
-        var hFov = 2 * Math.Atan(Math.Tan(vFov / 2) / aspect);
+        var vFov = 2 * Math.Atan(Math.Tan(hFov / 2) / aspect);
         var bounds = scene.Subject.Bounds;
         var dx = (double)(bounds[3] - bounds[0]);
         var dy = (double)(bounds[4] - bounds[1]);
@@ -331,7 +331,7 @@ public sealed class SkinPreview : Grid
         // one. It keeps the larger distance with a 10% margin, then adds half the smaller
         // footprint to reach the near face. For example, extents 4, 1.5, 2 give max(2/0.344,
         // 0.75/0.215) = 5.81, ×1.1 = 6.39, +1 = 7.39, times the zoom factor.
-        var distance = (1.1 * Math.Max(Math.Max(dx, dz) / 2 / Math.Tan(vFov / 2), dy / 2 / Math.Tan(hFov / 2))
+        var distance = (1.1 * Math.Max(Math.Max(dx, dz) / 2 / Math.Tan(hFov / 2), dy / 2 / Math.Tan(vFov / 2))
             + Math.Min(dx, dz) / 2) * _distance;
         var position = scene.Center + direction * distance;
 
