@@ -22,7 +22,7 @@ internal sealed class MapViewAutomationPeer(MapView owner) : FrameworkElementAut
   /// always matches the markers the map reports now.
   /// </summary>
   protected override List<AutomationPeer> GetChildrenCore() =>
-    [.. Map.EnumerateMarkers().Select(m => (AutomationPeer)new MapMarkerAutomationPeer(Map, this, m.Id, m.Name, m.Target, m.Bounds))];
+    [.. Map.EnumerateMarkers().Select(m => new MapMarkerAutomationPeer(Map, this, m.Id, m.Name, m.Target, m.Bounds))];
 }
 
 /// <summary>
