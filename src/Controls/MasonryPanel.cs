@@ -52,12 +52,12 @@ public sealed class MasonryPanel : Panel
     // gives 494 each.
     double w = double.IsInfinity(available.Width) ? double.PositiveInfinity : Math.Max(0, (available.Width - ColumnGap * (n - 1)) / n);
     var cols = new double[n];
-    double perfect = 0;
+    double widest = 0;
     // Collapsed children are still measured but take no column. The widest desired width is what
     // gets reported when the width is unbounded.
-    foreach (UIElement c in InternalChildren) { c.Measure(new Size(w, double.PositiveInfinity)); if (c.Visibility == Visibility.Collapsed) continue; int k = Shortest(cols); cols[k] += c.DesiredSize.Height; perfect = Math.Max(perfect, c.DesiredSize.Width); }
+    foreach (UIElement c in InternalChildren) { c.Measure(new Size(w, double.PositiveInfinity)); if (c.Visibility == Visibility.Collapsed) continue; int k = Shortest(cols); cols[k] += c.DesiredSize.Height; widest = Math.Max(widest, c.DesiredSize.Width); }
     double tall = cols.DefaultIfEmpty(0).Max();
-    return new Size(double.IsInfinity(available.Width) ? perfect : available.Width, tall);
+    return new Size(double.IsInfinity(available.Width) ? widest : available.Width, tall);
   }
 
   protected override Size ArrangeOverride(Size final)
