@@ -202,13 +202,13 @@ public sealed class HunterViewModel : ObservableObject
 
         // Read every box BEFORE trusting any of them, so a typo in one does not commit the
         // others: nothing is queued at all if anything is wrong, and the message says which bit.
-        if (!TryWhole(CashText, 1_000_000_000, out long cash))
-        { ProgressProblem("Money: type a whole number from 0 to " + 1_000_000_000L.ToString("N0", c) + "."); return; }
+        if (!TryWhole(CashText, PendingProgress.MaxCash, out long cash))
+        { ProgressProblem("Money: type a whole number from 0 to " + PendingProgress.MaxCash.ToString("N0", c) + "."); return; }
         // With a cap of 999, the (int) casts below cannot overflow.
-        if (!TryWhole(SkillPointsText, 999, out long skill))
-        { ProgressProblem($"Skill points: type a whole number from 0 to {999}."); return; }
-        if (!TryWhole(PerkPointsText, 999, out long perk))
-        { ProgressProblem($"Perk points: type a whole number from 0 to {999}."); return; }
+        if (!TryWhole(SkillPointsText, PendingProgress.MaxPoints, out long skill))
+        { ProgressProblem($"Skill points: type a whole number from 0 to {PendingProgress.MaxPoints}."); return; }
+        if (!TryWhole(PerkPointsText, PendingProgress.MaxPoints, out long perk))
+        { ProgressProblem($"Perk points: type a whole number from 0 to {PendingProgress.MaxPoints}."); return; }
 
         // Only an amount that actually differs is queued.
         PendingProgress next = new()
