@@ -203,7 +203,7 @@ public sealed partial class ChangerViewModel : ObservableObject
     /// Takes a fraction of the range: 0.96 and above is labelled diamond, from 0.85 gold, and below
     /// that nothing.
     /// </summary>
-    internal static string Medal(double pct) => pct >= 0.96 ? " (diamond range)" : pct >= 0.85 ? " (gold range)" : "";
+    internal static string Medal(double pct) => pct >= Interop.TrophyScores.DiamondFrom ? " (diamond range)" : pct >= Interop.TrophyScores.GoldFrom ? " (gold range)" : "";
 
     /// <summary>
     /// Without a score range, a zero score shows as a dash rather than 0.
@@ -817,7 +817,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         // Herds are capped at 12, counted with the staged changes included, so several stagings
         // together can't pass the cap. Removal needs more than one animal left after staging, and
         // is refused for an animal already staged for removal.
-        AddToHerdCommand = new(() => StageHerd(newHerd: false), () => Animal is { IsScripted: false } a && ProjectedSize(a) + HerdAddCount <= 12);
+        AddToHerdCommand = new(() => StageHerd(newHerd: false), () => Animal is { IsScripted: false } a && ProjectedSize(a) + HerdAddCount <= HerdEditor.MaxHerdSize);
         RemoveFromHerdCommand = new(RemoveFromHerd, () => Animal is { IsScripted: false } a && ProjectedSize(a) > 1 && !StagedRemoval(a));
     }
 
@@ -844,7 +844,7 @@ public sealed partial class ChangerViewModel : ObservableObject
             ? "Select an animal on the map to change its herd."
             : $"{a.Herd.Label}: {a.Herd.Animals.Count} animal{(a.Herd.Animals.Count == 1 ? "" : "s")}"
               + (ProjectedSize(a) != a.Herd.Animals.Count ? $" ({ProjectedSize(a)} once staged changes are written)" : "")
-              + $". Herds hold up to {12}, the most the game itself puts in one.";
+              + $". Herds hold up to {HerdEditor.MaxHerdSize}, the most the game itself puts in one.";
 
     /// <summary>
     /// Makes new animals of the selected animal's species and stages them either added to its herd or,

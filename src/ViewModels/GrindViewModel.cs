@@ -135,9 +135,9 @@ public sealed class GrindViewModel : ObservableObject
     {
         Pipeline.Clear();
         double hour = _s.PlanHour;
-        // A null ScorePct fails "is >= 0.85", so only Great Ones pass before score ranges are
+        // A null ScorePct fails "is >= GoldFrom", so only Great Ones pass before score ranges are
         // read.
-        IEnumerable<AnimalRecord> males = _s.Snapshot.Animals.Where(a => a.Sex == Sex.Male && (a.IsGreatOne || a.ScorePct is >= 0.85));
+        IEnumerable<AnimalRecord> males = _s.Snapshot.Animals.Where(a => a.Sex == Sex.Male && (a.IsGreatOne || a.ScorePct is >= Interop.TrophyScores.GoldFrom));
         if (_species.Value is SpeciesRef one) males = males.Where(a => a.Species.Hash == one.Hash);
         // Great Ones sort first, then by fraction with nulls last, then by raw score, capped at 25
         // rows.
