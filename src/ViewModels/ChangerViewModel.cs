@@ -282,7 +282,7 @@ public sealed partial class ChangerViewModel : ObservableObject
     private void Merge(AnimalEdit e)
     {
         // The later edit is combined onto the draft, and the reasons are joined by MergeWhy.
-        var merged = _draft is null ? e : (_draft.Then(e) with { }) with { Why = MergeWhy(_draft.Why, e.Why) };
+        var merged = _draft is null ? e : _draft.Then(e) with { Why = MergeWhy(_draft.Why, e.Why) };
         SetDraft(merged, resetSliders: false);
     }
 
@@ -331,7 +331,7 @@ public sealed partial class ChangerViewModel : ObservableObject
     private string? PredictCoat(AnimalRecord a, uint seed, Sex sex, bool greatOne)
     {
         var table = CoatTable(a, sex, greatOne);
-        return table is null ? (string?)null : CoatMath.CoatOf(seed, table)?.Name;
+        return table is null ? null : CoatMath.CoatOf(seed, table)?.Name;
     }
 
     private bool CanPreset(string? p)
@@ -914,13 +914,11 @@ public sealed partial class ChangerViewModel : ObservableObject
             var queued = _pending.BranchSwitches.FirstOrDefault(b => b.Reserve == reserve)?.Target;
             foreach (var name in new[] { "Main" }.Concat(Deadeye.GameData.PracticeReserves.List(profile, reserve)))
             {
-                // Each row's commands keep their own name.
-                string copy = name;
                 // A branch can't be switched to while it is active or already queued. Main and the
                 // active branch can't be deleted.
-                Branches.Add(new(copy, copy == ActiveBranch, copy == "Main", queued == copy,
-                    new RelayCommand(() => SwitchBranch(copy), () => copy != ActiveBranch && queued != copy),
-                    new RelayCommand(() => DeleteBranch(copy), () => copy != "Main" && copy != ActiveBranch)));
+                Branches.Add(new(name, name == ActiveBranch, name == "Main", queued == name,
+                    new RelayCommand(() => SwitchBranch(name), () => name != ActiveBranch && queued != name),
+                    new RelayCommand(() => DeleteBranch(name), () => name != "Main" && name != ActiveBranch)));
             }
         }
 
