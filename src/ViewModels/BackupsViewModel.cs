@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using Deadeye.Core;
 using Deadeye.GameData;
-using Log = Deadeye.Core.Log;
 
 namespace Deadeye.ViewModels;
 

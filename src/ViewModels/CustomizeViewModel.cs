@@ -1368,10 +1368,9 @@ public sealed class CustomizeViewModel : ObservableObject
         { Status = "Pick a weapon and an ATV first: the pair is the last one you selected in each list."; return; }
 
         // The look to match: a chosen preset, else what this item is wearing now.
-        var selectedPreset = SelectedPreset;
         SkinPreset look;
         // A chosen preset wins over the item's own edits.
-        if (selectedPreset is { } chosen) look = chosen.Preset;
+        if (SelectedPreset is { } chosen) look = chosen.Preset;
         else if (_subject is { } cur && !CurrentRecipe().IsOriginal)
         {
             var roles = RolesOf(cur, CurrentRecipe());

@@ -140,7 +140,7 @@
                 foreach (LiveTrophy r in all.Where(r => !r.GreatOne && r.Character == 0))
                 {
                     // Ids past the end of the save's list have no herd and are skipped.
-                    if ((long)r.Id >= list.Count) continue;
+                    if (r.Id >= list.Count) continue;
                     var type = TrophyScores.TypeOf(types, r.SpeciesKeyHash);
                     if (type != null && TrophyScores.Band(type, r) == TrophyBand.Diamond)
                         herds.Add((list[(int)r.Id].Herd, $"a Diamond-range {(r.Male ? "male" : "female")} ({r.Score:0.#})"));
@@ -211,7 +211,7 @@
             var herds = new List<(HerdRecord Herd, string Animal)>();
             if (SaveAnimalsSource?.Invoke() is { Count: > 0 } list)
                 foreach (LiveTrophy r in all.Where(r => !r.GreatOne && r.Character == 0))
-                    if ((long)r.Id < list.Count && CoatOfRecord(r) is var c && IsRare(c))
+                    if (r.Id < list.Count && CoatOfRecord(r) is var c && IsRare(c))
                         herds.Add((list[(int)r.Id].Herd, $"a {c!.Value.Name.ToLowerInvariant()} {(r.Male ? "male" : "female")}"));
             return HerdStops(herds, me);
         }

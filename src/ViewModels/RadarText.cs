@@ -46,7 +46,7 @@ public static class RadarText
     /// </summary>
     public static string? HudLine(IReadOnlyList<LiveAnimalMarker> animals, Vec2? me, string? species)
     {
-        if (me is not { } here || Nearest(animals, here, species).Item1 is not { } a) return null;
+        if (me is not { } here || Nearest(animals, here, species).Animal is not { } a) return null;
         return $"Nearest · {a.Name} · {Units.Distance(a.At.DistanceTo(here))} {Compass(here, a.At)} · {Pace(a.Speed)}";
     }
 }

@@ -142,7 +142,7 @@ public sealed class Spotter
 
         var hud = $"Spotter · {label}{(sex == null ? "" : " (" + sex + ")")} · {Units.Distance(pickMetres)} {where}{(how.Length > 0 ? " · " + how : "")}";
         // Movement is spoken only with a warning; the HUD always shows it.
-        var spoken = $"{(warn ? "Watch out. " : "")}{label}{(sex == null ? "" : ", " + sex)}, {Words(pickMetres)}, {where}{(how.Length > 0 & warn ? ", " + how : "")}.";
+        var spoken = $"{(warn ? "Watch out. " : "")}{label}{(sex == null ? "" : ", " + sex)}, {Words(pickMetres)}, {where}{(how.Length > 0 && warn ? ", " + how : "")}.";
 
         return new SpotterCall(pick.Character, hud, spoken, warn) { Count = count };
     }

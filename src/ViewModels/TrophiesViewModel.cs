@@ -64,7 +64,7 @@ public sealed class TrophiesViewModel : ObservableObject
         get => _selected;
         set
         {
-            // This check, together with the comparison in the handler at 280, stops the session
+            // This check, together with the comparison in the constructor's handler, stops the session
             // and this property from echoing each other.
             if (_selected == value) return;
             _selected = value;
