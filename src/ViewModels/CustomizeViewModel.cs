@@ -1643,7 +1643,7 @@ public sealed class CustomizeViewModel : ObservableObject
         try
         {
             // Only the first running game process is checked.
-            foreach (var p in Process.GetProcessesByName("theHunterCotW_F"))
+            foreach (var p in Process.GetProcessesByName(LiveGame.ProcessName))
                 using (p)
                 {
                     DropzoneOff = !DropzoneLaunch.ReadsDropzone(ProcessInfo.CommandLine(p.Id));
@@ -1660,7 +1660,7 @@ public sealed class CustomizeViewModel : ObservableObject
     {
         try
         {
-            var running = Process.GetProcessesByName("theHunterCotW_F");
+            var running = Process.GetProcessesByName(LiveGame.ProcessName);
             // The Process objects are only counted, so each is disposed at once.
             foreach (var p in running) p.Dispose();
             return running.Length > 0;

@@ -441,7 +441,7 @@ public sealed class OddsViewModel : ObservableObject
     try
     {
       // Only the first matching process is read; the return inside the loop ends it.
-      foreach (var p in Process.GetProcessesByName("theHunterCotW_F"))
+      foreach (var p in Process.GetProcessesByName(Interop.LiveGame.ProcessName))
         using (p)
           return (p.StartTime.ToUniversalTime(), Deadeye.Interop.ProcessInfo.CommandLine(p.Id));
     }
