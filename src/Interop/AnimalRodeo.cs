@@ -76,7 +76,7 @@ public sealed class AnimalRodeo : IDisposable
             // If no mount is found, Enabled stays false and nothing is started.
             if (value)
             {
-                if (!Mount_(NowMs))
+                if (!TryMount(NowMs))
                 {
                     return;
                 }
@@ -110,7 +110,7 @@ public sealed class AnimalRodeo : IDisposable
         }
     }
 
-    private bool Mount_(double nowMs)
+    private bool TryMount(double nowMs)
     {
         if (_io!.Me() is not { } me)
         {

@@ -16,18 +16,18 @@ using System.Linq;
 /// </summary>
 public sealed class LiveHitWatchIo : IHitWatchIo
 {
-    private readonly LiveGame Game;
-    private readonly Func<IReadOnlyList<LiveAnimal>> Animals_;
+    private readonly LiveGame _game;
+    private readonly Func<IReadOnlyList<LiveAnimal>> _animals;
 
     public LiveHitWatchIo(LiveGame live, Func<IReadOnlyList<LiveAnimal>> animals)
-    { Game = live; Animals_ = animals; }
+    { _game = live; _animals = animals; }
 
     /// <summary>
     /// The kind is title-cased in the invariant culture, e.g. "white_tailed_deer" becomes "White
     /// Tailed Deer"; the "birds" match is exact and case-sensitive.
     /// </summary>
     public IReadOnlyList<(ulong Character, string Name, Vec3 At)> Animals() =>
-        Animals_().Where(a => a.Group != "birds")
+        _animals().Where(a => a.Group != "birds")
             .Select(a => (a.Character, System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(a.Kind.Replace('_', ' ')), a.Position))
             .ToList();
 
@@ -46,9 +46,9 @@ public sealed class LiveHitWatchIo : IHitWatchIo
         // renew the stamp, so after 3 s the wound is looked up again; a null from WoundHurt falls
         // through to AnimalHurt.
         if (_wounds.TryGetValue(character, out var known) && now - known.Stamp < 3000)
-            if (Game.WoundHurt(known.Wound) is { } fast) return fast;
-        if (Game.AnimalHurt(character) is not { } hurt) { _wounds.Remove(character); return null; }
-        _wounds[character] = (Game.WoundOf(character), now);
+            if (_game.WoundHurt(known.Wound) is { } fast) return fast;
+        if (_game.AnimalHurt(character) is not { } hurt) { _wounds.Remove(character); return null; }
+        _wounds[character] = (_game.WoundOf(character), now);
         // Old entries are pruned only once the map passes 600, and only those unseen for over 30 s
         // go, so the count can stay above 600.
         if (_wounds.Count > 600)
@@ -57,5 +57,5 @@ public sealed class LiveHitWatchIo : IHitWatchIo
         return hurt;
     }
 
-    public Vec3? Me() => Game.PlayerPosition();
+    public Vec3? Me() => _game.PlayerPosition();
 }
