@@ -25,7 +25,7 @@ public sealed class AnimalRodeo : IDisposable
 {
     /// <summary>How far along the mount's forward the seat sits, scaled from the animal's size.</summary>
     public static double BackHeight(string kind, string group) =>
-        Math.Max(0.2, Vitals.For(kind, group).Item1 * 1.45);
+        Math.Max(0.2, Vitals.For(kind, group).Height * 1.45);
 
     public const double PickRadius = 80; // metres
 

@@ -44,7 +44,7 @@ public sealed class AnimalTotem : AnimalShowBase
     /// table for the species and group.
     /// </summary>
     public static double BodyHeight(string name, string group) =>
-        AnimalEsp.Size(name.ToLowerInvariant().Replace(' ', '_'), group).Item3;
+        AnimalEsp.Size(name.ToLowerInvariant().Replace(' ', '_'), group).Height;
 
     /// <summary>
     /// Builds the column once: it picks the members and fixes each one's offset, and Step only

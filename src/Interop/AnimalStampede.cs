@@ -13,7 +13,8 @@ public sealed class AnimalStampede : AnimalShowBase
 
     /// <summary>How many the herd takes, and how many run abreast.</summary>
     public const int MaxAnimals = 15, Lanes = 3;
-    private readonly Func<CameraPose?> _view;protected override string ThreadName => "Deadeye stampede";
+    private readonly Func<CameraPose?> _view;
+    protected override string ThreadName => "Deadeye stampede";
     private readonly List<(ulong Character, int Lane, int Row)> _herd;
     /// <summary>The herd still running — those that haven't covered <see cref="Run"/>
     /// metres yet.</summary>

@@ -27,7 +27,8 @@ public sealed class AnimalVortex : AnimalShowBase
 
     /// <summary>How many animals the funnel takes.</summary>
     public const int MaxAnimals = 16;
-    private readonly Func<CameraPose?> _view;protected override string ThreadName => "Deadeye vortex";
+    private readonly Func<CameraPose?> _view;
+    protected override string ThreadName => "Deadeye vortex";
     private readonly List<(ulong Character, double Base, int Tier)> _caught;
     /// <summary>The animals the funnel took (birds are left out); empty until Start.</summary>
     public override int Count { get { lock (_caught) return _caught.Count; } }

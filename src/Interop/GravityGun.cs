@@ -87,7 +87,7 @@ public sealed partial class GravityGun : IDisposable
 	}
 	/// <summary>Held ahead of the camera, lowered by half the animal's size.</summary>
 	Vec3 HoldSpot(CameraPose cam) =>
-		cam.Eye + cam.Forward * HoldDistance - new Vec3(0, AnimalEsp.Size(kind, group).Item3 / 2, 0);
+		cam.Eye + cam.Forward * HoldDistance - new Vec3(0, AnimalEsp.Size(kind, group).Height / 2, 0);
 	readonly object gate = new();
 	readonly Stopwatch clock = Stopwatch.StartNew();
 	Thread? thread;

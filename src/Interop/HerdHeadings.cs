@@ -5,7 +5,7 @@ using Deadeye.Core;
 public sealed record HerdHeading(string Name, int Count, Vec3 Centre, Vec3 Velocity)
 {
 	public double Speed => Velocity.HorizontalLength;
-	public bool Moving => Speed >= .25;
+	public bool Moving => Speed >= HerdHeadings.MovingAbove;
 	/// <summary>Where the herd will be that many seconds from now — along its heading, at its pace.</summary>
 	public Vec3 In(double seconds) => Centre + new Vec3(Velocity.X, 0, Velocity.Z) * seconds;
 	/// <summary>

@@ -6,7 +6,7 @@ public sealed record RangeShot(double FiredAt, RangeScenario Scenario, string Se
     Vec3 Predicted, Vec3 Actual, Vec3 Impact, double Miss, double PredictionError)
 {
     public bool Hit => Miss <= PracticeRange.VitalRadius;
-    public bool BodyHit => Miss <= 0.45;
+    public bool BodyHit => Miss <= PracticeRange.BodyRadius;
 }
 
 public sealed record RangeStats(RangeScenario Scenario, string Setup, int Shots, int Hits, int BodyHits, double MeanMiss, double MeanPredictionError)
