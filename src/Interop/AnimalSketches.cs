@@ -26,7 +26,6 @@ public sealed class AnimalTotem : AnimalShowBase
     public AnimalTotem(IAnimalMoverIo io, Func<CameraPose?> view) : base(io)
     {
         this.view = view;
-        _stack = [];
         _startMs = double.NaN;
     }
     protected override string ThreadName => "Deadeye animal totem";

@@ -45,9 +45,8 @@ public static class ProcessInfo
         try
         {
             ProcessBasicInformation pbi = default;
-            int retLen;
             // Only STATUS_SUCCESS (0) is accepted; any other NTSTATUS value returns null.
-            int status = NtQueryInformationProcess(h, 0, ref pbi, Marshal.SizeOf<ProcessBasicInformation>(), out retLen);
+            int status = NtQueryInformationProcess(h, 0, ref pbi, Marshal.SizeOf<ProcessBasicInformation>(), out _);
             if (status != 0) return null;
 
             byte[]? b8 = ReadAt(h, pbi.PebBaseAddress.ToInt64() + 0x20, 8);   // PEB.ProcessParameters
@@ -75,8 +74,7 @@ public static class ProcessInfo
     private static byte[]? ReadAt(nint h, long at, int n)
     {
         byte[] buf = new byte[n];
-        nint r;
-        return ReadProcessMemory(h, new nint(at), buf, new nint(n), out r) && r.ToInt64() == n ? buf : null;
+        return ReadProcessMemory(h, new nint(at), buf, new nint(n), out nint r) && r.ToInt64() == n ? buf : null;
     }
 
     // PROCESS_BASIC_INFORMATION (ntdll.h); only PebBaseAddress is read.
