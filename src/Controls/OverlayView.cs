@@ -69,7 +69,7 @@ public sealed class OverlayView : FrameworkElement
     // A tag is TagHeight high and as wide as TrophyXray counts it, centred on its point.
     foreach (var tag in f.Tags)
     {
-      double w = TrophyXray.W(tag);
+      double w = TrophyXray.Width(tag);
       dc.DrawRoundedRectangle(Back, null, new Rect(tag.X - w / 2, tag.Y - TrophyXray.TagHeight / 2, w, TrophyXray.TagHeight), 4, 4);
       var t = Text(tag.Text, 12, Tones[(int)tag.Tone]);
       dc.DrawText(t, new Point(tag.X - t.Width / 2, tag.Y - t.Height / 2));

@@ -85,12 +85,12 @@ public static class TrophyXray
     }
 
     public static bool Overlaps(TrophyTag a, TrophyTag b) =>
-        Math.Abs(a.X - b.X) < (W(a) + W(b)) / 2 && Math.Abs(a.Y - b.Y) < TagHeight;
+        Math.Abs(a.X - b.X) < (Width(a) + Width(b)) / 2 && Math.Abs(a.Y - b.Y) < TagHeight;
 
     /// <summary>
     /// Estimated width: 7.5 px per character plus 14 px padding, so "Moose" is 51.5 px.
     /// </summary>
-    internal static double W(TrophyTag t) => t.Text.Length * 7.5 + 14;
+    internal static double Width(TrophyTag t) => t.Text.Length * 7.5 + 14;
 
     static double Dot(Vec3 a, Vec3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 }
