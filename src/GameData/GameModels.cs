@@ -378,6 +378,3 @@ public static class GameModels
         }
     }
 }
-
-/// <summary>A profile's save folder and when it was last written.</summary>
-public sealed record SaveFolder(string Path, string ProfileId, DateTime LastWriteUtc);
