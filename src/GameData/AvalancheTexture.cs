@@ -69,9 +69,9 @@ public static class AvalancheTexture
             Bc3 or Bc3Srgb => DecodeBc(avtx, at, w, h, alpha: true),
             // Straight through.
             Bgra8 or Bgra8Srgb => new DecodedImage(w, h,
-                (byte[])avtx.AsSpan(at, w * h * 4).ToArray()),
+                avtx.AsSpan(at, w * h * 4).ToArray()),
             // R and B the other way round from what we hand on, so swap them.
-            Rgba8 or Rgba8Srgb => Swizzle((byte[])avtx.AsSpan(at, w * h * 4).ToArray(), w, h),
+            Rgba8 or Rgba8Srgb => Swizzle(avtx.AsSpan(at, w * h * 4).ToArray(), w, h),
             _ => throw new InvalidDataException($"Texture format {format} isn't supported."),
         };
     }

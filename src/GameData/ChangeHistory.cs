@@ -45,7 +45,7 @@ public static class ChangeHistory
             .Select(h => new ChangeEntry(h.Id, ChangeState.Staged, h.Label, h.Summary, h.QueuedUtc, null, null, true)));
         staged.AddRange(pending.BranchSwitches.Where(b => b.Reserve == reserve)
             .Select(b => new ChangeEntry(b.Id, ChangeState.Staged, "Practice reserves",
-                b.Target == "Main" ? "Switch back to your real animals"
+                b.Target == PracticeReserves.Main ? "Switch back to your real animals"
                     : $"Switch to practice reserve “{b.Target}”",
                 b.QueuedUtc, null, null, true)));
 

@@ -184,7 +184,7 @@ public static class GameModels
                 int start = buffer + offsets[stream] + blockOffset;
 
                 // Only the first attribute of each usage is read. Later duplicates are ignored.
-                if (attrUse == 1 && !gotPos)
+                if (attrUse == UsagePosition && !gotPos)
                 {
                     gotPos = true;
                     for (int v = 0; v < vertices; v++)
@@ -193,13 +193,13 @@ public static class GameModels
                         Read3(b, p, attrFormat, su, pos.AsSpan(v * 3, 3));
                     }
                 }
-                else if (attrUse == 2 && !gotUv)
+                else if (attrUse == UsageTexCoord && !gotUv)
                 {
                     gotUv = true;
                     for (int v = 0; v < vertices; v++)
                         Read2(b, start + v * stride, attrFormat, su == 0 ? 1 : su, sv == 0 ? 1 : sv, uv.AsSpan(v * 2, 2));
                 }
-                else if (attrUse == 3 && !gotNormal)
+                else if (attrUse == UsageNormal && !gotNormal)
                 {
                     gotNormal = true;
                     for (int v = 0; v < vertices; v++)
@@ -223,7 +223,7 @@ public static class GameModels
                 // A stride of 4 means 32-bit indices. Any other stride is read as 16-bit.
                 indices.Add(baseVertex + (int)(ibStride == 4 ? BitConverter.ToUInt32(b, p) : BitConverter.ToUInt16(b, p)));
             }
-            var subs = ((List<object?>)(s.GetValueOrDefault("SubMeshes") as List<object?> ?? new List<object?>()))
+            var subs = (s.GetValueOrDefault("SubMeshes") as List<object?> ?? new List<object?>())
                 .OfType<Dictionary<string, object?>>().ToList();
             // A section without submeshes is drawn as one.
             if (subs.Count == 0) meshSections.Add(new MeshSection(0, indexAt, indexCount));

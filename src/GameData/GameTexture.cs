@@ -43,7 +43,7 @@ public sealed class GameTexture
         int format = BitConverter.ToInt32(ddsc, 8);
         // These are the only codes IsBc1 and IsBc3 recognise, so anything else would have no
         // encoder in Rewrite.
-        if (format is not (71 or 72 or 77 or 78))
+        if (format is not (AvalancheTexture.Bc1 or AvalancheTexture.Bc1Srgb or AvalancheTexture.Bc3 or AvalancheTexture.Bc3Srgb))
         {
             problem = $"texture format {format}"; return null;
         }
@@ -172,8 +172,8 @@ public sealed class GameTexture
         return (ddsc, hm);
     }
 
-    public bool IsBc1 => Format is 71 or 72;
-    public bool IsBc3 => Format is 77 or 78;
+    public bool IsBc1 => Format is AvalancheTexture.Bc1 or AvalancheTexture.Bc1Srgb;
+    public bool IsBc3 => Format is AvalancheTexture.Bc3 or AvalancheTexture.Bc3Srgb;
 
     private sealed record Level(int Mip, int Source, int Offset, int Size);
 }

@@ -55,8 +55,8 @@ public static class ReserveMaps
         if (origin is not { } o) return null!; // unknown position: no bounds
         // Snap each axis to the halves of the 16 384 m world frame.
         return new MapBounds(
-            Left: o.X < 0 ? -16384 : 0,
-            Top: o.Y < 0 ? -16384 : 0,
+            Left: o.X < 0 ? -WorldHalf : 0,
+            Top: o.Y < 0 ? -WorldHalf : 0,
             Span: MapSpan);
     }
 

@@ -462,7 +462,7 @@ public sealed class SkinCatalog
         var packet = AvalancheBundle.UnpackAaf(Archives.Read(entry));
         var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
         foreach (var f in AvalancheBundle.ListSarc(packet))
-            files[f.Name] = f.Offset > 0 && (long)f.Offset + (long)f.Size <= packet.Length
+            files[f.Name] = f.Offset > 0 && (long)f.Offset + f.Size <= packet.Length
                 ? AvalancheBundle.Extract(packet, f) : Array.Empty<byte>();
 
         lock (_sarcGate)

@@ -39,7 +39,7 @@ public sealed record BranchSwitch
     public int Reserve { get; init; }
 
     /// <summary>The target branch name ("Main", "A", etc.).</summary>
-    public string Target { get; init; } = "Main";
+    public string Target { get; init; } = PracticeReserves.Main;
 
     public string Id { get; init; } = Guid.NewGuid().ToString("N")[..12];
     public DateTime QueuedUtc { get; init; } = DateTime.UtcNow;
