@@ -77,7 +77,7 @@ public sealed record AnimalEdit
     {
         // Starting from the later edit makes its Reserve, position, RecordId and Label, and any
         // field not listed below, win.
-        var merged = later with
+        return later with
         {
             ExpectedSeed = ExpectedSeed,
             Gender = later.Gender ?? Gender,
@@ -97,7 +97,6 @@ public sealed record AnimalEdit
                 : Why.Length == 0 ? later.Why
                 : $"{Why}, {later.Why}",
         };
-        return merged;
     }
 
     /// <summary>
@@ -151,7 +150,7 @@ public sealed record AnimalEdit
 
         // Copying this edit keeps position, RecordId and Label. The undo targets the seed this
         // edit expected to find, and it expects to find seedNow.
-        var undo = this with
+        return this with
         {
             Id = Guid.NewGuid().ToString("N")[..12],
             QueuedUtc = DateTime.UtcNow,
@@ -170,7 +169,6 @@ public sealed record AnimalEdit
             OriginalFlags = Flags ?? OriginalFlags,
             OriginalCoat = Seed != null ? CoatName : OriginalCoat,
         };
-        return undo;
     }
 
     /// <summary>

@@ -15,8 +15,7 @@ public static class AnimalSwap
         // Both edits read the records before either is applied, so each side gets the other's
         // pre-swap values.
         if (ReferenceEquals(a, b) || a.Species.Hash != b.Species.Hash || a.IsScripted || b.IsScripted) return null;
-        string why = "Swapped with " + b.Herd.Label;
-        var toA = AnimalEdit.For(a, reserve, why) with
+        var toA = AnimalEdit.For(a, reserve, "Swapped with " + b.Herd.Label) with
         {
             Gender = Gender(b), Weight = Weight(b), Score = Score(b), Seed = b.Seed, Flags = Flags(b), CoatName = b.Coat,
         };

@@ -166,7 +166,7 @@ public sealed class AppliedAnimalEdits
 }
 
 /// <summary>
-/// Which records in the reserve have been changed — [Modify Animals].
+/// Which records in the reserve have been changed.
 ///
 /// Everything is derived at the moment of the ask:
 ///   • a queued change, by its coordinates and expected seed;

@@ -8,7 +8,7 @@ public sealed record ChangeEntry(string Id, ChangeState State, string Label, str
 }
 
 /// <summary>
-/// Everything the harness has done to this reserve, newest first: what you staged, what the game has
+/// Everything Deadeye has done to this reserve, newest first: what you staged, what the game has
 /// already written, and what each change did.
 /// </summary>
 public static class ChangeHistory

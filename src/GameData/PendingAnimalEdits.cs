@@ -33,7 +33,7 @@ public sealed class PendingAnimalEdits
     public List<SpawnEdit> SpawnEdits { get; set; } = new();
 
     /// <summary>
-    /// "New animals are …" switches, at most one per reserve.
+    /// Practice-reserve switches, at most one per reserve.
     /// </summary>
     public List<BranchSwitch> BranchSwitches { get; set; } = new();
 

@@ -36,10 +36,10 @@ public static class SkinImages
     /// is stored once and a recipe says which picture to use rather than where it happened to live.</summary>
     public static string Import(string path, string folder)
     {
-        byte[]? bytes = null;
+        var bytes = File.ReadAllBytes(path);
         // The first 16 hex characters of the hash, lower-cased, plus the lower-cased extension,
         // e.g. "3f9a0c1b7d2e4a65.png". The same bytes under .jpg and .jpeg get two names.
-        string name = SkinInstaller.Sha256(bytes = File.ReadAllBytes(path))[..16].ToLowerInvariant() + Path.GetExtension(path).ToLowerInvariant();
+        string name = SkinInstaller.Sha256(bytes)[..16].ToLowerInvariant() + Path.GetExtension(path).ToLowerInvariant();
         Directory.CreateDirectory(folder);
         string dst = Path.Combine(folder, name);
         // A name that already exists is taken to hold the same content and isn't rewritten.

@@ -4,7 +4,7 @@ namespace Deadeye.GameData;
 
 /// <summary>
 /// How one species' animals are *generated* in one reserve: the weight and score the game rolls new
-/// arrivals between (Animal.cs GenerateWeight/GenerateScore).
+/// arrivals between.
 /// </summary>
 public sealed record SpeciesRanges(ScoreRange? Male, ScoreRange? Female)
 {
