@@ -187,9 +187,9 @@ public static class AnimalChanger
 
         // Scripted animals are never edited. Ranges come from the first head, so every head
         // sharing a species hash must share ranges.
-        foreach (var band in scope.Where(a => !a.IsScripted).ToList().GroupBy(a => a.Species.Hash))
+        foreach (var species in scope.Where(a => !a.IsScripted).ToList().GroupBy(a => a.Species.Hash))
         {
-            var animals = band.ToList();
+            var animals = species.ToList();
             var ranges = rangesOf(animals[0]);
             // Holds each head's sex after the swap pass, so later passes judge by the planned sex.
             var sexOf = animals.ToDictionary(a => a, a => a.Sex);
@@ -236,16 +236,16 @@ public static class AnimalChanger
                 {
                     // A head swapped to male in this plan takes the male band here even though its
                     // record still reads female.
-                    var band2 = ranges.Male; // diamonds are bulls, no other sex is eligible
-                    if (!HasScore(band2))
+                    var band = ranges.Male; // diamonds are bulls, no other sex is eligible
+                    if (!HasScore(band))
                     {
                         continue;
                     }
 
                     var e = AnimalEdit.For(a, reserve, "Diamond") with
                     {
-                        Score = At(Between(rng, 0.970, 1.000), band2.MinScore, band2.MaxScore),
-                        Weight = At(Between(rng, 0.850, 1.000), band2.MinWeight, band2.MaxWeight),
+                        Score = At(Between(rng, 0.970, 1.000), band.MinScore, band.MaxScore),
+                        Weight = At(Between(rng, 0.850, 1.000), band.MinWeight, band.MaxWeight),
                     };
                     Add(a, e);
                 }
@@ -257,8 +257,8 @@ public static class AnimalChanger
                 // but still use up the share, so fewer heads may get heavier.
                 foreach (var a in Pick(animals, odds.TopWeight))
                 {
-                    var band2 = ranges.For(sexOf[a]);
-                    if (band2 is null || greatOnes.Contains(a) || a.IsGreatOne)
+                    var band = ranges.For(sexOf[a]);
+                    if (band is null || greatOnes.Contains(a) || a.IsGreatOne)
                     {
                         continue;
                     }
@@ -271,7 +271,7 @@ public static class AnimalChanger
 
                     Add(a, AnimalEdit.For(a, reserve, "Heavy") with
                     {
-                        Weight = At(Between(rng, 0.900, 1.000), band2.MinWeight, band2.MaxWeight),
+                        Weight = At(Between(rng, 0.900, 1.000), band.MinWeight, band.MaxWeight),
                     });
                 }
             }

@@ -120,12 +120,12 @@ public static class GameSnapshotReader
             {
                 foreach (var item in entries.Cast<Dictionary<string, object?>>())
                 {
-                    var overVector = (Dictionary<string, object?>)item["Value"]!;
+                    var vector = (Dictionary<string, object?>)item["Value"]!;
                     // Only X and Z are kept, as a map point; height is dropped. A repeated reserve
                     // key overwrites the earlier entry.
                     lastSeen[Convert.ToInt32(item["Key"], CultureInfo.InvariantCulture)] = new Vec2(
-                        Convert.ToDouble(overVector["X"], CultureInfo.InvariantCulture),
-                        Convert.ToDouble(overVector["Z"], CultureInfo.InvariantCulture));
+                        Convert.ToDouble(vector["X"], CultureInfo.InvariantCulture),
+                        Convert.ToDouble(vector["Z"], CultureInfo.InvariantCulture));
                 }
             }
         }
@@ -141,14 +141,14 @@ public static class GameSnapshotReader
         {
             foreach (var species in bySpecies.Cast<Dictionary<string, object?>>())
             {
-                var species2 = SpeciesCatalog.FromPlainHash(Convert.ToUInt32(species["SpeciesName"], CultureInfo.InvariantCulture), speciesNames);
-                if (!species2.Identified) continue;
+                var resolved = SpeciesCatalog.FromPlainHash(Convert.ToUInt32(species["SpeciesName"], CultureInfo.InvariantCulture), speciesNames);
+                if (!resolved.Identified) continue;
                 foreach (var harvest in ((List<object?>)species["TopHarvest"]!).Cast<Dictionary<string, object?>>())
                 {
                     var kind = Convert.ToUInt32(harvest["SpeciesName"], CultureInfo.InvariantCulture);
                     // TryAdd keeps the first species to claim a hash, so a later entry under
                     // another species never overrides it.
-                    learned.TryAdd(kind, species2 with { Hash = kind });
+                    learned.TryAdd(kind, resolved with { Hash = kind });
                 }
             }
         }
@@ -194,7 +194,7 @@ public static class GameSnapshotReader
         // ---- herds + animals ----
         var herds = new List<HerdRecord>();
         var animals = new List<AnimalRecord>();
-        var species2List = new List<SpeciesRef>();
+        var presentSpecies = new List<SpeciesRef>();
         DateTime? populationWritten = null;
         byte[]? pressureMap = null;
 
@@ -246,7 +246,7 @@ public static class GameSnapshotReader
                 // guess.
                 if (groups.Count == 0) continue; // a species not present here
 
-                species2List.Add(species);
+                presentSpecies.Add(species);
                 var herdsHere = new List<AnimalRecord>();
                 // Animal ids come out as prefix-herd-animal, both counted from 1.
                 var herdPrefix = species.Identified ? species.Key.Split(':').Last() : SpeciesCatalog.UserKey(species.Hash)[..4];
@@ -377,8 +377,8 @@ public static class GameSnapshotReader
         }
 
         // Which reserve this is, by its index and the species found there.
-        var (reserveName, identified) = Deadeye.GameData.ReserveCatalog.Resolve(
-            reserveIndex, species2List.Where(s => s.Identified).Select(s => s.Key), reserveNames);
+        var (reserveName, identified) = ReserveCatalog.Resolve(
+            reserveIndex, presentSpecies.Where(s => s.Identified).Select(s => s.Key), reserveNames);
 
         // Identified species come first, then by name. Harvests are newest first.
         return new GameSnapshot
@@ -390,7 +390,7 @@ public static class GameSnapshotReader
             TimeOfDayHours = timeOfDay,
             PlayerPosition = position,
             LastPositions = lastSeen,
-            Species = species2List.OrderBy(s => s.Identified ? 0 : 1).ThenBy(s => s.Name).ToList(),
+            Species = presentSpecies.OrderBy(s => s.Identified ? 0 : 1).ThenBy(s => s.Name).ToList(),
             Animals = animals,
             Herds = herds,
             Zones = zones,

@@ -172,8 +172,8 @@ public sealed record SessionReceipt(
             if (live.TryGetValue(a.Key, out var rec) && rec.Seed == a.Seed) arrivals.Add(rec);
         }
 
-        var now4 = new HashSet<string>(after.Animals.Select(a => a.Key));
-        int removed = before.Animals.Count(a => !now4.Contains(a.Key));
+        var afterKeys = new HashSet<string>(after.Animals.Select(a => a.Key));
+        int removed = before.Animals.Count(a => !afterKeys.Contains(a.Key));
 
         // The 5 minutes allow harvests stamped just after the save.
         int harvests = now.Harvests.Count(h =>
