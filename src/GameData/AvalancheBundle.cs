@@ -56,13 +56,13 @@ public static class AvalancheBundle
 
         if (version == 2)
         {
-            // With the step's 8 and the inner 4+noff, each entry advances noff+12 bytes.
+            // With the step's 8 and the inner 4+nameLength, each entry advances nameLength+12 bytes.
             for (int p = 16; p < 16 + tableLen; p += 8)
             {
-                int noff = BitConverter.ToInt32(sarc, p);
-                if (noff == 0) break;
-                string name = System.Text.Encoding.ASCII.GetString(sarc, p + 4, noff).TrimEnd('\0');
-                p += 4 + noff;
+                int nameLength = BitConverter.ToInt32(sarc, p);
+                if (nameLength == 0) break;
+                string name = System.Text.Encoding.ASCII.GetString(sarc, p + 4, nameLength).TrimEnd('\0');
+                p += 4 + nameLength;
                 files.Add(new(name, BitConverter.ToInt32(sarc, p), BitConverter.ToInt32(sarc, p + 4)));
             }
         }

@@ -132,10 +132,10 @@ public static class GameModels
         List<object?> lods = (List<object?>)((Dictionary<string, object?>)doc.Read(headerIndex))["LodGroups"];
         // First throws when there are no LOD groups. lodAt is the group's position in the original
         // list, which the Locate path further down needs.
-        Dictionary<string, object?> headline = lods.OfType<Dictionary<string, object?>>()
+        Dictionary<string, object?> lod = lods.OfType<Dictionary<string, object?>>()
             .OrderBy(l => Convert.ToUInt32(l["LODIndex"])).First();
-        int lodAt = lods.IndexOf(headline);
-        var sections = ((List<object?>)headline["Meshes"]).OfType<Dictionary<string, object?>>().ToList();
+        int lodAt = lods.IndexOf(lod);
+        var sections = ((List<object?>)lod["Meshes"]).OfType<Dictionary<string, object?>>().ToList();
 
         byte[] b = doc.Buffer;
         AdfInstance bufInst = doc.Instances[buffersIndex];
@@ -229,15 +229,15 @@ public static class GameModels
             if (subs.Count == 0) meshSections.Add(new MeshSection(0, indexAt, indexCount));
             for (int k = 0; k < subs.Count; k++)
             {
-                var su = subs[k];
+                var sub = subs[k];
                 // The id is read as stored through its path. sections.IndexOf(s) recovers the
                 // mesh's position within the LOD group.
                 uint id = BitConverter.ToUInt32(b, doc.Locate(headerIndex, "LodGroups", lodAt, "Meshes", sections.IndexOf(s),
                     "SubMeshes", k, "SubMeshId"));
                 // The submesh offset counts from the section's first index in the combined index
                 // list.
-                int start = (int)Convert.ToUInt32(su["IndexStreamOffset"]);
-                int n = (int)Convert.ToUInt32(su["IndexCount"]);
+                int start = (int)Convert.ToUInt32(sub["IndexStreamOffset"]);
+                int n = (int)Convert.ToUInt32(sub["IndexCount"]);
                 meshSections.Add(new MeshSection(id, indexAt + start, n));
             }
         }

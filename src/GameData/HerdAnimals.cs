@@ -17,7 +17,7 @@ public static class HerdAnimals
 
             // A sex with no measured range falls back to the other one.
             var range = ranges.For(s) ?? ranges.For(s == Sex.Male ? Sex.Female : Sex.Male);
-            var (trophy, diamond) = kind switch
+            var (weightAt, scoreAt) = kind switch
             {
                 // Trophies run in the upper part of the available range; diamonds hug its very
                 // top.
@@ -26,11 +26,11 @@ public static class HerdAnimals
                 _ => (AnimalChanger.Between(rng, 0.20, 0.80), AnimalChanger.Between(rng, 0.10, 0.70)),
             };
             // When neither sex has a range, the weight is 1.
-            var weight = range is null ? 1f : AnimalChanger.At(trophy, range.MinWeight, range.MaxWeight);
+            var weight = range is null ? 1f : AnimalChanger.At(weightAt, range.MinWeight, range.MaxWeight);
 
             // Species without a score leave the field 0.
             var score = AnimalChanger.HasScore(range)
-                ? AnimalChanger.At(diamond, range.MinScore, range.MaxScore)
+                ? AnimalChanger.At(scoreAt, range.MinScore, range.MaxScore)
                 : 0f;
 
             // Gender byte 1 is male and 2 is female, matching offset 0 in HerdEditor.Animal. The

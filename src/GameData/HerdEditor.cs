@@ -81,11 +81,11 @@ public static class HerdEditor
 
             // The old array stays where it was. Only the header is repointed to the copy Grow
             // appended.
-            var (grown, gap) = Grow(buf, doc, bytes);
+            var (grown, blockAt) = Grow(buf, doc, bytes);
             buf = grown;
-            // gap is the block's offset within the instance. ArrayAt adds the instance's offset
+            // blockAt is the block's offset within the instance. ArrayAt adds the instance's offset
             // back to find it.
-            WriteArray(buf, countHeader, gap, count + fit);
+            WriteArray(buf, countHeader, blockAt, count + fit);
             added += fit;
         }
 

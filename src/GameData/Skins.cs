@@ -257,16 +257,16 @@ public sealed class SkinCatalog
             if (BitConverter.ToInt32(head, 0) != 4 ||
                 Encoding.ASCII.GetString(head, 4, 4) != "SARC") return null;
 
-            var bom = BitConverter.ToInt32(head, 12);
+            var tableLength = BitConverter.ToInt32(head, 12);
             // The directory length comes from the file, so it is capped at 16 MiB and must fit
             // within the value read at header offset 52 before a buffer that size is allocated.
-            if (bom <= 0 || bom > MaxDirectory || 16 + bom > sarcOffset) return null;
+            if (tableLength <= 0 || tableLength > MaxDirectory || 16 + tableLength > sarcOffset) return null;
 
             // The 16-byte head is kept at the front because ListSarc is given the whole SARC from
             // its start.
-            var buffer = new byte[16 + bom];
+            var buffer = new byte[16 + tableLength];
             head.CopyTo(buffer, 0);
-            src.ReadExactly(buffer, 16, bom);
+            src.ReadExactly(buffer, 16, tableLength);
             return AvalancheBundle.ListSarc(buffer);
         }
     }
@@ -419,7 +419,7 @@ public sealed class SkinCatalog
             if (!a.Success) continue;
             // The regex admits only three variants, so anything other than default and black_red
             // is black_silver.
-            var key2 = a.Groups[1].Value switch
+            var atvKey = a.Groups[1].Value switch
             {
                 "default" => "equipment_atv_01",
                 "black_red" => "equipment_atv_02",
@@ -428,7 +428,7 @@ public sealed class SkinCatalog
             var parts = b.Entries.FirstOrDefault(e => e.EndsWith("atv_vehicle_parts.vmodc", StringComparison.Ordinal));
             if (parts == null) continue;
             items.Add(new SkinItem {
-                Key = key2, Name = NameFor(key2, text) ?? key2, Kind = SkinKind.Atv, Category = "ATVs",
+                Key = atvKey, Name = NameFor(atvKey, text) ?? atvKey, Kind = SkinKind.Atv, Category = "ATVs",
                 Bundle = b.Hash, BundlePath = b.Name, PartsFile = parts,
             });
         }
