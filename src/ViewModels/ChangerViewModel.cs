@@ -409,7 +409,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         SetDraft(null, resetSliders: true);
     }
 
-    public Deadeye.GameData.AnimalRecord? SwapSource
+    public AnimalRecord? SwapSource
     {
         get => _swapSource;
         private set
@@ -434,7 +434,7 @@ public sealed partial class ChangerViewModel : ObservableObject
     private (AnimalEdit, AnimalEdit)? SwapPlan()
     {
         return SwapSource is { } a && Animal is { } b
-            ? Deadeye.GameData.AnimalSwap.Plan(a, b, _s.Snapshot.ReserveIndex)
+            ? AnimalSwap.Plan(a, b, _s.Snapshot.ReserveIndex)
             : default;
     }
 
@@ -832,13 +832,13 @@ public sealed partial class ChangerViewModel : ObservableObject
     /// Only changes to this existing herd on this reserve count; changes that make a new herd don't
     /// change its size.
     /// </summary>
-    private IEnumerable<HerdChange> StagedFor(Deadeye.GameData.AnimalRecord a) => _pending.HerdChanges
+    private IEnumerable<HerdChange> StagedFor(AnimalRecord a) => _pending.HerdChanges
         .Where(h => !h.NewHerd && h.Reserve == _s.Snapshot.ReserveIndex && h.Population == a.PopulationIndex && h.Group == a.GroupIndex);
 
     /// <summary>What the herd holds once the staged changes are written.</summary>
-    private int ProjectedSize(Deadeye.GameData.AnimalRecord a) => a.Herd.Animals.Count + StagedFor(a).Sum(h => h.Add.Count - h.RemoveSeeds.Count);
+    private int ProjectedSize(AnimalRecord a) => a.Herd.Animals.Count + StagedFor(a).Sum(h => h.Add.Count - h.RemoveSeeds.Count);
 
-    private bool StagedRemoval(Deadeye.GameData.AnimalRecord a) => StagedFor(a).Any(h => h.RemoveSeeds.Contains(a.Seed));
+    private bool StagedRemoval(AnimalRecord a) => StagedFor(a).Any(h => h.RemoveSeeds.Contains(a.Seed));
 
     public string HerdSizeLabel => Animal is not { } a
             ? "Select an animal on the map to change its herd."
@@ -856,7 +856,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         // Maps a position in HerdAddKinds to the enum: 1 is Trophy, 2 is Diamond, anything else is
         // Normal. Reordering HerdAddKinds changes what each label makes.
         var kind = Array.IndexOf(HerdAddKinds.ToArray(), HerdAddKind) switch { 1 => Deadeye.GameData.HerdAddKind.Trophy, 2 => Deadeye.GameData.HerdAddKind.Diamond, _ => Deadeye.GameData.HerdAddKind.Normal };
-        List<NewAnimal> animals = Deadeye.GameData.HerdAnimals.Make(RangesOf(a), kind, null, HerdAddCount, _rng);
+        List<NewAnimal> animals = HerdAnimals.Make(RangesOf(a), kind, null, HerdAddCount, _rng);
         // The label uses the count Make returned, not HerdAddCount.
         var wild = $"{animals.Count} {(kind == Deadeye.GameData.HerdAddKind.Trophy ? "trophy male" : kind == Deadeye.GameData.HerdAddKind.Diamond ? "diamond male" : "animal")}{(animals.Count == 1 ? "" : "s")}";
         HerdChange change = new()
@@ -893,10 +893,10 @@ public sealed partial class ChangerViewModel : ObservableObject
 
     private void InitReserveCommands()
     {
-        CreateBranchCommand = new(CreateBranch, () => Deadeye.GameData.PracticeReserves.CleanName(_newBranchName) is not null);
+        CreateBranchCommand = new(CreateBranch, () => PracticeReserves.CleanName(_newBranchName) is not null);
         ClearPressureCommand = new(() => ClearPressure(areaOnly: false), () => HasPressure);
         // Clearing an area needs the reserve's play area to place the cells in the world.
-        ClearAreaPressureCommand = new(() => ClearPressure(areaOnly: true), () => HasPressure && _areaCenter is not null && Deadeye.GameData.ReserveMaps.PlayArea(_s.Snapshot.ReserveIndex) is not null);
+        ClearAreaPressureCommand = new(() => ClearPressure(areaOnly: true), () => HasPressure && _areaCenter is not null && ReserveMaps.PlayArea(_s.Snapshot.ReserveIndex) is not null);
         SpawnRecipeCommand = new(p => ApplySpawnRecipe((p as string)!), _ => SpawnSpecies is not null);
     }
 
@@ -910,9 +910,9 @@ public sealed partial class ChangerViewModel : ObservableObject
         Branches.Clear();
         if (profile is not null)
         {
-            ActiveBranch = Deadeye.GameData.PracticeReserves.Active(profile, reserve);
+            ActiveBranch = PracticeReserves.Active(profile, reserve);
             var queued = _pending.BranchSwitches.FirstOrDefault(b => b.Reserve == reserve)?.Target;
-            foreach (var name in new[] { "Main" }.Concat(Deadeye.GameData.PracticeReserves.List(profile, reserve)))
+            foreach (var name in new[] { "Main" }.Concat(PracticeReserves.List(profile, reserve)))
             {
                 // A branch can't be switched to while it is active or already queued. Main and the
                 // active branch can't be deleted.
@@ -927,7 +927,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         var keep = _spawnSpecies?.Species.Hash;
         SpawnGroups.Clear();
         foreach (var g in _s.Snapshot.Spawns.GroupBy(s => s.Species.Hash).OrderByDescending(g => g.Count()))
-            SpawnGroups.Add(new(g.First().Species, g.Count(), g.Count(s => s.Sex == Deadeye.GameData.Sex.Male)));
+            SpawnGroups.Add(new(g.First().Species, g.Count(), g.Count(s => s.Sex == Sex.Male)));
         _spawnSpecies = SpawnGroups.FirstOrDefault(g => g.Species.Hash == keep) ?? SpawnGroups.FirstOrDefault();
         OnPropertiesChanged(nameof(ActiveBranch), nameof(OnPractice), nameof(BranchNote), nameof(HasPressure), nameof(PressureSummary),
             nameof(HasSpawns), nameof(SpawnSpecies), nameof(ShowPressure));
@@ -946,7 +946,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         }
         try
         {
-            var name = Deadeye.GameData.PracticeReserves.Create(folder, _s.Snapshot.ReserveIndex, NewBranchName);
+            var name = PracticeReserves.Create(folder, _s.Snapshot.ReserveIndex, NewBranchName);
             NewBranchName = "";
             RefreshReserve();
             Notify?.Invoke($"Practice reserve “{name}” made from the animals in your save. Switch to it to hunt it.");
@@ -970,7 +970,7 @@ public sealed partial class ChangerViewModel : ObservableObject
         if (profile is null) return;
         try
         {
-            Deadeye.GameData.PracticeReserves.Delete(profile, _s.Snapshot.ReserveIndex, name);
+            PracticeReserves.Delete(profile, _s.Snapshot.ReserveIndex, name);
             RefreshReserve();
             Notify?.Invoke($"Practice reserve “{name}” deleted.");
         }
@@ -1021,17 +1021,17 @@ public sealed partial class ChangerViewModel : ObservableObject
         // Spawns don't carry ranges, so they are borrowed from any live animal of that species.
         var any = _s.Snapshot.Animals.FirstOrDefault(a => a.Species.Hash == group.Species.Hash);
         if (any is null) { Notify?.Invoke("No " + group.Species.Name + " on this reserve to take ranges from."); return; }
-        List<Deadeye.GameData.SpawnRecord> spawns =
+        List<SpawnRecord> spawns =
             [.. _s.Snapshot.Spawns.Where(s => s.Species.Hash == group.Species.Hash)];
-        var edits = Deadeye.GameData.SpawnRecipes.Plan(spawns, recipe, RangesOf(any), _s.Snapshot.ReserveIndex, _rng);
+        var edits = SpawnRecipes.Plan(spawns, recipe, RangesOf(any), _s.Snapshot.ReserveIndex, _rng);
         if (edits.Count == 0) { Notify?.Invoke("The queued spawns already match."); return; }
-        QueueOther((pending, profile) => pending.AddSpawnEdits(profile, edits), $"Next {edits.Count} {group.Species.Name} spawns set to {Deadeye.GameData.SpawnRecipes.Title(recipe).ToLowerInvariant()}");
+        QueueOther((pending, profile) => pending.AddSpawnEdits(profile, edits), $"Next {edits.Count} {group.Species.Name} spawns set to {SpawnRecipes.Title(recipe).ToLowerInvariant()}");
     }
 
     /// <summary>Queues a staged change that isn't an animal edit (pressure, spawns, branches).</summary>
     private void QueueOther(Action<PendingAnimalEdits, string> add, string message)
     {
-        var profile = Deadeye.GameData.SaveLocator.Find(_settings.SaveFolder)?.ProfileId;
+        var profile = SaveLocator.Find(_settings.SaveFolder)?.ProfileId;
         if (profile is null) { Notify?.Invoke("Couldn't find your save folder; nothing was staged."); return; }
         // Re-read from disk before adding, so a queue written elsewhere since the last load is
         // kept.

@@ -443,7 +443,7 @@ public sealed class OddsViewModel : ObservableObject
       // Only the first matching process is read; the return inside the loop ends it.
       foreach (var p in Process.GetProcessesByName(Interop.LiveGame.ProcessName))
         using (p)
-          return (p.StartTime.ToUniversalTime(), Deadeye.Interop.ProcessInfo.CommandLine(p.Id));
+          return (p.StartTime.ToUniversalTime(), Interop.ProcessInfo.CommandLine(p.Id));
     }
     catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception)
     {
